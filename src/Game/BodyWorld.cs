@@ -1,6 +1,4 @@
 using System;
-using Volund.Contracts.Sync;
-using Volund.Contracts.Primitives;
 using Volund.Registry.Dependencies;
 using UnityEngine;
 

@@ -13,7 +13,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using Volund.Registry;
 using UnityEngine;
-using ContractService = Volund.Contracts.Service;
 using static Volund.Registry.Dependencies.GrowthDependencies;
 using static Volund.Registry.Dependencies.BodyDependencies;
 using static Volund.Registry.Dependencies.MotionDependencies;

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Volund.Registry;
-using ContractService = Volund.Contracts.Service;
 
 namespace Volund.Game;
 

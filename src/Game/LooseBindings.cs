@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Volund.Contracts.Parts;
-using Volund.Contracts.WorldModel;
 using Volund.Registry.Dependencies;
 
 namespace Volund.Game;

@@ -7,9 +7,6 @@ using System.Numerics;
 using Volund.Bodies;
 using Volund.Contracts;
 using Volund.Registry;
-using Volund.Runtime;
-using Volund.State;
-using Volund.Transport;
 
 namespace Volund.Net;
 

@@ -5,8 +5,6 @@
 using Volund.Bodies;
 using Volund.Contracts;
 using Volund.Registry;
-using Volund.Runtime;
-using Volund.State;
 
 namespace Volund.Net;
 

@@ -2,7 +2,6 @@
  * Keeps peer identity lookup apart from the transport, which sends frames, reports queued bytes
  * and answers admin checks.
  */
-using Volund.Transport;
 
 namespace Volund.Net;
 

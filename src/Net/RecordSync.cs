@@ -4,8 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Volund.Runtime;
-using Volund.Transport;
 
 namespace Volund.Net;
 

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using Volund.Diagnostics;
 
 /// <summary>
 ///   A feature of Volund: a named group of declared needs.

@@ -4,7 +4,6 @@
  * and the world's seed and uid. Each entry is a static readonly value built once, when the class
  * is first used. Every entry except the skip flag lists the world clock as a required need.
  */
-using Volund.Architecture.RedirectionEngine.Analysis;
 
 namespace Volund.Registry.Dependencies;
 

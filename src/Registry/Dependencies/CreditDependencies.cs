@@ -7,7 +7,6 @@
  * Declare.WatchOnly. The assembly name is written out for each entry, and one entry comes from
  * assembly_utils.
  */
-using Volund.Architecture.RedirectionEngine.Analysis;
 
 namespace Volund.Registry.Dependencies;
 

@@ -6,7 +6,6 @@
  * motion, the environment manager instance is also required by the world clock, and the
  * timed-block fingerprint lists diagnostics only as optional.
  */
-using Volund.Architecture.RedirectionEngine.Analysis;
 
 namespace Volund.Registry.Dependencies;
 

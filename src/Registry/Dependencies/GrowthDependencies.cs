@@ -3,7 +3,6 @@
  * check, and the world-data float where credited seconds are saved. Every entry lists growth as
  * its one required need.
  */
-using Volund.Architecture.RedirectionEngine.Analysis;
 
 namespace Volund.Registry.Dependencies;
 

@@ -9,10 +9,6 @@
 using BepInEx;
 using Splatform;
 using UnityEngine;
-using Volund.Contracts.Dependencies;
-using Volund.Messaging;
-using Volund.Messaging.Transport;
-using Volund.Owning;
 namespace Volund.Registry.Dependencies;
 internal static class NetDependencies
 {

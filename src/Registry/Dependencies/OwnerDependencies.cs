@@ -3,8 +3,6 @@
  * (long, uint) constructor. Both share one needs array naming owner requests, damage credit and
  * body holds.
  */
-using Volund.Contracts.Dependencies;
-using Volund.Owning;
 
 namespace Volund.Registry.Dependencies;
 

@@ -6,8 +6,6 @@
  * that publish and read the pose flag. Three entries are also needed by traversal input.
  */
 using UnityEngine;
-using Volund.Contracts.Dependencies;
-using Volund.Surfacing;
 
 namespace Volund.Registry.Dependencies;
 

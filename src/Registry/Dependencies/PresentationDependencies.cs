@@ -5,8 +5,6 @@
  * for the expiry, and GetVec3 with Set(string, Vector3) for the frame.
  */
 using UnityEngine;
-using Volund.Contracts.Dependencies;
-using Volund.Surfacing;
 
 namespace Volund.Registry.Dependencies;
 internal static class PresentationDependencies

@@ -10,7 +10,6 @@
  */
 using System;
 using Volund.Registry;
-using Volund.Registry.Services;
 
 namespace Volund.Registry.Dependencies
 {

@@ -3,7 +3,6 @@
  * services rather than one shared requirement.
  */
 using Volund.Registry.Dependencies;
-using Volund.Registry.Services;
 
 namespace Volund.Registry.Dependencies
 {

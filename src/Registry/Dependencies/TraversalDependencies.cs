@@ -6,7 +6,6 @@
  */
 using System;
 using Volund.Registry.Dependencies;
-using Volund.Registry.Services;
 
 namespace Volund.Registry.Dependencies
 {

@@ -3,7 +3,6 @@
  * service: as optional for the crouch check and as required for the intro check.
  */
 using Volund.Registry.Dependencies;
-using Volund.Registry.Services;
 
 namespace Volund.Registry.Dependencies
 {
