@@ -35,7 +35,7 @@ namespace Volund.Bodies
             // The payload is set inside TryStart's callback, so the lease exists before TryStart
             // returns. A started claim that then fails Verify still yields null.
             if (_claims.TryStart(this, source, ended, null, null,
-                core => core.Payload = new BodyLease(_claims, core, wrapped), out core) != StartError.None
+                core => core.Payload = new BodyLease(_claims, core, wrapped), out core) != Admission.Admitted
                 || !_claims.Verify(core)) return null;
             return (BodyLease)core.Payload;
         }

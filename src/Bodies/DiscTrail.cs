@@ -295,3 +295,67 @@ internal sealed class DiscTrail
         return proposed;
     }
 }
+
+/// <summary>
+/// A resting pose along with the settings it was proven under. The default value has a zero normal
+/// and counts as unproven.
+/// </summary>
+internal readonly struct DiscRest
+{
+    internal readonly Vector3 Center;
+    internal readonly Vector3 Axis;
+    internal readonly Vector3 Foot;
+    internal readonly Vector3 Normal;
+    private readonly Vector3 extents;
+    private readonly FittedFootprintSettings settings;
+
+    internal DiscRest(Vector3 center, Vector3 extents, Vector3 axis,
+        Vector3 foot, Vector3 normal, in FittedFootprintSettings settings)
+    {
+        Center = center;
+        this.extents = extents;
+        Axis = axis;
+        Foot = foot;
+        Normal = normal;
+        this.settings = settings;
+    }
+
+    internal bool Proven
+    {
+        get { return Normal != default; }
+    }
+
+    /// <summary>
+    /// Adds the centre distance to the extents difference. An unproven rest, or one with other disc
+    /// settings, is infinitely far, so it never passes a finite limit.
+    /// </summary>
+    internal float DistanceTo(Vector3 center, Vector3 size,
+        in FittedFootprintSettings s)
+    {
+        return Proven && DiscFooting.SameDisc(in settings, in s) ?
+            Vector3.Distance(Center, center) +
+            Vector3.Distance(extents, size) : float.PositiveInfinity;
+    }
+
+    internal DiscPose At(Vector3 center, Vector3 capsuleExtents,
+        Vector3 travel, Vector3 initialNormal,
+        in FittedFootprintSettings s, DiscTrail trail)
+    {
+        Vector3 target = center + travel;
+        float distance = DistanceTo(target, capsuleExtents, in s);
+        Vector3 reference = Proven ? Normal : initialNormal;
+        DiscRest rest;
+        if (trail.Closest(target, capsuleExtents, in s, distance,
+            out rest) ||
+            (distance > s.Skin &&
+            trail.ReturnAxis(in this, target, capsuleExtents, in s, out rest)))
+        {
+            return new DiscPose(target, rest.Axis, reference, false);
+        }
+        // A pose may hold only when it rests within Skin and has zero travel. Poses taken from the
+        // trail never hold.
+        bool resting = distance <= s.Skin;
+        return new DiscPose(target, resting ? Axis : reference, reference,
+            resting && travel == default);
+    }
+}

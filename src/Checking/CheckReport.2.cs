@@ -7,61 +7,6 @@ using Volund.Registry;
 namespace Volund.Checking;
 
 /// <summary>
-/// A method body's fingerprint: its hash, its instruction count and the references it makes.
-/// </summary>
-internal sealed class MethodFingerprint
-{
-    internal string Hash;
-    internal int Instructions;
-    internal List<string> References = new List<string>();
-}
-
-internal sealed class BodyComparison
-{
-    internal BodyStatus Status;
-    internal MethodFingerprint Baseline;
-    internal MethodFingerprint Current;
-    internal List<string> ReferencesAdded = new List<string>();
-    internal List<string> ReferencesRemoved = new List<string>();
-
-    internal string StatusName => Status switch
-    {
-        BodyStatus.Unchanged => "unchanged",
-        BodyStatus.Changed => "changed",
-        BodyStatus.NoBaseline => "no-baseline",
-        _ => "no-body",
-    };
-}
-
-internal sealed class AssemblyIdentity
-{
-    internal string Name;
-    /// <summary>The module's metadata id.</summary>
-    internal string Mvid;
-    /// <summary>The file hash.</summary>
-    internal string Sha256;
-    internal string FileVersion;
-}
-
-internal sealed class GameIdentity
-{
-    internal string Version;
-    internal string Unity;
-    /// <summary>Where this side's assemblies were read from.</summary>
-    internal string Source;
-    internal List<AssemblyIdentity> Assemblies = new List<AssemblyIdentity>();
-}
-
-/// <summary>One not-yet-run scenario, with the assumptions that send it back.</summary>
-internal sealed class Recheck
-{
-    internal string AssumptionId;
-    internal string Scenario;
-    internal string Statement;
-    internal List<string> Because = new List<string>();
-}
-
-/// <summary>
 /// The whole run's report, as text and JSON.
 ///
 /// Mode <c>"offline"</c> adds the exit code, the verdict and the baseline section; any other

@@ -624,14 +624,14 @@ namespace Volund.Checking
             {
                 // A connector link is required. For `body-holds`, a body provider link is required only
                 // when neither provider is usable.
-                bool required = link.Kind == LinkKind.Connector || (noBodyProvider && IsBodyProvider(status.Service));
+                bool required = link.Kind == NeedKind.Required || (noBodyProvider && IsBodyProvider(status.Service));
                 var usability = noBodyProvider && IsBodyProvider(status.Service) ? "bodies or loose-bodies usable" : $"service {status.Service} usable";
                 failures.Add(new DependencyFailure(status.Service, required, usability, status.State.ToString().ToLowerInvariant(),
                     Capital(link.Loses) + ". " + status.Summary, "dependency", link.DeclaredAt));
             }
             // Pending targets never block, so a pending connector leads to Pending rather than
             // Disabled.
-            var blockingLinks = unusable.Where(u => (u.Link.Kind == LinkKind.Connector || (noBodyProvider && IsBodyProvider(u.Status.Service))) && u.Status.State != ServiceState.Pending).ToList();
+            var blockingLinks = unusable.Where(u => (u.Link.Kind == NeedKind.Required || (noBodyProvider && IsBodyProvider(u.Status.Service))) && u.Status.State != ServiceState.Pending).ToList();
             var blocking = string.Join(", ", unusable.Select(u => u.Status.Service + " (" + u.Status.State.ToString().ToLowerInvariant() + ")"));
             // An own Available or Degraded status becomes Disabled, Pending or Degraded in that
             // order of priority. Disabled stays Disabled with a longer summary, and any other own

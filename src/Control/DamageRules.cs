@@ -215,7 +215,7 @@ namespace Volund.Control
                     // Backed changes never apply at the Final stage, and they apply only when they
                     // lower the amount.
                     if (stage == DamageStage.Final || change.Remaining >= sampled) continue;
-                    if (change.Equipment.Commit() != MotionCommit.SpeedUpdated) continue;
+                    if (change.Equipment.Commit() != ItemResult.Ok) continue;
                     // The commit staled this delivery; a surviving victim
                     // sends its owner another, so the rules run again.
                     delivery.Accepted(null);

@@ -1,25 +1,5 @@
 namespace Volund.Control
 {
-    /// <summary>
-    /// The order of a player tick while motion control holds the player:
-    /// verify the lease, measure, step, then apply the walk or drive the step admitted.
-    /// A lease that ends on the way hands the frame back to the game when it may run.
-    /// </summary>
-    internal interface ITickPort
-    {
-        bool Measure(LeaseCore lease);
-        /// Runs the admitted step; a throw is reported through error.
-        bool Step(LeaseCore lease, out string error);
-        bool GameMayRun();
-        void ApplyWalk();
-        void ApplyDrive();
-        void Refuse();
-        /// What the last step admitted.
-        StepKind LastStep { get; }
-    }
-
-    internal enum StepKind { Walk, Drive }
-
     internal static class TickFlow
     {
         internal static bool BeforeMotion(MotionArbiter arbiter, LeaseCore lease, ITickPort port)

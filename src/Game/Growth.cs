@@ -61,7 +61,7 @@ public static class Growth
     /// <summary>A plant's growth duration, or zero while growth is unavailable.</summary>
     public static float PlantDuration(Plant plant)
     {
-        return plant && Installed && Api.IsUsable(ServiceIds.Growth)
+        return plant && Installed && Api.IsUsable(ServiceNames.Growth)
             ? PlantTime.Call(plant)
             : 0;
     }
@@ -70,7 +70,7 @@ public static class Growth
     /// <remarks>Unknown and invalid forms are zero, so absent state cannot accelerate a body.</remarks>
     public static float Credit(ZDO? data)
     {
-        if (data == null || !Api.IsUsable(ServiceIds.Growth))
+        if (data == null || !Api.IsUsable(ServiceNames.Growth))
         {
             return 0;
         }
@@ -85,7 +85,7 @@ public static class Growth
         // Writing is limited to the owning peer and to bodies with a Plant or Growup component,
         // which are the only bodies the two patches read credit from.
         if (!Installed ||
-            !Api.IsUsable(ServiceIds.Growth) ||
+            !Api.IsUsable(ServiceNames.Growth) ||
             !view ||
             !Owned.Call(view) ||
             (!view.GetComponent<Plant>() && !view.GetComponent<Growup>()))

@@ -80,7 +80,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
 
     /// <summary>Returns the running service, or null while the service is unavailable.</summary>
     internal static HoldService? Live =>
-        Service != null && !Interrupted && Api.IsUsable(ServiceIds.BodyHolds) ? Service : null;
+        Service != null && !Interrupted && Api.IsUsable(ServiceNames.BodyHolds) ? Service : null;
 
     /// <summary>Longest capacity confirmation since the current session's timing began.</summary>
     internal static double LongestConfirm => Service?.LongestConfirm ?? stopped?.LongestConfirm ?? 0;
@@ -93,7 +93,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     {
         // Checked before anything is built, because Start hands the peer protocol to the new
         // service.
-        Api.Require(ServiceIds.PeerChannel);
+        Api.Require(ServiceNames.PeerChannel);
         var network = new HoldNetwork();
         // Note hooks go in before installed is assigned, so if hook installation throws, no
         // adapter is left behind for Restart to use.
@@ -109,11 +109,11 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     {
         // The count is captured before the service is constructed, so an interruption during
         // construction already counts as one.
-        interruptions = ServiceStates.Interruptions(ServiceIds.BodyHolds);
+        interruptions = ServiceStates.Interruptions(ServiceNames.BodyHolds);
         Service = new HoldService(installed!, PeerNetwork.Instance.Protocol, Volund.Control.Callbacks.Guard, previous);
     }
 
-    private static bool Interrupted => ServiceStates.Interruptions(ServiceIds.BodyHolds) != interruptions;
+    private static bool Interrupted => ServiceStates.Interruptions(ServiceNames.BodyHolds) != interruptions;
 
     /// <summary>Returns the running service, or names the outage.</summary>
     /// <exception cref="ServiceUnavailableException">
@@ -121,10 +121,10 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     /// </exception>
     internal static HoldService Running()
     {
-        Api.Require(ServiceIds.BodyHolds);
+        Api.Require(ServiceNames.BodyHolds);
         if (Service == null || Interrupted)
         {
-            throw new ServiceUnavailableException(new ServiceStatus(ServiceIds.BodyHolds,
+            throw new ServiceUnavailableException(new ServiceStatus(ServiceNames.BodyHolds,
                 ServiceState.Pending, null,
                 "body-holds: restarting after an outage; registrations from before it are gone. " +
                 "Register again after the next Volund update."));
@@ -140,7 +140,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         {
             // An interruption, or an update that TryRun reports as failed, closes the service. Its
             // owed endings are delivered at once, and Close keeps it as stopped.
-            if (Interrupted || !ServiceGate.TryRun(ServiceIds.BodyHolds, "updating body holds", () => Service?.Update()))
+            if (Interrupted || !ServiceGate.TryRun(ServiceNames.BodyHolds, "updating body holds", () => Service?.Update()))
             {
                 Close()?.DeliverEndings();
             }
@@ -159,14 +159,14 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         // A restart needs a closed predecessor and an installed adapter, with no live service, no
         // shutdown, and a usable service state.
         if (Service != null || stopped == null || installed == null || shutDown ||
-            !Api.IsUsable(ServiceIds.BodyHolds))
+            !Api.IsUsable(ServiceNames.BodyHolds))
         {
             return;
         }
 
-        if (ServiceGate.TryRun(ServiceIds.BodyHolds, "restarting body holds", () =>
+        if (ServiceGate.TryRun(ServiceNames.BodyHolds, "restarting body holds", () =>
                 {
-                    Api.Require(ServiceIds.PeerChannel);
+                    Api.Require(ServiceNames.PeerChannel);
                     Start(stopped);
                 }))
         {
@@ -217,7 +217,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     /// Combines peer availability with the same interruption and usability checks that Live uses.
     /// </summary>
     public bool Available => PeerNetwork.Instance.Available && !Interrupted &&
-                              Api.IsUsable(ServiceIds.BodyHolds);
+                              Api.IsUsable(ServiceNames.BodyHolds);
 
     public double Now => PeerNetwork.Instance.Now;
 
@@ -288,7 +288,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     {
         // A null lease means the claim was declined, either because the bodies service is unusable
         // or because the creature is not ready for handoff.
-        return Api.IsUsable(ServiceIds.Bodies) &&
+        return Api.IsUsable(ServiceNames.Bodies) &&
                CreatureBodies.HandoffReady(creature, out _)
             ? CreatureBodies.Claim(creature, source, step)
             : null;
@@ -297,7 +297,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     private static Volund.Bodies.BodyLease? ClaimItem(ItemDrop item, Source source,
         Func<BodyFrame, float, Vector3> step)
     {
-        return Api.IsUsable(ServiceIds.LooseBodies)
+        return Api.IsUsable(ServiceNames.LooseBodies)
             ? LooseBodies.Claim(item, source, step)
             : null;
     }
@@ -382,7 +382,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         {
             // Errors are turned into a service fault instead of propagating into the patched game
             // method.
-            ServiceStates.Fault(ServiceIds.BodyHolds, "removing an observer note", exception);
+            ServiceStates.Fault(ServiceNames.BodyHolds, "removing an observer note", exception);
         }
     }
 
@@ -400,7 +400,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         }
         catch (Exception exception)
         {
-            ServiceStates.Fault(ServiceIds.BodyHolds, "clearing saved observer notes", exception);
+            ServiceStates.Fault(ServiceNames.BodyHolds, "clearing saved observer notes", exception);
         }
     }
 
@@ -431,7 +431,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         }
         catch (Exception exception)
         {
-            ServiceStates.Fault(ServiceIds.BodyHolds, "checking an observer note", exception);
+            ServiceStates.Fault(ServiceNames.BodyHolds, "checking an observer note", exception);
         }
     }
 }

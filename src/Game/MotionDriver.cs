@@ -1438,7 +1438,7 @@ namespace Volund.Game
                 // Any kind other than Drive or Walk is reported as None.
                 _last = s_command.Kind == MotionCommand.Kinds.Drive ? StepKind.Drive
                     : s_command.Kind == MotionCommand.Kinds.Walk ? StepKind.Walk
-                    : StepKind.None;
+                    : StepKind.Finish;
                 return ok;
             }
 

@@ -15,7 +15,7 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using Volund.Control;
-using Volund.Control.Callbacks;
+using static Volund.Control.Callbacks;
 using Volund.Registry;
 using Volund.Registry.Dependencies;
 

@@ -352,7 +352,7 @@ internal sealed class RecordService : IRecordEndpoint, IRecordVehicles
     /// scope comes back null. The scope is null unless the object sits exactly at Position and is
     /// persistent. The payload defaults to an empty array.
     /// </summary>
-    public IEnumerable<(object handle, string scope, long player, string latch, byte[] data)> Scan()
+    public IEnumerable<(object Handle, string Scope, long Player, string Latch, byte[] Data)> Scan()
     {
         foreach (var z in Sectors.Get(manager)[Sector] ?? Enumerable.Empty<ZDO>())
         {

@@ -24,12 +24,6 @@ internal enum AnimatorParameterType
     Trigger
 }
 
-internal enum NeedKind
-{
-    Required,
-    Optional
-}
-
 internal enum ParamMode
 {
     Value,
