@@ -7,6 +7,7 @@
  * Channels opens message channels once that service is required.
  */
 using System;
+using Volund.Contracts;
 using System.Collections.Generic;
 using Volund.Game;
 using Volund.Net;

@@ -7,6 +7,7 @@
  * identities, admin rights and object keys through bound game members.
  */
 using System;
+using Volund.Contracts;
 using System.Linq;
 using System.Diagnostics;
 using System.Collections.Generic;
