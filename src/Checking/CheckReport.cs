@@ -652,6 +652,8 @@ namespace Volund.Checking
     }
 }
 
+namespace Volund.Checking
+{
 /// <summary>
 /// A method body's fingerprint: its hash, its instruction count and the references it makes.
 /// </summary>
@@ -705,4 +707,5 @@ internal sealed class Recheck
     internal string Scenario;
     internal string Statement;
     internal List<string> Because = new List<string>();
+}
 }
