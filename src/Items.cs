@@ -24,7 +24,7 @@ namespace Volund
         private static Player _observedPlayer;
         private static int _observedRevision;
         private static Player Player => Local.Get();
-        private static readonly GameStaticField<Player> Local = Bind.StaticField(
+        private static readonly GameStaticField<Player> Local = Bind.StaticField<Player>(
             MotionDependencies.LocalPlayer);
         private static readonly ConditionalWeakTable<ItemData, Follow> Moves = new();
         /// <summary>

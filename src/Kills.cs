@@ -74,7 +74,7 @@ public static class Kills
             // local Player instead.
             if (connection.Peer != Peers.Local)
                 return Peers.TryIdentify(connection, out var who) ? who.ReportedPlayerId : 0L;
-            return Game.Health.LocalIdentity(local.Get());
+            return Health.LocalIdentity(local.Get());
         }
     }
 }

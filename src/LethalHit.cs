@@ -10,7 +10,7 @@ namespace Volund
         public string AttackerId { get; }
         public short ToolTier { get; }
         public string Marker { get; }
-        private LethalHit(Guid id, string kind, string attacker, short tier, string marker)
+        internal LethalHit(Guid id, string kind, string attacker, short tier, string marker)
         { HitId = id; Kind = kind; AttackerId = attacker; ToolTier = tier; Marker = marker; }
         internal static bool TryRead(string value, out LethalHit hit)
         {

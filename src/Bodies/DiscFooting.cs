@@ -370,4 +370,35 @@ internal static partial class DiscFooting
         return Vector3.Normalize(from * MathF.Cos(radians) +
             side * MathF.Sin(radians));
     }
+
+    /// <summary>
+    /// A lip is a low edge that the game's own step-up climbs: every leading ray lands ahead on
+    /// walkable ground that rises above the centre by no more than Skin, and every other ray
+    /// stays within alignment of the axis.
+    /// </summary>
+    private static bool NativeLip(ReadOnlySpan<DiscHit> rays,
+        ReadOnlySpan<DiscRayReading> readings, Vector3 axis, Vector3 forward,
+        float walkableY, float alignment, in FittedFootprintSettings s)
+    {
+        int lips = 0;
+        for (int j = 1; j < rays.Length; j++)
+        {
+            DiscHit ray = rays[j];
+            if (ray.Reason != SurfaceRefusal.None)
+                return false;
+            if (!readings[j].Leading)
+            {
+                if (Vector3.Dot(ray.Normal, axis) < alignment)
+                    return false;
+                continue;
+            }
+
+            float rise = Vector3.Dot(ray.Point - rays[0].Point, axis);
+            if (ray.Normal.Y < walkableY || rise > s.Skin ||
+                Vector3.Dot(ray.Point - rays[0].Point, forward) <= 0f)
+                return false;
+            lips++;
+        }
+        return lips > 0;
+    }
 }

@@ -183,7 +183,7 @@ namespace Volund.Checking
             var timing = d.Kind == DependencyKind.AnimatorParameter ? "when the local player spawns" : "when a world loads";
 
             // In game the entry is marked Deferred without consulting the view at all.
-            if (mode == CheckMode.InGame)
+            if (mode == CheckMode.Runtime)
                 return new EntryResult(d, EntryOutcome.Deferred, null, $"Checked in game {timing}.", null, null);
 
             // Offline, a key can only be checked indirectly, through a landmark type whose code

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Volund.Registry;
+using Dependencies = Volund.Registry.Dependencies;
 
 namespace Volund.Checking
 {
@@ -280,7 +281,7 @@ namespace Volund.Checking
             // service can look available after a failed check.
             Report.Services = Report.ServiceDefinitions.Select(s => new ServiceStatus(s.Id, ServiceState.Disabled, new[]
             {
-                new DependencyFailure("self-check", true, "a completed self-check", null, reason, "error")
+                new DependencyFailure("self-check", true, "a completed self-check", null, reason, "error", null)
             }, s.Id + ": disabled because " + reason)).ToList();
             // Published so the rest of the suite sees the disabled states, not only the report
             // file.

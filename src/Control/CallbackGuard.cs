@@ -5,6 +5,9 @@
  * RequestShutdown. While it is set, Decide stops runs, deferred registrations are dropped and idle
  * work is discarded until Reopen.
  */
+using System;
+using System.Collections.Generic;
+
 namespace Volund.Control;
 
 /// <summary>

@@ -2,6 +2,8 @@
  * Tells first contacts from repeated ones with two sets, the bodies seen this step and those seen
  * last step, which swap roles at the start of each step.
  */
+using System.Collections.Generic;
+
 namespace Volund.Control;
 
 /// <summary>

@@ -16,6 +16,7 @@ using HarmonyLib;
 using UnityEngine;
 using Volund.Checking;
 using Volund.Registry;
+using Dependencies = Volund.Registry.Dependencies;
 
 namespace Volund.Game
 {
@@ -278,12 +279,12 @@ namespace Volund.Game
                     return _ref;
                 }
 
-                FieldInfo field = Bind.Resolved<FieldInfo>(_entry);
+                FieldInfo @field = Bind.Resolved<FieldInfo>(_entry);
                 Bind.ExpectType(_entry, typeof(TValue), _entry.FieldType, "value");
-                Bind.ExpectOwner(_entry, typeof(TOwner), field);
+                Bind.ExpectOwner(_entry, typeof(TOwner), @field);
                 // FieldRefAccess yields a delegate that returns a reference to the field, so Set
                 // writes through that reference and Ref hands it to the caller.
-                return _ref = AccessTools.FieldRefAccess<TOwner, TValue>(field);
+                return _ref = AccessTools.FieldRefAccess<TOwner, TValue>(@field);
             }
         }
     }
@@ -359,9 +360,9 @@ namespace Volund.Game
                     return _field;
                 }
 
-                FieldInfo field = Bind.Resolved<FieldInfo>(_entry);
+                FieldInfo @field = Bind.Resolved<FieldInfo>(_entry);
                 Bind.ExpectType(_entry, typeof(TValue), _entry.FieldType, "value");
-                return _field = field;
+                return _field = @field;
             }
         }
     }
@@ -390,6 +391,39 @@ namespace Volund.Game
             get
             {
                 return _entry;
+            }
+        }
+
+
+        /// <summary>
+        /// The typed delegate, built once. An instance method becomes an open delegate whose first parameter receives the
+        /// instance; a generic method is first closed over the element type given at bind time.
+        /// </summary>
+        internal TDelegate Call
+        {
+            get
+            {
+                if (_call != null)
+                {
+                    return _call;
+                }
+
+                MethodInfo method = Bind.Resolved<MethodInfo>(_entry);
+                if (_argument != null)
+                {
+                    method = method.MakeGenericMethod(_argument);
+                }
+
+                try
+                {
+                    return _call = (TDelegate)Delegate.CreateDelegate(typeof(TDelegate), null, method);
+                }
+                catch (ArgumentException exception)
+                {
+                    throw new DependencyUnavailableException(
+                        _entry,
+                        "delegate type " + typeof(TDelegate).Name + " does not fit the method (" + exception.Message + ").");
+                }
             }
         }
     }

@@ -7,6 +7,7 @@
  * target and lowers the game's target when the answer arrives. Stop clears the shared session
  * fields and replaces State and Limits.
  */
+using System;
 using Volund.Control;
 using Volund.Net;
 using Volund.Registry;

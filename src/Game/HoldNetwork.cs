@@ -16,6 +16,7 @@ using System.Numerics;
 using Volund.Bodies;
 using Volund.Contracts;
 using Volund.Net;
+using Volund.Registry;
 using static Volund.Registry.Dependencies.HoldDependencies;
 using static Volund.Registry.Dependencies.PresentationDependencies;
 using Volund.Registry.Dependencies;
@@ -290,7 +291,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         // or because the creature is not ready for handoff.
         return Api.IsUsable(ServiceNames.Bodies) &&
                CreatureBodies.HandoffReady(creature, out _)
-            ? CreatureBodies.Claim(creature, source, step)
+            ? CreatureBodies.Claim(creature, source, step, null)
             : null;
     }
 
@@ -298,7 +299,7 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         Func<BodyFrame, float, Vector3> step)
     {
         return Api.IsUsable(ServiceNames.LooseBodies)
-            ? LooseBodies.Claim(item, source, step)
+            ? LooseBodies.Claim(item, source, step, null)
             : null;
     }
 

@@ -15,6 +15,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using Volund.Control;
+using Volund.Registry;
 using Volund.Registry.Dependencies;
 using Volund.Net;
 

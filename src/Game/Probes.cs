@@ -174,7 +174,7 @@ namespace Volund.Game
             return pending.Select(d => s_getPrefab.Call(scene, d.Key) != null
                 ? new EntryResult(d, EntryOutcome.Ok, $"\"{d.Key}\" exists")
                 : new EntryResult(d, EntryOutcome.Missing,
-                    missingDetail: $"No prefab named \"{d.Key}\" is registered with the scene.")).ToList();
+                    detail: $"No prefab named \"{d.Key}\" is registered with the scene.")).ToList();
         }
 
         private static List<EntryResult> ProbeEnvironments(List<NamedKeyDependency> pending)
@@ -190,7 +190,7 @@ namespace Volund.Game
             return pending.Select(d => names.Contains(d.Key)
                 ? new EntryResult(d, EntryOutcome.Ok, $"\"{d.Key}\" exists")
                 : new EntryResult(d, EntryOutcome.Missing,
-                    missingDetail: $"No environment named \"{d.Key}\" ({names.Count} known).")).ToList();
+                    detail: $"No environment named \"{d.Key}\" ({names.Count} known).")).ToList();
         }
     }
 }

@@ -148,9 +148,9 @@ public sealed class TraversalFrame : IDisposable, ITraversalInput, IOrientedPres
     internal static void LeaseEnded(Volund.Control.LeaseCore core,MotionEnd reason)
     {
         if(current==null||core!=current.lease.Core)return;
-        // A superseded or detached lease means the player changed, and a faulted lease is a
-        // service fault; a pending shutdown overrides both.
-        var cause=reason==MotionEnd.Superseded||reason==MotionEnd.Detached?HoldEnd.PlayerChanged:
+        // A preempted lease or one whose player left the world means the player changed, and a
+        // faulted lease is a service fault; a pending shutdown overrides both.
+        var cause=reason==MotionEnd.Preempted||reason==MotionEnd.WorldLeft?HoldEnd.PlayerChanged:
             reason==MotionEnd.Faulted?HoldEnd.ServiceFault:HoldEnd.Released;
         current.End(Guard.ShutdownPending?HoldEnd.Shutdown:cause);
     }

@@ -310,6 +310,11 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>A data object that lives outside any game object.</summary>
+    public class ScriptableObject : Object
+    {
+    }
+
     /// <summary>A mesh: vertices and triangles, with bounds computed from the vertices.</summary>
     public sealed class Mesh : Object
     {

@@ -168,8 +168,8 @@ internal static class BodyDependencies
     /// Scene and Data repeat one purpose text on two distinct types. ZNetScene.instance is also
     /// declared in DiagnosticsDependencies under its own id and needs.
     /// </summary>
-    internal static readonly PropertyDependency Scene = Declare.Property("body.scene", "Resolve the current world instance.", "assembly_valheim", "ZNetScene", "instance", Scope.Static, "ZNetScene", read: true, write: false, Both);
-    internal static readonly PropertyDependency Data = Declare.Property("body.data", "Resolve the current world instance.", "assembly_valheim", "ZDOMan", "instance", Scope.Static, "ZDOMan", read: true, write: false, Both);
+    internal static readonly PropertyDependency Scene = Declare.Property("body.scene", "Resolve the current world instance.", "assembly_valheim", "ZNetScene", "instance", Scope.Static, "ZNetScene", get: true, set: false, Both);
+    internal static readonly PropertyDependency Data = Declare.Property("body.data", "Resolve the current world instance.", "assembly_valheim", "ZDOMan", "instance", Scope.Static, "ZDOMan", get: true, set: false, Both);
     /// <summary>
     /// The (Vector3, ForceMode) parameter list picks one AddForce overload.
     /// </summary>
@@ -189,7 +189,7 @@ internal static class BodyDependencies
     internal static readonly FieldDependency PeerId = Declare.Field("body.peerid", "Match the transport connection to its authenticated peer and character.", "assembly_valheim", "ZNetPeer", "m_uid", Scope.Instance, "long", Both);
     internal static readonly FieldDependency Connection = Declare.Field("body.connection", "Match the transport connection to its authenticated peer and character.", "assembly_valheim", "ZNetPeer", "m_rpc", Scope.Instance, "ZRpc", Both);
     internal static readonly FieldDependency PeerCharacter = Declare.Field("body.peercharacter", "Match the transport connection to its authenticated peer and character.", "assembly_valheim", "ZNetPeer", "m_characterID", Scope.Instance, "ZDOID", Both);
-    internal static readonly PropertyDependency LocalCharacter = Declare.Property("body.local-character", "Identify the host player on a local server connection.", "assembly_valheim", "ZNet", "LocalPlayerCharacterID", Scope.Instance, "ZDOID", read: true, write: false, Both);
+    internal static readonly PropertyDependency LocalCharacter = Declare.Property("body.local-character", "Identify the host player on a local server connection.", "assembly_valheim", "ZNet", "LocalPlayerCharacterID", Scope.Instance, "ZDOID", get: true, set: false, Both);
     /// <summary>
     /// This entry has the widest need list in the file. Every one of the five services it names,
     /// Growth and OrientedPresentation among them, marks it required.

@@ -45,6 +45,7 @@ internal static class ClockDependencies
             "SkipToMorning",
             Scope.Instance,
             "void",
+            parameters: [],
             needs: Required);
 
     /// <summary>
@@ -60,6 +61,7 @@ internal static class ClockDependencies
             "IsTimeSkipping",
             Scope.Instance,
             "bool",
+            parameters: [],
             needs: [Need.Optional(ServiceCatalog.WorldClock)]);
 
     /// <summary>
@@ -158,6 +160,7 @@ internal static class ClockDependencies
             "ServerLoadWorld",
             Scope.Instance,
             "void",
+            parameters: [],
             needs: Required);
 
     internal static readonly FieldDependency LoadError =
@@ -184,8 +187,8 @@ internal static class ClockDependencies
             "HaveStopped",
             Scope.Instance,
             "bool",
-            mayRead: true,
-            mayWrite: false,
+            get: true,
+            set: false,
             Required);
 
 }

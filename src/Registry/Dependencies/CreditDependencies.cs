@@ -45,6 +45,7 @@ internal static class CreditDependencies
             "GetLevel",
             Scope.Instance,
             "int",
+            parameters: [],
             needs: Required);
 
     internal static readonly MethodDependency Tamed =
@@ -56,6 +57,7 @@ internal static class CreditDependencies
             "IsTamed",
             Scope.Instance,
             "bool",
+            parameters: [],
             needs: Required);
 
     /// <summary>
@@ -148,6 +150,7 @@ internal static class CreditDependencies
             "IncreaseDataRevision",
             Scope.Instance,
             "void",
+            parameters: [],
             needs: Required);
 
     internal static readonly MethodDependency SessionHash =
@@ -175,6 +178,7 @@ internal static class CreditDependencies
             "Init",
             Scope.Static,
             "void",
+            parameters: [],
             needs: Required);
 
     /// <summary>
@@ -324,6 +328,7 @@ internal static class CreditDependencies
             "GetPrefab",
             Scope.Instance,
             "int",
+            parameters: [],
             needs: Required);
 
     /// <summary>
@@ -339,8 +344,8 @@ internal static class CreditDependencies
             "OwnerRevision",
             Scope.Instance,
             "ushort",
-            mayRead: true,
-            mayWrite: false,
+            get: true,
+            set: false,
             needs: Required);
 
     /// <summary>
@@ -356,6 +361,7 @@ internal static class CreditDependencies
             "NameHash",
             Scope.Instance,
             "int",
+            parameters: [],
             needs: Required);
 
     /// <summary>
@@ -398,6 +404,7 @@ internal static class CreditDependencies
             "ResetTime",
             Scope.Instance,
             "void",
+            parameters: [],
             needs: Required);
 
     /// <summary>

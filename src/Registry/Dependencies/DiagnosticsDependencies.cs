@@ -1,5 +1,5 @@
 /*
- * Declares the game and Unity members the self-check diagnostics read: the version string for
+ * Declares the game and Unity members the self-check diagnostics get: the version string for
  * reports, the local player's animator and its parameters, the prefab registry and the environment
  * list. Two probes wait for singletons, ZNetScene.instance and EnvMan.instance, that exist only
  * once a world is loading. Some entries serve other features too: the animator is optional for
@@ -89,8 +89,8 @@ internal static class DiagnosticsDependencies
             "parameters",
             Scope.Instance,
             "UnityEngine.AnimatorControllerParameter[]",
-            mayRead: true,
-            mayWrite: false,
+            get: true,
+            set: false,
             DiagnosticsOnly);
 
     /// <summary>
@@ -106,8 +106,8 @@ internal static class DiagnosticsDependencies
             "instance",
             Scope.Static,
             "ZNetScene",
-            mayRead: true,
-            mayWrite: false,
+            get: true,
+            set: false,
             DiagnosticsOnly);
 
     internal static readonly MethodDependency GetPrefab =
@@ -135,8 +135,8 @@ internal static class DiagnosticsDependencies
             "instance",
             Scope.Static,
             "EnvMan",
-            mayRead: true,
-            mayWrite: false,
+            get: true,
+            set: false,
             [
                 Need.Required(ServiceCatalog.Diagnostics),
                 Need.Required(ServiceCatalog.WorldClock)

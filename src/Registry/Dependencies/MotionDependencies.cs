@@ -489,80 +489,80 @@ namespace Volund.Registry.Dependencies
     // poses keep playing).
     internal static readonly NamedKeyDependency ForwardSpeed = AnimatorParameter(
         "animator.forward-speed", "Zeroed while driven so the legs do not run in mid-air.",
-        "forward_speed", AnimatorParameterType.Float, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "forward_speed", AnimatorParameterType.Float, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Zeroed together with forward_speed so the legs show no sideways stepping either.
     /// </summary>
     internal static readonly NamedKeyDependency SidewaySpeed = AnimatorParameter(
         "animator.sideway-speed", "Zeroed while driven.",
-        "sideway_speed", AnimatorParameterType.Float, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "sideway_speed", AnimatorParameterType.Float, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Written with the driven player's turning speed instead of being zeroed, unlike the two speed
     /// parameters above.
     /// </summary>
     internal static readonly NamedKeyDependency TurnSpeedParam = CreatureAnimatorParameter(
         "animator.turn-speed", "Carries the driven player's turning speed.",
-        "turn_speed", AnimatorParameterType.Float, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "turn_speed", AnimatorParameterType.Float, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Set for a driven player in deep water; the InLiquidSwimDepth query is what marks deep water.
     /// </summary>
     internal static readonly NamedKeyDependency InWater = AnimatorParameter(
         "animator.in-water", "Swim pose for a driven player in deep water.",
-        "inWater", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "inWater", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Cleared only while a controller supports the feet; otherwise a supported player would show
     /// the falling animation.
     /// </summary>
     internal static readonly NamedKeyDependency Falling = AnimatorParameter(
         "animator.falling", "Clear the falling animation while a controller supports the feet.",
-        "falling", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "falling", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Chooses between the ground and airborne poses for a driven player.
     /// </summary>
     internal static readonly NamedKeyDependency OnGround = AnimatorParameter(
         "animator.on-ground", "Ground or airborne pose for a driven player.",
-        "onGround", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "onGround", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Cleared while driven, even though IsEncumbered already refuses an encumbered player at
     /// admission.
     /// </summary>
     internal static readonly NamedKeyDependency Encumbered = AnimatorParameter(
         "animator.encumbered", "Cleared while driven.",
-        "encumbered", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "encumbered", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Cleared while driven, like "encumbered" and "skategliding".
     /// </summary>
     internal static readonly NamedKeyDependency Flying = CreatureAnimatorParameter(
         "animator.flying", "Cleared while driven.",
-        "flying", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "flying", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Unlike the plain cleared flags, this one and "skating" may be turned back on by a sliding
     /// pose.
     /// </summary>
     internal static readonly NamedKeyDependency Slipping = AnimatorParameter(
         "animator.slipping", "Cleared while driven; a sliding pose may set it.",
-        "slipping", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "slipping", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     internal static readonly NamedKeyDependency Skating = CreatureAnimatorParameter(
         "animator.skating", "Cleared while driven; a sliding pose may set it.",
-        "skating", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "skating", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
     /// <summary>
     /// Last of the names written while driven; cleared so no gliding pose lingers.
     /// </summary>
     internal static readonly NamedKeyDependency SkateGliding = CreatureAnimatorParameter(
         "animator.skate-gliding", "Cleared while driven.",
-        "skategliding", AnimatorParameterType.Bool, owner: Game, declaringType: "Character", needs: MotionOptional);
+        "skategliding", AnimatorParameterType.Bool, landmarkAssembly: Game, landmarkType: "Character", needs: MotionOptional);
 
     // ---------------------------------------------------------------- Unity
     internal static readonly PropertyDependency LinearVelocity = Property(
         "rigidbody.linear-velocity", "Read and written every driven tick (renamed from 'velocity' in Unity 6, the kind of change this guards).",
-        Physics, "UnityEngine.Rigidbody", "linearVelocity", Scope.Instance, "UnityEngine.Vector3", hasGet: true, hasSet: true,
+        Physics, "UnityEngine.Rigidbody", "linearVelocity", Scope.Instance, "UnityEngine.Vector3", get: true, set: true,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Wind), Need.Required(ServiceCatalog.Bodies), Need.Required(ServiceCatalog.LooseBodies), Need.Optional(ServiceCatalog.BodyHolds) });
     /// <summary>
     /// Zeroed every driven tick; otherwise contact torque could set the capsule rotating.
     /// </summary>
     internal static readonly PropertyDependency AngularVelocity = Property(
         "rigidbody.angular-velocity", "Zeroed while driven so the capsule does not tumble.",
-        Physics, "UnityEngine.Rigidbody", "angularVelocity", Scope.Instance, "UnityEngine.Vector3", hasGet: true, hasSet: true,
+        Physics, "UnityEngine.Rigidbody", "angularVelocity", Scope.Instance, "UnityEngine.Vector3", get: true, set: true,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Optional(ServiceCatalog.LooseBodies) });
     /// <summary>
     /// Both get and set are declared, because the value is switched off while driven and put back
@@ -570,7 +570,7 @@ namespace Volund.Registry.Dependencies
     /// </summary>
     internal static readonly PropertyDependency UseGravity = Property(
         "rigidbody.use-gravity", "Engine gravity is switched off while a controller integrates gravity itself, and restored after.",
-        Physics, "UnityEngine.Rigidbody", "useGravity", Scope.Instance, "bool", hasGet: true, hasSet: true,
+        Physics, "UnityEngine.Rigidbody", "useGravity", Scope.Instance, "bool", get: true, set: true,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Bodies), Need.Required(ServiceCatalog.LooseBodies) });
     /// <summary>
     /// Get and set, so the mode in force before driving can be restored on release.
@@ -578,14 +578,14 @@ namespace Volund.Registry.Dependencies
     internal static readonly PropertyDependency CollisionDetectionMode = Property(
         "rigidbody.collision-detection-mode", "Continuous collision detection while driven at speed, restored on release.",
         Physics, "UnityEngine.Rigidbody", "collisionDetectionMode", Scope.Instance,
-        "UnityEngine.CollisionDetectionMode", hasGet: true, hasSet: true,
+        "UnityEngine.CollisionDetectionMode", get: true, set: true,
         needs: MotionOnly);
     /// <summary>
     /// Read only. A kinematic body ignores velocity writes, so it is refused rather than driven.
     /// </summary>
     internal static readonly PropertyDependency IsKinematic = Property(
         "rigidbody.is-kinematic", "A kinematic body is never driven.",
-        Physics, "UnityEngine.Rigidbody", "isKinematic", Scope.Instance, "bool", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.Rigidbody", "isKinematic", Scope.Instance, "bool", get: true, set: false,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Bodies), Need.Required(ServiceCatalog.LooseBodies) });
     /// <summary>
     /// Read only: the material object is fetched and its friction properties, declared below, are
@@ -593,18 +593,18 @@ namespace Volund.Registry.Dependencies
     /// </summary>
     internal static readonly PropertyDependency ColliderMaterial = Property(
         "collider.material", "The capsule's friction material, zeroed while driven.",
-        Physics, "UnityEngine.Collider", "material", Scope.Instance, "UnityEngine.PhysicsMaterial", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.Collider", "material", Scope.Instance, "UnityEngine.PhysicsMaterial", get: true, set: false,
         needs: MotionOnly);
     /// <summary>
     /// This friction and the one below both go to zero while driven.
     /// </summary>
     internal static readonly PropertyDependency StaticFriction = Property(
         "physics-material.static-friction", "Zeroed while driven.",
-        Physics, "UnityEngine.PhysicsMaterial", "staticFriction", Scope.Instance, "float", hasGet: true, hasSet: true,
+        Physics, "UnityEngine.PhysicsMaterial", "staticFriction", Scope.Instance, "float", get: true, set: true,
         needs: MotionOnly);
     internal static readonly PropertyDependency DynamicFriction = Property(
         "physics-material.dynamic-friction", "Zeroed while driven.",
-        Physics, "UnityEngine.PhysicsMaterial", "dynamicFriction", Scope.Instance, "float", hasGet: true, hasSet: true,
+        Physics, "UnityEngine.PhysicsMaterial", "dynamicFriction", Scope.Instance, "float", get: true, set: true,
         needs: MotionOnly);
     /// <summary>
     /// With Minimum as the combine mode, the lower of the two frictions is used, so the capsule's
@@ -613,7 +613,7 @@ namespace Volund.Registry.Dependencies
     internal static readonly PropertyDependency FrictionCombine = Property(
         "physics-material.friction-combine", "Set to minimum while driven so the ground cannot grip a driven player.",
         Physics, "UnityEngine.PhysicsMaterial", "frictionCombine", Scope.Instance, "UnityEngine.PhysicsMaterialCombine",
-        hasGet: true, hasSet: true,
+        get: true, set: true,
         needs: MotionOnly);
     /// <summary>
     /// Static and read only: the world gravity vector controllers add themselves while UseGravity
@@ -621,7 +621,7 @@ namespace Volund.Registry.Dependencies
     /// </summary>
     internal static readonly PropertyDependency Gravity = Property(
         "physics.gravity", "World gravity vector handed to controllers that integrate gravity themselves.",
-        Physics, "UnityEngine.Physics", "gravity", Scope.Static, "UnityEngine.Vector3", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.Physics", "gravity", Scope.Static, "UnityEngine.Vector3", get: true, set: false,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Bodies), Need.Required(ServiceCatalog.LooseBodies) });
     /// <summary>
     /// Watched, not hooked. The contact probe copies its ground test, stated in GroundContactRule
@@ -668,21 +668,21 @@ namespace Volund.Registry.Dependencies
     /// </summary>
     internal static readonly PropertyDependency CollisionRigidbody = Property(
         "collision.rigidbody", "The other body in a contact, for its velocity and mass.",
-        Physics, "UnityEngine.Collision", "rigidbody", Scope.Instance, "UnityEngine.Rigidbody", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.Collision", "rigidbody", Scope.Instance, "UnityEngine.Rigidbody", get: true, set: false,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.PlayerContacts) });
     /// <summary>
     /// Its y component feeds the ground test: |normal.y| must exceed 0.1.
     /// </summary>
     internal static readonly PropertyDependency ContactNormal = Property(
         "contact-point.normal", "A contact's normal.",
-        Physics, "UnityEngine.ContactPoint", "normal", Scope.Instance, "UnityEngine.Vector3", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.ContactPoint", "normal", Scope.Instance, "UnityEngine.Vector3", get: true, set: false,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Bodies) });
     /// <summary>
     /// Compared against the feet and the capsule centre in the copied ground-contact rule.
     /// </summary>
     internal static readonly PropertyDependency ContactPointPosition = Property(
         "contact-point.point", "A contact's position.",
-        Physics, "UnityEngine.ContactPoint", "point", Scope.Instance, "UnityEngine.Vector3", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.ContactPoint", "point", Scope.Instance, "UnityEngine.Vector3", get: true, set: false,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Bodies) });
     /// <summary>
     /// Includes the body's spin, so on a turning ship a point farther from the pivot reports a
@@ -698,7 +698,7 @@ namespace Volund.Registry.Dependencies
     /// </summary>
     internal static readonly PropertyDependency Mass = Property(
         "rigidbody.mass", "Mass ratio of the player to a dynamic surface it hits.",
-        Physics, "UnityEngine.Rigidbody", "mass", Scope.Instance, "float", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.Rigidbody", "mass", Scope.Instance, "float", get: true, set: false,
         needs: new[] { Need.Required(ServiceCatalog.Motion), Need.Required(ServiceCatalog.Bodies), Need.Required(ServiceCatalog.LooseBodies) });
     /// <summary>
     /// The height band above the feet in the ground rule: with a radius of 0.4, a contact 0.3 above
@@ -706,14 +706,14 @@ namespace Volund.Registry.Dependencies
     /// </summary>
     internal static readonly PropertyDependency CapsuleRadius = Property(
         "capsule-collider.radius", "The player's capsule radius, in the copied ground-contact rule.",
-        Physics, "UnityEngine.CapsuleCollider", "radius", Scope.Instance, "float", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.CapsuleCollider", "radius", Scope.Instance, "float", get: true, set: false,
         needs: MotionOnly);
     /// <summary>
     /// Bounds the ground rule from above: contacts at or above this centre are never ground.
     /// </summary>
     internal static readonly PropertyDependency CapsuleCenter = Property(
         "capsule-collider.center", "The player's capsule centre, in the copied ground-contact rule.",
-        Physics, "UnityEngine.CapsuleCollider", "center", Scope.Instance, "UnityEngine.Vector3", hasGet: true, hasSet: false,
+        Physics, "UnityEngine.CapsuleCollider", "center", Scope.Instance, "UnityEngine.Vector3", get: true, set: false,
         needs: MotionOnly);
 
     // ----------------------------------------------------------- assumptions

@@ -46,7 +46,7 @@ internal static class NetDependencies
     /// SyncPeer reads m_peer from that same nested type, which is the first parameter of SendZDOs.
     /// </summary>
     internal static readonly MethodDependency ObjectSync = Declare.Method("net.object-sync", "Offer kept frames just before world sync fills a peer's queue.", "assembly_valheim", "ZDOMan", "SendZDOs", Scope.Instance, returns: "bool", parameters: ["ZDOMan+ZDOPeer", "bool"], needs: [Need.Required(ServiceCatalog.PeerChannel)]);
-    internal static readonly FieldDependency SyncPeer = Declare.Field("net.object-sync-peer", "Name the connection world sync is about to fill.", "assembly_valheim", "ZDOMan+ZDOPeer", "m_peer", Scope.Instance, returns: "ZNetPeer", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
+    internal static readonly FieldDependency SyncPeer = Declare.Field("net.object-sync-peer", "Name the connection world sync is about to fill.", "assembly_valheim", "ZDOMan+ZDOPeer", "m_peer", Scope.Instance, fieldType: "ZNetPeer", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
     internal static readonly MethodDependency Ready = Declare.Method("net.peer-ready", "Wait for peer-info admission.", "assembly_valheim", "ZNetPeer", "IsReady", Scope.Instance, returns: "bool", parameters: [], needs: [Need.Required(ServiceCatalog.PeerChannel)]);
     internal static readonly MethodDependency Host = Declare.Method("net.socket-host", "Read the identifier used by game lists.", "assembly_valheim", "ISocket", "GetHostName", Scope.Instance, returns: "string", parameters: [], needs: [Need.Required(ServiceCatalog.PeerChannel)]);
     internal static readonly MethodDependency Admin = Declare.Method("net.is-admin", "Consult the live server list.", "assembly_valheim", "ZNet", "IsAdmin", Scope.Instance, returns: "bool", ["string"], [Need.Required(ServiceCatalog.PeerChannel)]);
@@ -77,23 +77,23 @@ internal static class NetDependencies
         Need.Required(ServiceCatalog.PeerChannel), Need.Required(ServiceCatalog.DamageCredit), Need.Required(ServiceCatalog.ServerRecords)
     ]);
     internal static readonly MethodDependency Size = Declare.Method("net.package-size", "Check a frame before copying.", "assembly_valheim", "ZPackage", "Size", Scope.Instance, returns: "int", parameters: [], needs: [Need.Required(ServiceCatalog.PeerChannel)]);
-    internal static readonly FieldDependency Socket = Declare.Field("net.peer-socket", "Read the connection socket.", "assembly_valheim", "ZNetPeer", "m_socket", Scope.Instance, returns: "ISocket", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
-    internal static readonly FieldDependency DropView = Declare.Field("net.drop-view", "Identify a dropped object.", "assembly_valheim", "ItemDrop", "m_nview", Scope.Instance, returns: "ZNetView", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
+    internal static readonly FieldDependency Socket = Declare.Field("net.peer-socket", "Read the connection socket.", "assembly_valheim", "ZNetPeer", "m_socket", Scope.Instance, fieldType: "ISocket", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
+    internal static readonly FieldDependency DropView = Declare.Field("net.drop-view", "Identify a dropped object.", "assembly_valheim", "ItemDrop", "m_nview", Scope.Instance, fieldType: "ZNetView", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
     /// <summary>
     /// Declared with Scope.Static, so m_onlineBackend is read on the ZNet type itself, unlike the
     /// instance members around it.
     /// </summary>
-    internal static readonly FieldDependency Backend = Declare.Field("net.backend", "Determine which ticket check the game used.", "assembly_valheim", "ZNet", "m_onlineBackend", Scope.Static, returns: "OnlineBackendType", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
+    internal static readonly FieldDependency Backend = Declare.Field("net.backend", "Determine which ticket check the game used.", "assembly_valheim", "ZNet", "m_onlineBackend", Scope.Static, fieldType: "OnlineBackendType", needs: [Need.Required(ServiceCatalog.PeerChannel)]);
     /// <summary>
     /// UserID (long) and ID (uint) below are declared as getter-only ZDOID properties needed by the
     /// same four services. Their types match the (long, uint) constructor that
     /// OwnerDependencies.Key declares.
     /// </summary>
-    internal static readonly PropertyDependency KeyUser = Declare.Property("net.key-user", "Expand the process-local user table index.", "assembly_valheim", "ZDOID", "UserID", Scope.Instance, returns: "long", getter: true, needs: [
+    internal static readonly PropertyDependency KeyUser = Declare.Property("net.key-user", "Expand the process-local user table index.", "assembly_valheim", "ZDOID", "UserID", Scope.Instance, propertyType: "long", get: true, set: false, needs: [
         Need.Required(ServiceCatalog.PeerChannel), Need.Required(ServiceCatalog.OwnerRequests), Need.Required(ServiceCatalog.DamageCredit),
         Need.Required(ServiceCatalog.ServerRecords)
     ]);
-    internal static readonly PropertyDependency KeyId = Declare.Property("net.key-id", "Read the object counter.", "assembly_valheim", "ZDOID", "ID", Scope.Instance, returns: "uint", getter: true, needs: [
+    internal static readonly PropertyDependency KeyId = Declare.Property("net.key-id", "Read the object counter.", "assembly_valheim", "ZDOID", "ID", Scope.Instance, propertyType: "uint", get: true, set: false, needs: [
         Need.Required(ServiceCatalog.PeerChannel), Need.Required(ServiceCatalog.OwnerRequests), Need.Required(ServiceCatalog.DamageCredit),
         Need.Required(ServiceCatalog.ServerRecords)
     ]);

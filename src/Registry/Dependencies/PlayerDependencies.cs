@@ -38,13 +38,13 @@ internal static class PlayerDependencies
         "VisEquipment", "ItemDrop+ItemData", "Attack", "float", "float"
     ], needs: Reach);
 
-    internal static readonly FieldDependency AttackRange = Declare.Field("attack.range", "A swing's melee range on its own attack clone, multiplied by held reach factors.", Game, "Attack", "m_attackRange", Scope.Instance, returns: "float", needs: Reach);
+    internal static readonly FieldDependency AttackRange = Declare.Field("attack.range", "A swing's melee range on its own attack clone, multiplied by held reach factors.", Game, "Attack", "m_attackRange", Scope.Instance, fieldType: "float", needs: Reach);
 
     /// <summary>
     /// 'Attack+AttackType' is the type nested inside Attack, so the field is declared with that
     /// nested type.
     /// </summary>
-    internal static readonly FieldDependency AttackType = Declare.Field("attack.type", "Only horizontal and vertical swings take reach factors.", Game, "Attack", "m_attackType", Scope.Instance, returns: "Attack+AttackType", needs: Reach);
+    internal static readonly FieldDependency AttackType = Declare.Field("attack.type", "Only horizontal and vertical swings take reach factors.", Game, "Attack", "m_attackType", Scope.Instance, fieldType: "Attack+AttackType", needs: Reach);
 
     internal static readonly MethodDependency UpdateCrouch = Declare.Method("player.update-crouch", "Prefix point: in the low-slide pose the crouch animation follows the pose instead of the sneak latch.", Game, "Player", "UpdateCrouch", Scope.Instance, returns: "void", ["float"], needs: Pose);
 
@@ -53,7 +53,7 @@ internal static class PlayerDependencies
     /// <summary>
     /// Needed by two services, pose and traversal input, so its needs are written inline.
     /// </summary>
-    internal static readonly FieldDependency CrouchToggled = Declare.Field("player.crouch-toggled", "The native sneak latch: read for consumers, cleared and held off while a consumer claims the crouch key.", Game, "Player", "m_crouchToggled", Scope.Instance, returns: "bool", needs: [
+    internal static readonly FieldDependency CrouchToggled = Declare.Field("player.crouch-toggled", "The native sneak latch: read for consumers, cleared and held off while a consumer claims the crouch key.", Game, "Player", "m_crouchToggled", Scope.Instance, fieldType: "bool", needs: [
         Need.Required(ServiceCatalog.PlayerPose), Need.Required(ServiceCatalog.TraversalInput)
     ]);
 

@@ -35,7 +35,7 @@ internal static class PresentationDependencies
     /// Diagnostics is the only Optional need in these files; the other six services listed here are
     /// required.
     /// </summary>
-    internal static readonly PropertyDependency Net = Declare.Property("surface.net", "Find the shared clock.", "assembly_valheim", "ZNet", "instance", Scope.Static, returns: "ZNet", getter: true, needs: [
+    internal static readonly PropertyDependency Net = Declare.Property("surface.net", "Find the shared clock.", "assembly_valheim", "ZNet", "instance", Scope.Static, propertyType: "ZNet", get: true, set: false, needs: [
         Need.Required(ServiceCatalog.OrientedPresentation), Need.Required(ServiceCatalog.PeerChannel), Need.Required(ServiceCatalog.WorldClock),
         Need.Required(ServiceCatalog.DamageCredit), Need.Required(ServiceCatalog.ServerRecords), Need.Required(ServiceCatalog.BodyHolds),
         Need.Optional(ServiceCatalog.Diagnostics)
