@@ -292,7 +292,7 @@ channel.ToServer(t.Frame.Copy(t.Paid?HoldOp.Paid:HoldOp.Unpaid).Encode());break;
  /// Yields target, current owner connection, deadline, revision and whether a Live grant has been
  /// sent for each running hold.
  /// </summary>
- internal IEnumerable<(ObjectKey,PeerConnection,double,long,bool)>Running=>operations.Values.Where(o=>o.Phase==Phase.Running).Select(o=>(o.Frame.Target,Current(o),o.Frame.Deadline,o.Frame.Revision,o.LastSent!=0));
+ internal IEnumerable<(ObjectKey Key,PeerConnection Owner,double RequestedAt,long ClaimId,bool Releasing)>Running=>operations.Values.Where(o=>o.Phase==Phase.Running).Select(o=>(o.Frame.Target,Current(o),o.Frame.Deadline,o.Frame.Revision,o.LastSent!=0));
  /// <summary>
  /// The indexer throws if no operation holds this key.
  /// </summary>

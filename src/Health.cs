@@ -863,9 +863,9 @@ public static class Health
             if (!Owned(c)) return;
             int hash = SplitHashes[channel].Get();
             StatusEffect effect = Lookup.Call(Effects.Get(c), hash);
-            var change = channel == 0 ? CreditEffectChange.FireObserved
-                : channel == 1 ? CreditEffectChange.SpiritObserved
-                : CreditEffectChange.PoisonAdded;
+            var change = channel == 0 ? CreditEffectChange.Fire
+                : channel == 1 ? CreditEffectChange.Spirit
+                : CreditEffectChange.Poison;
             ObserveEffect(c, hash, change, effect && (channel != 2 || effect is SE_Poison),
                 CreditPlayer(hit, Delivery(c, hit)), amount,
                 effect is SE_Poison p ? Remaining.Get(p) : 0);
@@ -891,7 +891,7 @@ public static class Health
                 new CodeInstruction(OpCodes.Dup),
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(OpCodes.Ldarg_2),
-                new CodeInstruction(OpCodes.Ldc_I4, (int)CreditEffectChange.ConditionAdded),
+                new CodeInstruction(OpCodes.Ldc_I4, (int)CreditEffectChange.HitAdd),
                 new CodeInstruction(OpCodes.Call, Patch(nameof(ExplicitEffect))),
             });
             int remove = Anchor(code, CreditDependencies.Reset);
@@ -903,7 +903,7 @@ public static class Health
             {
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(OpCodes.Ldarg_2),
-                new CodeInstruction(OpCodes.Ldc_I4, (int)CreditEffectChange.ConditionRemoved),
+                new CodeInstruction(OpCodes.Ldc_I4, (int)CreditEffectChange.HitReset),
                 new CodeInstruction(OpCodes.Call, Patch(nameof(ExplicitEffect))),
             });
             // Scratch locals: one holds the split call's last short argument while the float under
@@ -1283,7 +1283,7 @@ public static class Health
         __state?.Settle(Callbacks.Guard, Game.VolundPlugin.Warn);
     }
     /// <summary>
-    /// Prefix at priority 400 that runs before-armor rules and floor limits on fall hits only,
+    /// Prefix at priority 400 that runs fall rules and floor limits on fall hits only,
     /// using the generic damage channel. It does nothing when an earlier prefix already skipped the
     /// original or there are no fall rules or floors. It returns false to skip the apply when the
     /// victim stops being ready, or is not ready while fall rules exist.
@@ -1309,7 +1309,7 @@ public static class Health
             object boxed = channels;
             float amount = (float)generic.GetValue(boxed);
             if (!(amount > 0)) return true;
-            amount = Rules.Run(DamageStage.BeforeArmor, Cause(__instance, hit, delivery),
+            amount = Rules.Run(DamageStage.FallBeforeShields, Cause(__instance, hit, delivery),
                 amount, Ready, delivery);
             if (!Ready(__instance)) return false;
             amount = LimitDamage(__instance, delivery, amount);

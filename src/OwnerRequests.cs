@@ -31,7 +31,7 @@ public static class OwnerRequests
         // and queues it for rejection.
         if (owner != null && Api.IsUsable("owner-requests"))
             return owner.Send(key, target, payload, timeoutSeconds, answered, ended);
-        var t = new OwnerRequestTicket(Guid.NewGuid(), null, answered) { Pending = false };
+        var t = new OwnerRequestTicket(Guid.NewGuid(), null, answered, null) { Pending = false };
         Game.OwnerRequestRejections.Enqueue(t); // main thread drains and signals
         return t;
     }

@@ -398,8 +398,8 @@ namespace Volund
                 if ((op == Op.World || player != 0) && Ledger.Rows.TryGetValue(player, out RecordBook.Row row) && Allowed(identity, player, row))
                     SendRecord(peer, id, player, row);
                 else
-                    using (var writer = Header(Op.Missing, id, Book.World, Book.Session))
-                        channel.ToPeerKept(connection, Frame(writer), 5);
+                    using (var missing = Header(Op.Missing, id, Book.World, Book.Session))
+                        channel.ToPeerKept(connection, Frame(missing), 5);
                 return;
             }
             string key = reader.ReadString();

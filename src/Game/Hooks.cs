@@ -158,9 +158,9 @@ internal static class Hooks
             return;
         }
 
-        // UnpatchSelf removes only this instance's patches. The entry is then dropped, so a later
+        // UnpatchAll with the instance id removes only this instance's patches. The entry is then dropped, so a later
         // hook for the service gets a fresh instance.
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
         s_harmony.Remove(service.Id);
     }
 
@@ -173,7 +173,7 @@ internal static class Hooks
             {
                 // Only this harmony's own patches: an unscoped unpatch would also strip
                 // patches other mods placed on the same methods.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
             }
             catch (Exception exception)
             {

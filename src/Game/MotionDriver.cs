@@ -497,7 +497,7 @@ namespace Volund.Game
                     VolundPlugin.LogInfo(
                         $"Volund motion: claim of {source} refused: {LastRefusal}");
                 }
-                if (admission != Admission.Taken)
+                if (admission != Admission.Admitted)
                     return Refused(StartOutcome.Reason(admission, s_arbiter.LastAuthority),
                         admission == Admission.Vetoed || admission == Admission.Blocked ? LastRefusal : null);
             }

@@ -5,7 +5,7 @@
  * expires tickets, routes and dedup windows. The server admits each Start under per-caller and
  * per-owner budgets and confirms it with the caller (Probe, then Permit). It then reaches the
  * owner through Offer, Check and Execute, where a nonce ties each execution to one offer, and
- * Verdict and Final carry the answer back to finish the ticket once. Accepted effects stay tracked
+ * Verdict and Final carry the answer back to finish the ticket once. Admitted effects stay tracked
  * until the owner sends End or the listener lapses, and Close hands dedup windows and identities
  * to the next router of the same session.
  */
@@ -109,7 +109,7 @@ namespace Volund.Net
 
         /// <summary>
         /// Every outcome, including rejection, reaches answered through the submissions queue on a
-        /// later Update. ended is kept only if the answer is Accepted.
+        /// later Update. ended is kept only if the answer is Admitted.
         /// </summary>
         internal OwnerRequestTicket Send(Source key, Volund.Contracts.ObjectKey target, byte[] payload, float seconds, Action<OwnerAnswer> answered, Action<OwnerAnswer> ended) {
             Trim(sends);
@@ -225,17 +225,17 @@ namespace Volund.Net
         private OwnerRequestTicket Finish(OwnerRequestTicket ticket, OwnerAnswerKind kind, OwnerAnswer answer = default) {
             if (!ticket.Pending) return ticket;
             // Closing or unavailability overrides the kind, and an expired deadline turns any
-            // other kind into NoAnswer; for example, Accepted after the deadline becomes NoAnswer.
+            // other kind into NoAnswer; for example, Admitted after the deadline becomes NoAnswer.
             if (!world.Available || closed) kind = OwnerAnswerKind.Unavailable; else if (world.Now >= ticket.Deadline && kind != OwnerAnswerKind.Unavailable) kind = OwnerAnswerKind.NoAnswer;
             // If the supplied answer doesn't match the ticket id and final kind, a blank answer of
             // that kind is sent instead.
             if (answer.RequestId != ticket.Id || kind != answer.Kind) answer = new OwnerAnswer(ticket.Id, kind, 0, "", null, default);
             ticket.Pending = false; pending.Remove(ticket.Id);
             var callback = ticket.Answered; ticket.Answered = null;
-            // Accepted tickets with an ended callback become tracked effects for 60 seconds. When
+            // Admitted tickets with an ended callback become tracked effects for 60 seconds. When
             // 64 are already tracked, the one expiring soonest is ended with Untracked to make
             // room.
-            if (kind == OwnerAnswerKind.Accepted && ticket.Ended != null) { ticket.Local = answer.OwnerSeen == peers.Local; ticket.OwnerPeer = answer.OwnerSeen; ticket.Owner = answer.Connection; if (effects.Count >= ListenerCapacity) StopListening(effects.Values.OrderBy(t => t.ListenerUntil).First(), "Untracked"); ticket.ListenerUntil = world.Now + ListenerSeconds; effects.Add(ticket.Id, ticket); }
+            if (kind == OwnerAnswerKind.Admitted && ticket.Ended != null) { ticket.Local = answer.OwnerSeen == peers.Local; ticket.OwnerPeer = answer.OwnerSeen; ticket.Owner = answer.Connection; if (effects.Count >= ListenerCapacity) StopListening(effects.Values.OrderBy(t => t.ListenerUntil).First(), "Untracked"); ticket.ListenerUntil = world.Now + ListenerSeconds; effects.Add(ticket.Id, ticket); }
             else ticket.Ended = null;
             Notify(callback, answer);
             // An End that arrived before the answer, from the same owner connection and token, is
@@ -298,7 +298,7 @@ namespace Volund.Net
             // NotifyEnded.
             if (verdict.Accepted) request.Router = this;
             // The reply is cloned so the handler can reuse its buffer.
-            return new OwnerAnswer(m.Id, verdict.Accepted ? OwnerAnswerKind.Accepted : OwnerAnswerKind.Rejected, owner, verdict.Reason ?? "", (byte[])verdict.Reply?.Clone());
+            return new OwnerAnswer(m.Id, verdict.Accepted ? OwnerAnswerKind.Admitted : OwnerAnswerKind.Refused, owner, verdict.Reason ?? "", (byte[])verdict.Reply?.Clone());
         }
 
         /// <summary>
@@ -397,9 +397,9 @@ namespace Volund.Net
             // Every forward gets a fresh token, so Check or Verdict from an earlier attempt no
             // longer matches.
             routes.Remove(r.Token); r.Token = world.NewId(); r.Attempts++; routes.Add(r.Token, r); r.Owner = peers.Connection(owner);
-            // An outright send failure ends the route as Retained while a link to the owner
+            // An outright send failure ends the route as Unavailable while a link to the owner
             // remains, otherwise as OwnerLeft.
-            if (!Post(r.Owner, Packet(r, OwnerOp.Offer), r.Deadline)) Final(r, new OwnerAnswer(r.Request.Id, peers.HasLink(owner) ? OwnerAnswerKind.Retained : OwnerAnswerKind.OwnerLeft, owner));
+            if (!Post(r.Owner, Packet(r, OwnerOp.Offer), r.Deadline)) Final(r, new OwnerAnswer(r.Request.Id, peers.HasLink(owner) ? OwnerAnswerKind.Unavailable : OwnerAnswerKind.OwnerLeft, owner));
         }
         private void OnServer(OwnerWire m, PeerConnection sender) {
             // An acknowledgement counts only for the revision last sent to that connection.
@@ -424,7 +424,7 @@ namespace Volund.Net
                 else Final(r, new OwnerAnswer(m.Id, m.Kind, m.Kind == OwnerAnswerKind.OwnerChanged ? m.Seen : sender.Peer, m.Reason, m.Payload, sender));
             }
         }
-        private static bool AllowedVerdict(OwnerAnswerKind k) { return k == OwnerAnswerKind.Accepted || k == OwnerAnswerKind.Refused || k == OwnerAnswerKind.OwnerChanged || k == OwnerAnswerKind.Unavailable; }
+        private static bool AllowedVerdict(OwnerAnswerKind k) { return k == OwnerAnswerKind.Admitted || k == OwnerAnswerKind.Refused || k == OwnerAnswerKind.OwnerChanged || k == OwnerAnswerKind.Unavailable; }
         private void Final(Route r, OwnerAnswer answer) {
             // Removing the route first makes Final run once per route. The id is remembered so a
             // resent Start is ignored for ten seconds.

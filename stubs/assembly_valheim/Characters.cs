@@ -35,6 +35,18 @@ public class BaseAI : MonoBehaviour
 {
 }
 
+public class MonsterAI : BaseAI
+{
+}
+
+public interface IDestructible
+{
+}
+
+public interface Interactable
+{
+}
+
 public class SEMan
 {
 }

@@ -119,6 +119,10 @@ internal static class BodyDependencies
         Need.Optional(ServiceCatalog.Bodies),
         Need.Required(ServiceCatalog.SurfaceFootprints)
     });
+    internal static readonly FieldDependency GroundPoint = Declare.Field("body.ground-point", "Join a terrain landing to the support tile near the owner's ground point.", "assembly_valheim", "Character", "m_groundContactPoint", Scope.Instance, "UnityEngine.Vector3", new[]
+    {
+        Need.Optional(ServiceCatalog.SurfaceFootprints)
+    });
     /// <summary>
     /// The flight, liquid, attack and sleep checks all carry the shared Required array.
     /// </summary>
