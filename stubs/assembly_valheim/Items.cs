@@ -17,3 +17,7 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
 }
+
+public class InventoryGui : MonoBehaviour
+{
+}

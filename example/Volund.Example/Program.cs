@@ -1,0 +1,36 @@
+// Host example: plays the mod loader's and the engine's part for the plug-in, and no more. It
+// creates the plug-in's GameObject with VolundPlugin (the engine runs Awake as the component is
+// added), ticks FixedUpdate and Update for a few frames, then sends OnDestroy.
+// `--server` starts it as a dedicated server (batch mode); without it, it starts as a client.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using Volund.Game;
+
+Application.isBatchMode = args.Contains("--server");
+Paths.BepInExRootPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
+Directory.CreateDirectory(Paths.BepInExRootPath);
+
+// In the game every assembly of the host is loaded before the loader starts a plug-in.
+foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+    Assembly.LoadFrom(file);
+
+var host = new GameObject("Volund");
+VolundPlugin plugin = host.AddComponent<VolundPlugin>();
+for (int frame = 1; frame <= 5; frame++)
+{
+    Time.frameCount = frame;
+    Time.fixedTimeAsDouble += Time.fixedDeltaTime;
+    Send("FixedUpdate");
+    Time.time += Time.deltaTime;
+    Send("Update");
+}
+Send("OnDestroy");
+Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
+
+// The engine's message call: a private method of the component, found by name.
+void Send(string message) =>
+    typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(plugin, null);
