@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using Volund.Game;
+using Volund.Registry;
+using Xunit;
+
+namespace Volund.Tests;
+
+/// <summary>The start: the plug-in's lifecycle as the loader drives it.</summary>
+public class StartTests
+{
+    [Fact]
+    public void AwakeWritesTheReportWithEveryServiceAndOnDestroyEndsCleanly()
+    {
+        // As in the game, the host's assemblies are loaded before the plug-in starts.
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            Assembly.LoadFrom(file);
+        Paths.BepInExRootPath = Directory.CreateTempSubdirectory("volund").FullName;
+
+        var plugin = new GameObject("Volund").AddComponent<VolundPlugin>();
+        foreach (string message in new[] { "FixedUpdate", "Update", "OnDestroy" })
+            typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(plugin, null);
+
+        string report = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, VolundPlugin.ReportFileName));
+        foreach (var service in ServiceCatalog.All)
+            Assert.Contains("\"" + service.Id + "\"", report);
+    }
+}
