@@ -10,6 +10,7 @@ using Xunit;
 namespace Volund.Tests;
 
 /// <summary>The start: the plug-in's lifecycle as the loader drives it.</summary>
+[Collection("plug-in")]
 public class StartTests
 {
     [Fact]
