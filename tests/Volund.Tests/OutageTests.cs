@@ -1,18 +1,26 @@
+using System.Linq;
 using Volund.Checking;
 using Volund.Registry;
 using Xunit;
 
 namespace Volund.Tests;
 
-/// <summary>Test outages: injected on the game thread behind the command-line flag, restored on dispose.</summary>
+/// <summary>Outages: test outages injected and restored, and faults of a service's own hooks.</summary>
 [Collection("plug-in")]
 public class OutageTests
 {
+    /// <summary>Fresh service states from a self-check over the loaded host assemblies.</summary>
+    private static void Checked()
+    {
+        typeof(Plant).ToString(); // the host game's assembly is loaded
+        ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
+        new SelfCheck(Catalog.Main, _ => { }, _ => { }).Run(ReflectionView.FromLoadedAssemblies(), new GameIdentity());
+    }
+
     [Fact]
     public void AnInjectedOutageDisablesTheServiceUntilDisposed()
     {
-        typeof(Plant).ToString(); // the host game's assembly is loaded
-        new SelfCheck(Catalog.Main, _ => { }, _ => { }).Run(ReflectionView.FromLoadedAssemblies(), new GameIdentity());
+        Checked();
         TestOutages.Start(new[] { TestOutages.Argument }, headless: false);
         Assert.True(Api.IsUsable("growth"));
 
@@ -20,5 +28,16 @@ public class OutageTests
             Assert.Equal(ServiceState.Disabled, Api.GetState("growth"));
 
         Assert.Equal(ServiceState.Available, Api.GetState("growth"));
+    }
+
+    [Fact]
+    public void AThrowingHookDisablesOnlyItsOwnService()
+    {
+        Checked();
+
+        Assert.False(ServiceGate.TryRun("growth", "a throwing hook", () => throw new System.InvalidOperationException("hook")));
+
+        Assert.Equal(ServiceState.Disabled, Api.GetState("growth"));
+        Assert.Equal(ServiceState.Available, Api.GetState("admin-list-guard"));
     }
 }
