@@ -13,6 +13,7 @@ public class OutageTests
     private static void Checked()
     {
         typeof(Plant).ToString(); // the host game's assembly is loaded
+        Volund.Control.Callbacks.Guard.Reopen(); // after an earlier test's OnDestroy
         ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
         new SelfCheck(Catalog.Main, _ => { }, _ => { }).Run(ReflectionView.FromLoadedAssemblies(), new GameIdentity());
     }
@@ -35,9 +36,16 @@ public class OutageTests
     {
         Checked();
 
+        var changed = new System.Collections.Generic.List<ServiceStatus>();
+        System.Action<ServiceStatus> seen = changed.Add;
+        Api.StatusChanged += seen;
         Assert.False(ServiceGate.TryRun("growth", "a throwing hook", () => throw new System.InvalidOperationException("hook")));
+        ServiceStates.Deliver();
+        Api.StatusChanged -= seen;
 
         Assert.Equal(ServiceState.Disabled, Api.GetState("growth"));
+        Assert.Throws<ServiceUnavailableException>(() => Api.Require("growth"));
+        Assert.Contains(changed, s => s.Service == "growth" && s.State == ServiceState.Disabled);
         Assert.Equal(ServiceState.Available, Api.GetState("admin-list-guard"));
     }
 }
