@@ -91,6 +91,8 @@ public partial class Character : MonoBehaviour
     /// <summary>No view means a plain local object, which this machine owns.</summary>
     private bool OwnedHere() => !m_nview || m_nview.IsOwner();
 
+    public bool IsOwner() => OwnedHere();
+
     private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
