@@ -37,8 +37,7 @@ public class ItemDrop : MonoBehaviour
             if (other == this || !other || other.m_itemData.m_shared.m_name != m_itemData.m_shared.m_name ||
                 other.m_itemData.m_quality != m_itemData.m_quality) continue;
             int space = m_itemData.m_shared.m_maxStackSize - m_itemData.m_stack;
-            int fits = other.m_itemData.m_stack > space ? 0 : 1;
-            if (fits == 0) continue;
+            if (other.m_itemData.m_stack > space) continue;
             m_itemData.m_stack += other.m_itemData.m_stack;
             other.m_itemData.m_stack = 0;
             s_instances.Remove(other);
