@@ -20,6 +20,13 @@ foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
 
 var host = new GameObject("Volund");
 VolundPlugin plugin = host.AddComponent<VolundPlugin>();
+
+// The host game then enters a world: its network in the chosen role and, on a client, the local player.
+ZNet.SetServer(server: true, dedicated: Application.isBatchMode, new World("Example", "seed", 1));
+new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typeof(ZoneSystem));
+if (!Application.isBatchMode)
+    new GameObject("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player))
+        .GetComponent<Player>().SetLocalPlayer();
 for (int frame = 1; frame <= 5; frame++)
 {
     Time.frameCount = frame;
