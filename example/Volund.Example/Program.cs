@@ -25,8 +25,16 @@ VolundPlugin plugin = host.AddComponent<VolundPlugin>();
 ZNet.SetServer(server: true, dedicated: Application.isBatchMode, new World("Example", "seed", 1));
 new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typeof(ZoneSystem));
 if (!Application.isBatchMode)
-    new GameObject("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player))
-        .GetComponent<Player>().SetLocalPlayer();
+{
+    var player = new GameObject("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(Animator), typeof(ZNetView), typeof(Player));
+    // The player's animator controller carries its pose parameters; the plug-in's probe compares them with its registry.
+    var animator = player.GetComponent<Animator>();
+    foreach (string name in new[] { "forward_speed", "sideway_speed" })
+        animator.AddParameter(name, AnimatorControllerParameterType.Float);
+    foreach (string name in new[] { "inWater", "falling", "onGround", "encumbered", "slipping", "crouching" })
+        animator.AddParameter(name, AnimatorControllerParameterType.Bool);
+    player.GetComponent<Player>().SetLocalPlayer();
+}
 for (int frame = 1; frame <= 5; frame++)
 {
     Time.frameCount = frame;

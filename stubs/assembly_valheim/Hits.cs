@@ -338,6 +338,7 @@ public partial class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
+        BindParts();
         m_seman = new SEMan(this);
         if (!s_characters.Contains(this)) s_characters.Add(this);
     }

@@ -12,9 +12,7 @@ public class OutageTests
     /// <summary>Fresh service states from a self-check over the loaded host assemblies.</summary>
     private static void Checked()
     {
-        typeof(Plant).ToString(); // the host game's assembly is loaded
-        Volund.Control.Callbacks.Guard.Reopen(); // after an earlier test's OnDestroy
-        ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
+        PluginHost.Load();
         new SelfCheck(Catalog.Main, _ => { }, _ => { }).Run(ReflectionView.FromLoadedAssemblies(), new GameIdentity());
     }
 
