@@ -18,9 +18,7 @@ namespace Volund
 {
     public static class Items
     {
-        private static Humanoid completingOwner;
-        private static ItemData completingItem;
-        private static object completingAction;
+        private static readonly QueuedEquip Completing = new();
         private static Player _observedPlayer;
         private static int _observedRevision;
         private static Player Player => Local.Get();
@@ -516,33 +514,17 @@ namespace Volund
             bool effects,
             object action)
         {
-            completingAction = action;
-            completingOwner = owner;
-            completingItem = item;
+            Completing.Begin(owner, item, action);
             try { return Equip.Call(owner, item, effects); }
-            finally {
-                completingOwner = null;
-                completingItem = null;
-                completingAction = null;
-            }
+            finally { Completing.End(); }
         }
 
         /// <summary>
-        /// Succeeds only during FinishQueuedEquip, for the same owner, item and action, and at most
-        /// once, because a successful take clears the item.
+        /// Succeeds only during FinishQueuedEquip, for the same owner, item and action, while
+        /// equip completion is usable, and at most once, because a successful take clears the item.
         /// </summary>
-        public static bool TakeEquipCompletion(Humanoid owner, ItemData item, object action)
-        {
-            if (action == null || item == null ||
-                !ReferenceEquals(completingOwner, owner) ||
-                !ReferenceEquals(completingItem, item) ||
-                !ReferenceEquals(completingAction, action)) {
-                return false;
-            }
-
-            completingItem = null;
-            return true;
-        }
+        public static bool TakeEquipCompletion(Humanoid owner, ItemData item, object action) =>
+            Completing.Take(owner, item, action);
 
         private static void AfterEquipment(Humanoid __instance)
         {

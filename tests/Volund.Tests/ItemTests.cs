@@ -80,7 +80,7 @@ public class ItemTests
     }
 
     [Fact]
-    public void AQueuedEquipIsHandedToTheCallerOnceAtCompletion()
+    public void AQueuedEquipIsHandedToTheCallerOnceAtCompletionAndNotDuringAnOutage()
     {
         var plugin = Start(out Player player);
         try
@@ -94,6 +94,15 @@ public class ItemTests
             Items.Capture(rune, sword, out ItemRef snapshot);
             Items.Session.Commit(Guid.NewGuid(), snapshot, "blue");
 
+            TestOutages.Start(new[] { TestOutages.Argument }, headless: false);
+            using (TestOutages.Inject(new Source("tests", "outage"), "equip-completion", "simulated"))
+            {
+                player.QueueEquipAction(sword, 0.5f);
+                action = player.m_actionQueue[0];
+                player.UpdateActionQueue(1f);
+            }
+            Assert.False(taken);
+            player.UnequipItem(sword);
             player.QueueEquipAction(sword, 0.5f);
             action = player.m_actionQueue[0];
             player.UpdateActionQueue(1f);
