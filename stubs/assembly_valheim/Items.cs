@@ -309,27 +309,26 @@ public class Inventory
         return true;
     }
 
-    /// <summary>Creates an item from its name and adds it at pos (or any free cell).</summary>
+    /// <summary>
+    /// Creates an item from its prefab name (a bare item when the scene knows no such prefab) and adds
+    /// it at pos (falling back to any free cell), or anywhere without one.
+    /// </summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         Vector2i position, bool worldLevelBased = false, bool pickedUp = false, bool dropIfFull = false)
     {
-        var item = new ItemDrop.ItemData();
-        item.m_shared.m_name = name;
-        item.m_shared.m_maxStackSize = Math.Max(1, stack);
+        GameObject prefab = ZNetScene.instance?.GetPrefab(name);
+        ItemDrop known = prefab ? prefab.GetComponent<ItemDrop>() : null;
+        var item = known ? known.m_itemData.Clone() : new ItemDrop.ItemData { m_shared = { m_name = name, m_maxStackSize = Math.Max(1, stack) } };
+        item.m_dropPrefab = known ? prefab : null;
         item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_pickedUp = pickedUp;
-        if (position.x >= 0 && position.y >= 0 && GetItemAt(position.x, position.y) == null)
-        {
-            item.m_gridPos = position;
-            m_inventory.Add(item);
-            Changed();
-            return item;
-        }
-        return AddItem(item) ? item : null;
+        if (position.x < 0 || position.y < 0)
+            return AddItem(item) ? item : null;
+        return AddItem(item, position) ? item : null;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
@@ -410,7 +409,7 @@ public class InventoryGui : MonoBehaviour
             }
             else
             {
-                ItemDrop.ItemData made = bag.AddItem(upgrade.m_shared.m_name, upgrade.m_stack, quality, upgrade.m_variant,
+                ItemDrop.ItemData made = bag.AddItem(upgrade.m_dropPrefab ? upgrade.m_dropPrefab.name : upgrade.m_shared.m_name, upgrade.m_stack, quality, upgrade.m_variant,
                     player.GetPlayerID(), "", cell);
                 if (made != null) made.m_customData = new Dictionary<string, string>(upgrade.m_customData);
             }
