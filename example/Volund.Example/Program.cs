@@ -43,6 +43,8 @@ for (int frame = 1; frame <= 5; frame++)
     Time.time += Time.deltaTime;
     Send("Update");
 }
+// Then callers use the jobs, each from its own side (the stand-in world keeps ticking inside).
+ItemJobs.Run(Send);
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
 
