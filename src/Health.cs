@@ -422,7 +422,7 @@ public static class Health
     /// Checks the credit before submitting. An invalid source or null hit is Refused, and an
     /// unusable credit service is Unavailable. When the size check fails, usability is read again,
     /// because a fault inside the check can make the credit service unusable and then the status is
-    /// Unavailable rather than Refused.
+    /// Unavailable rather than CreditTooLarge.
     /// </summary>
     private static bool SubmitCredit(Character target, HitData hit, string marker, CreditTag credit,
         bool routed, out HealthSubmission status)
@@ -439,7 +439,7 @@ public static class Health
         if (!possible)
         {
             status = Api.IsUsable(CreditService)
-                ? HealthSubmission.Refused
+                ? HealthSubmission.CreditTooLarge
                 : HealthSubmission.Unavailable;
             return false;
         }

@@ -338,6 +338,7 @@ public partial class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
+        BindParts();
         m_seman = new SEMan(this);
         if (!s_characters.Contains(this)) s_characters.Add(this);
     }
@@ -384,8 +385,8 @@ public partial class Character : MonoBehaviour
     }
 
     /// <summary>
-    /// Owner side of a hit: weak spot and resistance, the status effect it starts, the fire,
-    /// spirit and poison doses, then the direct damage.
+    /// Owner side of a hit: weak spot and resistance, the status effect it starts, the poison,
+    /// fire and spirit doses, then the direct damage.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
@@ -405,9 +406,14 @@ public partial class Character : MonoBehaviour
             else
                 effect.ResetTime();
         }
+        // Fire, spirit and poison are paid over time by their status effects, so the direct
+        // damage below is what is left.
+        AddPoisonDamage(hit.m_damage.m_poison, hit.m_toolTier);
         AddFireDamage(hit.m_damage.m_fire, hit.m_toolTier);
         AddSpiritDamage(hit.m_damage.m_spirit, hit.m_toolTier);
-        AddPoisonDamage(hit.m_damage.m_poison, hit.m_toolTier);
+        hit.m_damage.m_fire = 0f;
+        hit.m_damage.m_spirit = 0f;
+        hit.m_damage.m_poison = 0f;
         ApplyDamage(hit, true, true, mod);
         m_lastHit = hit;
     }
