@@ -64,32 +64,57 @@ public class HitData
         return go ? go.GetComponent<Character>() : null;
     }
 
+    /// <summary>
+    /// Writes the hit as the damage RPC carries it: a mask of the fields present (bits 0-3 the
+    /// damage channels, bit 14 the attacker), then the fixed fields. Slots this stand-in does not
+    /// keep (hit point and direction, and the like) are written as zero.
+    /// </summary>
     public void Serialize(ref ZPackage pkg)
     {
-        pkg.Write(m_damage.m_damage);
-        pkg.Write(m_damage.m_fire);
-        pkg.Write(m_damage.m_spirit);
-        pkg.Write(m_damage.m_poison);
-        pkg.Write((int)m_hitType);
+        float[] channels = { m_damage.m_damage, m_damage.m_fire, m_damage.m_spirit, m_damage.m_poison };
+        uint mask = m_attacker.IsNone() ? 0u : 1u << 14;
+        for (int i = 0; i < channels.Length; i++)
+            if (channels[i] != 0f) mask |= 1u << i;
+        pkg.Write(mask);
+        foreach (float channel in channels)
+            if (channel != 0f) pkg.Write(channel);
         pkg.Write(m_toolTier);
-        pkg.Write(m_attacker);
-        pkg.Write(m_weakSpot);
-        pkg.Write((int)m_skill);
+        pkg.Write((byte)m_hitType);
+        for (int i = 0; i < 6; i++) pkg.Write(0f);
         pkg.Write(m_statusEffectHash);
+        if (!m_attacker.IsNone()) pkg.Write(m_attacker);
+        pkg.Write(m_weakSpot);
+        pkg.Write((byte)0);
+        pkg.Write(0f);
+        pkg.Write((short)m_skill);
+        pkg.Write((byte)0);
+        pkg.Write((byte)0);
+        for (int i = 0; i < 3; i++) pkg.Write(0f);
+        pkg.Write((short)0);
     }
 
     public void Deserialize(ref ZPackage pkg)
     {
-        m_damage.m_damage = pkg.ReadSingle();
-        m_damage.m_fire = pkg.ReadSingle();
-        m_damage.m_spirit = pkg.ReadSingle();
-        m_damage.m_poison = pkg.ReadSingle();
-        m_hitType = (HitType)pkg.ReadInt();
+        ZPackage read = pkg;
+        uint mask = read.ReadUInt();
+        float Channel(int bit) => (mask & (1u << bit)) != 0 ? read.ReadSingle() : 0f;
+        m_damage.m_damage = Channel(0);
+        m_damage.m_fire = Channel(1);
+        m_damage.m_spirit = Channel(2);
+        m_damage.m_poison = Channel(3);
         m_toolTier = pkg.ReadShort();
-        m_attacker = pkg.ReadZDOID();
-        m_weakSpot = pkg.ReadShort();
-        m_skill = (Skills.SkillType)pkg.ReadInt();
+        m_hitType = (HitType)pkg.ReadByte();
+        for (int i = 0; i < 6; i++) pkg.ReadSingle();
         m_statusEffectHash = pkg.ReadInt();
+        m_attacker = (mask & (1u << 14)) != 0 ? pkg.ReadZDOID() : ZDOID.None;
+        m_weakSpot = pkg.ReadShort();
+        pkg.ReadByte();
+        pkg.ReadSingle();
+        m_skill = (Skills.SkillType)pkg.ReadShort();
+        pkg.ReadByte();
+        pkg.ReadByte();
+        for (int i = 0; i < 3; i++) pkg.ReadSingle();
+        pkg.ReadShort();
     }
 }
 

@@ -122,4 +122,20 @@ public class CombatTests : IDisposable
         Assert.Equal(new long[] { 5, 7, 8 }, into.Select(c => c.PlayerId).OrderBy(p => p));
         Assert.Equal(3, kill.Contributions.Count);
     }
+
+    [Fact]
+    public void ARequestedHitIsAppliedByTheOwnerWhenItsGatePasses()
+    {
+        Character boar = Spawn();
+        var answers = new List<OwnerAnswer>();
+        using var gate = Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "not this one" : null);
+        Send("Update");
+        Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, "spear"), answers.Add);
+        Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, "banned"), answers.Add);
+        Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, new string('x', 80)), answers.Add);
+        for (int frame = 0; frame < 5; frame++) Send("Update");
+        Assert.Equal(75f, boar.GetHealth());
+        Assert.Equal(new[] { "Admitted", "Refused not this one", "Refused CreditTooLarge" },
+            answers.Select(a => (a.Kind + " " + a.Reason).Trim()));
+    }
 }
