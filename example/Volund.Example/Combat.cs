@@ -1,4 +1,6 @@
-// Host example, combat jobs: hits on stand-in boars through the public Api, one line per job.
+// Host example, combat jobs: hits on stand-in boars through the public Api, one line per job. Run
+// is called after the first frame, once the peer channel knows its peers; the kill report and the
+// requested hits' answers are printed from their callbacks in the frames that follow.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,5 +80,20 @@ internal static class Combat
         Health.TryReadKill(boar.GetComponent<ZNetView>(), out KillReport kill);
         Console.WriteLine("job 20 credit: " + string.Join(", ", contributions.Select(c => $"player {c.PlayerId} {c.Kind} {c.Damage}"))
             + $"; kill {kill?.KillId:N} with {kill?.Contributions.Count} contributions; a Hit-kind record: {hitKind}");
+    
+        boar = Boar();
+        Kills.Reported += kill => Console.WriteLine($"job 21 kill report on the server: kill {kill.KillId:N}, "
+            + string.Join(", ", kill.Contributions.Select(c => $"player {c.PlayerId} {c.Damage}")));
+        Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "banned marker" : null);
+        var answers = new List<string>();
+        void Answered(OwnerAnswer answer)
+        {
+            answers.Add((answer.Kind + " " + answer.Reason).Trim());
+            if (answers.Count == 3)
+                Console.WriteLine($"job 22 requested hits: {string.Join(", ", answers)} -> boar {boar.GetHealth()}");
+        }
+        Health.RequestHit(boar, Hit(10f), new CreditTag(9, Mod, "banned"), Answered);
+        Health.RequestHit(boar, Hit(10f), new CreditTag(9, Mod, new string('x', 80)), Answered);
+        Health.RequestHit(boar, Hit(150f), new CreditTag(9, Mod, "spear"), Answered);
     }
 }

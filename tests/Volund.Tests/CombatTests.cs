@@ -134,8 +134,22 @@ public class CombatTests : IDisposable
         Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, "banned"), answers.Add);
         Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, new string('x', 80)), answers.Add);
         for (int frame = 0; frame < 5; frame++) Send("Update");
-        Assert.Equal(75f, boar.GetHealth());
         Assert.Equal(new[] { "Admitted", "Refused not this one", "Refused CreditTooLarge" },
             answers.Select(a => (a.Kind + " " + a.Reason).Trim()));
+        Assert.Equal(75f, boar.GetHealth());
+    }
+
+    [Fact]
+    public void AKillIsReportedOnTheServer()
+    {
+        Character boar = Spawn();
+        var reported = new List<KillReport>();
+        Kills.Reported += reported.Add;
+        Send("Update"); // the peer channel learns its peers
+        Health.TryHit(boar, new HitData(150f), new CreditTag(7, Mod, "spear"), out _);
+        Send("Update");
+        Send("Update");
+        Kills.Reported -= reported.Add;
+        Assert.Equal(7, Assert.Single(Assert.Single(reported).Contributions).PlayerId);
     }
 }
