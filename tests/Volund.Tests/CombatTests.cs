@@ -61,15 +61,17 @@ public class CombatTests : IDisposable
     }
 
     [Fact]
-    public void FireIsPaidByItsTicksAlone()
+    public void FireIsPaidByItsTicksAloneAsTheStatusStageLeavesIt()
     {
         Character boar = Spawn();
+        if (global::Game.instance == null) new GameObject("_Game", typeof(global::Game));
         var hit = new HitData(5f);
         hit.m_damage.m_fire = 10f;
-        Health.TryHit(boar, hit);
+        using (Health.Intercept(Mod, DamageStage.BeforeStatusDamage, (cause, amount) => DamageChange.Replace(amount / 2)))
+            Health.TryHit(boar, hit);
         Assert.Equal(95f, boar.GetHealth());
         for (int tick = 0; tick < 12; tick++) boar.m_seman.Update(1f);
-        Assert.Equal(85f, boar.GetHealth());
+        Assert.Equal(90f, boar.GetHealth());
     }
 
     [Fact]
