@@ -37,6 +37,7 @@ for (int frame = 1; frame <= 5; frame++)
 }
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
+Volund.Example.Networking.Run();
 
 // The engine's message call: a private method of the component, found by name.
 void Send(string message) =>

@@ -26,44 +26,64 @@ public interface ISocket
 
 /// <summary>
 /// Stand-in transport shared by the socket types: what one end sends is queued for the end it is
-/// connected to.
+/// connected to. The queues are plain BCL objects, so two ends may live in different load contexts
+/// (one per peer in the host example's harness); a null in the queue marks the sender's close.
 /// </summary>
 public abstract class ZMemorySocket : ISocket
 {
-    private readonly Queue<byte[]> m_inbox = new Queue<byte[]>();
+    private readonly Queue<byte[]> m_inbox;
     private readonly string m_hostName;
-    private ZMemorySocket m_remote;
+    private Queue<byte[]> m_outbox;
     private bool m_closed;
+    private bool m_remoteClosed;
 
-    protected ZMemorySocket(string hostName) => m_hostName = hostName;
+    protected ZMemorySocket(string hostName, Queue<byte[]> inbox = null, Queue<byte[]> outbox = null)
+    {
+        m_hostName = hostName;
+        m_inbox = inbox ?? new Queue<byte[]>();
+        m_outbox = outbox;
+    }
 
     public static void Connect(ZMemorySocket a, ZMemorySocket b)
     {
-        a.m_remote = b;
-        b.m_remote = a;
+        a.m_outbox = b.m_inbox;
+        b.m_outbox = a.m_inbox;
     }
 
-    public bool IsConnected() => m_remote != null && !m_closed && !m_remote.m_closed;
+    public bool IsConnected() => m_outbox != null && !m_closed && !m_remoteClosed;
 
     public void Send(ZPackage pkg)
     {
         if (IsConnected())
-            m_remote.m_inbox.Enqueue(pkg.GetArray());
+            m_outbox.Enqueue(pkg.GetArray());
     }
 
-    public ZPackage Recv() => m_inbox.Count == 0 ? null : new ZPackage(m_inbox.Dequeue());
+    public ZPackage Recv()
+    {
+        if (m_inbox.Count == 0)
+            return null;
+        byte[] bytes = m_inbox.Dequeue();
+        m_remoteClosed |= bytes == null;
+        return bytes == null ? null : new ZPackage(bytes);
+    }
 
     /// <summary>Bytes sent but not yet received by the other end.</summary>
-    public virtual int GetSendQueueSize() => m_remote == null ? 0 : m_remote.m_inbox.Sum(b => b.Length);
+    public virtual int GetSendQueueSize() => m_outbox?.Sum(b => b?.Length ?? 0) ?? 0;
 
     public virtual string GetHostName() => m_hostName;
 
-    public void Close() => m_closed = true;
+    public void Close()
+    {
+        if (!m_closed)
+            m_outbox?.Enqueue(null);
+        m_closed = true;
+    }
 }
 
 public class ZSteamSocket : ZMemorySocket
 {
-    public ZSteamSocket(string hostName) : base(hostName) { }
+    public ZSteamSocket(string hostName, Queue<byte[]> inbox = null, Queue<byte[]> outbox = null)
+        : base(hostName, inbox, outbox) { }
 
     public override string GetHostName() => base.GetHostName();
 }
@@ -268,6 +288,7 @@ public class ZNet : MonoBehaviour
     private static bool s_isServer;
     private static bool s_isDedicated;
     private static readonly long s_uid = NewUID();
+    private static string[] s_admins = Array.Empty<string>();
 
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<string> m_adminList = new List<string>();
@@ -302,6 +323,7 @@ public class ZNet : MonoBehaviour
         m_routedRpc = new ZRoutedRpc(s_isServer);
         m_routedRpc.SetUID(s_uid);
         m_zdoMan = new ZDOMan();
+        m_adminList.AddRange(s_admins);
     }
 
     private void OnDestroy()
@@ -321,6 +343,52 @@ public class ZNet : MonoBehaviour
     public bool HaveStopped => m_haveStopped;
 
     public void Shutdown() => m_haveStopped = true;
+
+    /// <summary>
+    /// Opens a connection over a socket (the other end is the server when toServer). Both ends
+    /// send their peer info at once; a peer is ready when the other end's info has arrived.
+    /// </summary>
+    public ZNetPeer Connect(ISocket socket, bool toServer)
+    {
+        var peer = new ZNetPeer(socket, toServer);
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        AddPeer(peer);
+        var info = new ZPackage();
+        info.Write(s_uid);
+        info.Write(Player.m_localPlayer ? Player.m_localPlayer.name : "");
+        info.Write(LocalPlayerCharacterID);
+        peer.m_rpc.Invoke("PeerInfo", info);
+        if (IsServer())
+            peer.m_rpc.Invoke("NetTime", m_netTime);
+        return peer;
+    }
+
+    private void RPC_PeerInfo(ZRpc rpc, ZPackage info)
+    {
+        var peer = m_peers.Find(p => p.m_rpc == rpc);
+        peer.m_uid = info.ReadLong();
+        peer.m_playerName = info.ReadString();
+        peer.m_characterID = info.ReadZDOID();
+    }
+
+    /// <summary>Handles what every connection received, drops closed ones, then syncs objects.</summary>
+    private void Update()
+    {
+        foreach (var peer in m_peers.ToArray())
+        {
+            if (!peer.m_rpc.Update())
+                RemovePeer(peer);
+        }
+        m_zdoMan.Update(Time.deltaTime);
+    }
+
+    /// <summary>The server's admin list (host names), as read from its settings.</summary>
+    public static void SetAdmins(params string[] hostNames)
+    {
+        s_admins = hostNames;
+        s_instance?.m_adminList.Clear();
+        s_instance?.m_adminList.AddRange(hostNames);
+    }
 
     public void AddPeer(ZNetPeer peer)
     {
