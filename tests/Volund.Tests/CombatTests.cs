@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
+using Volund.Example;
 using Volund.Game;
 using Volund.Registry;
 using Xunit;
@@ -17,6 +18,20 @@ public class CombatTests : IDisposable
 {
     private static readonly Source Mod = new("tests.combat", "rules");
     private readonly VolundPlugin _plugin;
+
+    /// <summary>
+    /// The harness shows a peer only its own assemblies, but outside the peers it shows every
+    /// peer's copies too, so a plug-in started here after a multi-peer test would bind a peer's
+    /// stand-ins. Here: only this context's assemblies.
+    /// </summary>
+    static CombatTests() => new HarmonyLib.Harmony("tests.combat.own-assemblies").Patch(
+        typeof(AppDomain).GetMethod(nameof(AppDomain.GetAssemblies))!, postfix: new HarmonyLib.HarmonyMethod(typeof(CombatTests), nameof(OutsidePeers)));
+
+    private static void OutsidePeers(ref Assembly[] __result)
+    {
+        if (System.Runtime.Loader.AssemblyLoadContext.CurrentContextualReflectionContext is not PeerContext)
+            __result = __result.Where(a => System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(a) is not PeerContext).ToArray();
+    }
 
     /// <summary>The plug-in started as a client host, in a world with its network.</summary>
     public CombatTests()
@@ -124,34 +139,88 @@ public class CombatTests : IDisposable
         Assert.Equal(new long[] { 5, 7, 8 }, into.Select(c => c.PlayerId).OrderBy(p => p));
         Assert.Equal(3, kill.Contributions.Count);
     }
+}
 
-    [Fact]
-    public void ARequestedHitIsAppliedByTheOwnerWhenItsGatePasses()
+/// <summary>Combat between peers of the multi-peer harness: a listen host and a client, each with its own plug-in.</summary>
+[Collection("plug-in")]
+public class CombatPeerTests
+{
+    private static readonly Source Mod = new("tests.combat", "peers");
+    private static readonly List<string> s_seen = new();
+    private static Character s_boar;
+
+    /// <summary>In a peer: its player's id on its character, kill and credit listeners, a credit gate and a boar it owns.</summary>
+    private static long[] Ready(long player)
     {
-        Character boar = Spawn();
-        var answers = new List<OwnerAnswer>();
-        using var gate = Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "not this one" : null);
-        Send("Update");
-        Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, "spear"), answers.Add);
-        Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, "banned"), answers.Add);
-        Health.RequestHit(boar, new HitData(25f), new CreditTag(7, Mod, new string('x', 80)), answers.Add);
-        for (int frame = 0; frame < 5; frame++) Send("Update");
-        Assert.Equal(new[] { "Admitted", "Refused not this one", "Refused CreditTooLarge" },
-            answers.Select(a => (a.Kind + " " + a.Reason).Trim()));
-        Assert.Equal(75f, boar.GetHealth());
+        Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().Set("playerID", player);
+        Kills.Reported += kill => s_seen.Add("reported " + string.Join(",", kill.Contributions.Select(c => c.PlayerId)));
+        Kills.Credited += kill => s_seen.Add("credited " + kill.Contributions.Single().Damage);
+        Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "banned" : null);
+        var go = new GameObject("Boar", typeof(ZNetView), typeof(Character));
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Boar".GetStableHashCode());
+        go.GetComponent<ZNetView>().SetZDO(zdo);
+        s_boar = go.GetComponent<Character>();
+        return new[] { zdo.m_uid.UserID, zdo.m_uid.ID };
+    }
+
+    private static string Kill(long player)
+    {
+        Health.TryHit(s_boar, new HitData(150f), new CreditTag(player, Mod), out HealthSubmission status);
+        return status.ToString();
+    }
+
+    /// <summary>In a peer: hits asked of the owner of another peer's boar, seen here through its synced record.</summary>
+    private static void Request(long user, long id)
+    {
+        var go = new GameObject("Boar", typeof(ZNetView), typeof(Character));
+        go.GetComponent<ZNetView>().SetZDO(ZDOMan.instance.GetZDO(new ZDOID(user, (uint)id)));
+        foreach (string marker in new[] { "spear", "banned", new string('x', 80) })
+            Health.RequestHit(go.GetComponent<Character>(), new HitData(25f), new CreditTag(7, Mod, marker),
+                answer => s_seen.Add((answer.Kind + " " + answer.Reason).Trim()));
+    }
+
+    private static float BoarHealth() => s_boar.GetHealth();
+
+    private static string[] Seen() => s_seen.ToArray();
+
+    private static (Peer Host, Peer Client) Started()
+    {
+        PeerHost.Root = Directory.CreateTempSubdirectory("volund-peers").FullName;
+        Peer host = PeerHost.Start(server: true, player: true), client = PeerHost.Start(server: false);
+        PeerHost.Tick(3);
+        return (host, client);
     }
 
     [Fact]
-    public void AKillIsReportedOnTheServer()
+    public void AClientsKillIsReportedOnTheServerAndCreditedBackToTheClient()
     {
-        Character boar = Spawn();
-        var reported = new List<KillReport>();
-        Kills.Reported += reported.Add;
-        Send("Update"); // the peer channel learns its peers
-        Health.TryHit(boar, new HitData(150f), new CreditTag(7, Mod, "spear"), out _);
-        Send("Update");
-        Send("Update");
-        Kills.Reported -= reported.Add;
-        Assert.Equal(7, Assert.Single(Assert.Single(reported).Contributions).PlayerId);
+        var (host, client) = Started();
+        try
+        {
+            host.Run("CombatPeerTests.Ready", 41L);
+            client.Run("CombatPeerTests.Ready", 42L);
+            PeerHost.Tick(3);
+            Assert.Equal("Submitted", client.Run("CombatPeerTests.Kill", 42L));
+            PeerHost.Tick(10);
+            Assert.Equal(new[] { "reported 42" }, host.Run<string[]>("CombatPeerTests.Seen"));
+            Assert.Equal(new[] { "credited 100" }, client.Run<string[]>("CombatPeerTests.Seen"));
+        }
+        finally { PeerHost.StopAll(); }
+    }
+
+    [Fact]
+    public void AHitRequestedOfTheVictimsOwnerIsAppliedWhenItsGatePasses()
+    {
+        var (host, client) = Started();
+        try
+        {
+            long[] boar = host.Run<long[]>("CombatPeerTests.Ready", 41L);
+            PeerHost.Tick(3);
+            client.Run("CombatPeerTests.Request", boar[0], boar[1]);
+            PeerHost.Tick(10);
+            Assert.Equal(new[] { "Refused CreditTooLarge", "Admitted", "Refused banned" }, client.Run<string[]>("CombatPeerTests.Seen"));
+            Assert.Equal(75f, host.Run<float>("CombatPeerTests.BoarHealth"));
+        }
+        finally { PeerHost.StopAll(); }
     }
 }
