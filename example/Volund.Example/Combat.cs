@@ -1,11 +1,12 @@
 // Host example, combat jobs: hits on stand-in boars through the public Api, one line per job. Run
-// is called after the first frame, once the peer channel knows its peers; the kill report and the
-// requested hits' answers are printed from their callbacks in the frames that follow.
+// shows jobs 16-20 on the single peer; Peers shows jobs 21 and 22 between a listen host and a
+// client of the multi-peer harness.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Volund;
+using Volund.Example;
 
 internal static class Combat
 {
@@ -80,20 +81,54 @@ internal static class Combat
         Health.TryReadKill(boar.GetComponent<ZNetView>(), out KillReport kill);
         Console.WriteLine("job 20 credit: " + string.Join(", ", contributions.Select(c => $"player {c.PlayerId} {c.Kind} {c.Damage}"))
             + $"; kill {kill?.KillId:N} with {kill?.Contributions.Count} contributions; a Hit-kind record: {hitKind}");
-    
-        boar = Boar();
-        Kills.Reported += kill => Console.WriteLine($"job 21 kill report on the server: kill {kill.KillId:N}, "
-            + string.Join(", ", kill.Contributions.Select(c => $"player {c.PlayerId} {c.Damage}")));
-        Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "banned marker" : null);
-        var answers = new List<string>();
-        void Answered(OwnerAnswer answer)
-        {
-            answers.Add((answer.Kind + " " + answer.Reason).Trim());
-            if (answers.Count == 3)
-                Console.WriteLine($"job 22 requested hits: {string.Join(", ", answers)} -> boar {boar.GetHealth()}");
-        }
-        Health.RequestHit(boar, Hit(10f), new CreditTag(9, Mod, "banned"), Answered);
-        Health.RequestHit(boar, Hit(10f), new CreditTag(9, Mod, new string('x', 80)), Answered);
-        Health.RequestHit(boar, Hit(150f), new CreditTag(9, Mod, "spear"), Answered);
     }
+
+    /// <summary>Jobs 21 and 22 between a listen host and a client of the multi-peer harness.</summary>
+    internal static void Peers()
+    {
+        Peer host = PeerHost.Start(server: true, player: true), client = PeerHost.Start(server: false);
+        PeerHost.Tick(3);
+        long[] boar = host.Run<long[]>("Combat.Ready", 41L);
+        client.Run("Combat.Ready", 42L);
+        PeerHost.Tick(3);
+        client.Run("Combat.Kill", 42L);
+        client.Run("Combat.Kill", 99L);
+        client.Run("Combat.Request", boar[0], boar[1]);
+        PeerHost.Tick(10);
+        Console.WriteLine($"job 22 requested hits: {string.Join(", ", client.Run<string[]>("Combat.Answers"))} -> the host's boar {host.Run<float>("Combat.BoarHealth")}");
+        PeerHost.StopAll();
+    }
+
+    private static Character s_boar;
+    private static readonly List<string> s_answers = new();
+
+    /// <summary>In a peer: its player's id on its character, kill listeners, a credit gate and a boar it owns.</summary>
+    private static long[] Ready(long player)
+    {
+        Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().Set("playerID", player);
+        string role = ZNet.instance.IsServer() ? "the server" : "a client";
+        Kills.Reported += kill => Console.WriteLine($"job 21 kill report on {role}: credit to player "
+            + string.Join(", ", kill.Contributions.Select(c => $"{c.PlayerId} ({c.Damage})")));
+        Kills.Credited += kill => Console.WriteLine($"job 21 credit notice on {role} (player {player}): kill {kill.KillId:N}; none for a kill credited to player 99 only");
+        Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "banned marker" : null);
+        s_boar = Boar();
+        ZDOID id = s_boar.GetComponent<ZNetView>().GetZDO().m_uid;
+        return new[] { id.UserID, (long)id.ID };
+    }
+
+    private static void Kill(long player) => Health.TryHit(Boar(), Hit(150f), new CreditTag(player, Mod), out _);
+
+    /// <summary>In a peer: hits asked of the owner of another peer's boar, seen here through its synced record.</summary>
+    private static void Request(long user, long id)
+    {
+        var go = new GameObject("Boar", typeof(ZNetView), typeof(Character));
+        go.GetComponent<ZNetView>().SetZDO(ZDOMan.instance.GetZDO(new ZDOID(user, (uint)id)));
+        foreach (string marker in new[] { "spear", "banned", new string('x', 80) })
+            Health.RequestHit(go.GetComponent<Character>(), Hit(25f), new CreditTag(42, Mod, marker),
+                answer => s_answers.Add((answer.Kind + " " + answer.Reason).Trim()));
+    }
+
+    private static string[] Answers() => s_answers.ToArray();
+
+    private static float BoarHealth() => s_boar.GetHealth();
 }

@@ -27,6 +27,7 @@ new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typ
 if (!Application.isBatchMode)
     new GameObject("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player))
         .GetComponent<Player>().SetLocalPlayer();
+Combat.Run();
 for (int frame = 1; frame <= 5; frame++)
 {
     Time.frameCount = frame;
@@ -34,11 +35,11 @@ for (int frame = 1; frame <= 5; frame++)
     Send("FixedUpdate");
     Time.time += Time.deltaTime;
     Send("Update");
-    if (frame == 1) Combat.Run();
 }
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
 Volund.Example.Networking.Run();
+Combat.Peers();
 
 // The engine's message call: a private method of the component, found by name.
 void Send(string message) =>
