@@ -163,10 +163,18 @@ public class CombatPeerTests
         return new[] { zdo.m_uid.UserID, zdo.m_uid.ID };
     }
 
-    private static string Kill(long player)
+    private static string Hit(long player, float damage)
     {
-        Health.TryHit(s_boar, new HitData(150f), new CreditTag(player, Mod), out HealthSubmission status);
+        Health.TryHit(s_boar, new HitData(damage), new CreditTag(player, Mod), out HealthSubmission status);
         return status.ToString();
+    }
+
+    /// <summary>In the server: the credit on a record, read by its key.</summary>
+    private static string Credit(long user, long id)
+    {
+        var into = new List<Contribution>();
+        Health.ReadContributions(new Volund.Contracts.ObjectKey(user, (uint)id), into);
+        return string.Join(", ", into.Select(c => $"{c.PlayerId} {c.Damage}"));
     }
 
     /// <summary>In a peer: hits asked of the owner of another peer's boar, seen here through its synced record.</summary>
@@ -192,15 +200,18 @@ public class CombatPeerTests
     }
 
     [Fact]
-    public void AClientsKillIsReportedOnTheServerAndCreditedBackToTheClient()
+    public void AClientsCreditIsReadOnTheServerItsKillReportedThereAndCreditedBack()
     {
         var (host, client) = Started();
         try
         {
             host.Run("CombatPeerTests.Ready", 41L);
-            client.Run("CombatPeerTests.Ready", 42L);
+            long[] boar = client.Run<long[]>("CombatPeerTests.Ready", 42L);
             PeerHost.Tick(3);
-            Assert.Equal("Submitted", client.Run("CombatPeerTests.Kill", 42L));
+            client.Run("CombatPeerTests.Hit", 42L, 30f);
+            PeerHost.Tick(3);
+            Assert.Equal("42 30", host.Run("CombatPeerTests.Credit", boar[0], boar[1]));
+            Assert.Equal("Submitted", client.Run("CombatPeerTests.Hit", 42L, 150f));
             PeerHost.Tick(10);
             Assert.Equal(new[] { "reported 42" }, host.Run<string[]>("CombatPeerTests.Seen"));
             Assert.Equal(new[] { "credited 100" }, client.Run<string[]>("CombatPeerTests.Seen"));
