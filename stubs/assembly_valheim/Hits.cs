@@ -532,8 +532,9 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateTombStone()
     {
-        GameObject go = new GameObject("TombStone");
+        GameObject go = new GameObject("TombStone", typeof(ZNetView));
         go.transform.position = transform.position;
+        go.GetComponent<ZNetView>().SetZDO(ZDOMan.instance.CreateNewZDO(transform.position, "TombStone".GetStableHashCode()));
         TombStone tomb = go.AddComponent<TombStone>();
         tomb.Setup(gameObject.name, m_tombOwnerId);
     }

@@ -101,9 +101,10 @@ public class CombatTests : IDisposable
         Health.TryHit(boar, new HitData(10f), new CreditTag(7, Mod, new string('x', 80)), out HealthSubmission large);
         Assert.Equal(HealthSubmission.CreditTooLarge, large);
         TestOutages.Start(new[] { TestOutages.Argument }, headless: false);
+        HealthSubmission down;
         using (TestOutages.Inject(Mod, "health", "simulated"))
-            Assert.False(Health.TryDamage(boar, new HitData(10f), null, out HealthSubmission down) || down != HealthSubmission.Unavailable);
-        Assert.Equal(80f, boar.GetHealth());
+            Health.TryDamage(boar, new HitData(10f), null, out down);
+        Assert.Equal((HealthSubmission.Unavailable, 80f), (down, boar.GetHealth()));
     }
 
     [Fact]
@@ -117,13 +118,17 @@ public class CombatTests : IDisposable
     }
 
     [Fact]
-    public void ALethalHitLeavesItsDeathRecord()
+    public void ALethalHitLeavesItsDeathRecordAlsoOnTheTomb()
     {
-        Character boar = Spawn();
-        Assert.False(Health.TryReadDeath(boar, out _));
-        Health.TryDamage(boar, new HitData(150f), "trap");
-        Assert.True(Health.TryReadDeath(boar, out LethalHit death));
-        Assert.Equal("trap", death.Marker);
+        var go = new GameObject("Player", typeof(ZNetView), typeof(Player));
+        go.GetComponent<ZNetView>().SetZDO(ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode()));
+        var player = go.GetComponent<Player>();
+        Assert.False(Health.TryReadDeath(player, out _));
+        Health.TryDamage(player, new HitData(150f), "trap");
+        player.CreateTombStone();
+        Assert.True(Health.TryReadDeath(player, out LethalHit death));
+        Assert.True(Health.TryReadDeath(GameObject.Find("TombStone")!.GetComponent<ZNetView>(), out LethalHit onTomb));
+        Assert.Equal(("trap", death.HitId), (onTomb.Marker, onTomb.HitId));
     }
 
     [Fact]
