@@ -102,19 +102,19 @@ public class HitData
         m_damage.m_fire = Channel(1);
         m_damage.m_spirit = Channel(2);
         m_damage.m_poison = Channel(3);
-        m_toolTier = pkg.ReadShort();
-        m_hitType = (HitType)pkg.ReadByte();
-        for (int i = 0; i < 6; i++) pkg.ReadSingle();
-        m_statusEffectHash = pkg.ReadInt();
-        m_attacker = (mask & (1u << 14)) != 0 ? pkg.ReadZDOID() : ZDOID.None;
-        m_weakSpot = pkg.ReadShort();
-        pkg.ReadByte();
-        pkg.ReadSingle();
-        m_skill = (Skills.SkillType)pkg.ReadShort();
-        pkg.ReadByte();
-        pkg.ReadByte();
-        for (int i = 0; i < 3; i++) pkg.ReadSingle();
-        pkg.ReadShort();
+        m_toolTier = read.ReadShort();
+        m_hitType = (HitType)read.ReadByte();
+        for (int i = 0; i < 6; i++) read.ReadSingle();
+        m_statusEffectHash = read.ReadInt();
+        m_attacker = (mask & (1u << 14)) != 0 ? read.ReadZDOID() : ZDOID.None;
+        m_weakSpot = read.ReadShort();
+        read.ReadByte();
+        read.ReadSingle();
+        m_skill = (Skills.SkillType)read.ReadShort();
+        read.ReadByte();
+        read.ReadByte();
+        for (int i = 0; i < 3; i++) read.ReadSingle();
+        read.ReadShort();
     }
 }
 
