@@ -218,12 +218,16 @@ internal static class PeerSide
         Send(s_plugin!, "FixedUpdate");
         Time.time += Time.deltaTime;
         Send(ZNet.instance, "Update");
-        Send(s_plugin!, "Update");
+        // The engine runs Update on every enabled component: here the plug-in's own ones.
+        var objects = (List<GameObject>)typeof(GameObject).GetField("s_all", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        foreach (MonoBehaviour component in objects.ToArray().SelectMany(o => o.GetComponents<MonoBehaviour>()))
+            if (component && component.enabled && component.GetType().Assembly == typeof(VolundPlugin).Assembly)
+                Send(component, "Update");
     }
 
     internal static void Stop() => Send(s_plugin!, "OnDestroy");
 
     // The engine's message call: a private method of the component, found by name.
     private static void Send(object component, string message) =>
-        component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(component, null);
+        component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(component, null);
 }

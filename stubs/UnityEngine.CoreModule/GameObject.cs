@@ -221,8 +221,8 @@ namespace UnityEngine
         {
             if (m_Destroyed) return;
             foreach (Transform child in transform.m_Children.ToArray()) child.gameObject.DestroyNow();
-            foreach (Component c in Enumerable.Reverse(m_Components.ToArray())) c.DestroyNow();
             transform.SetParent(null, false);
+            foreach (Component c in Enumerable.Reverse(m_Components.ToArray())) c.DestroyNow();
             s_all.Remove(this);
             base.DestroyNow();
         }
