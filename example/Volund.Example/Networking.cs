@@ -29,6 +29,9 @@ internal static class Networking
         PeerHost.Tick(3);
         foreach (Peer peer in PeerHost.Peers)
             Console.WriteLine($"Peer channel: {peer.Name} received " + peer.Run("Networking.Received"));
+        Console.WriteLine("Peer channel: server's kept sends of 3000 bytes to client1, faster than its socket drains: " + server.Run("Networking.SendBulk", client1.Uid, 3));
+        PeerHost.Tick(3);
+        Console.WriteLine($"Peer channel: client1 got {client1.Run("Networking.BulkReceived")} of them; server counters " + server.Run("Networking.Counters"));
 
         server.Run("Networking.Admins", client1.HostName);
         client1.Run("Networking.AskAdmin");
@@ -63,6 +66,8 @@ internal static class Networking
         Peers.Joined += c => s_joined.Add(c.Peer.ToString());
         s_channel = Channels.Open(new Source("volund.example", "chat"), 256,
             m => s_received.Add($"\"{Encoding.UTF8.GetString(m.Payload)}\" from {(m.FromServer ? "server" : m.Sender.ToString())}"));
+        s_bulkChannel = Channels.Open(new Source("volund.example", "bulk"), 4000, m => s_bulk++,
+            new ChannelOptions { KeepSeconds = 5, OnSent = sent => s_keptSent++ });
     }
 
     internal static string Ready() => string.Join(" ", Peers.Ready);
@@ -84,6 +89,22 @@ internal static class Networking
         byte[] bytes = Encoding.UTF8.GetBytes(text);
         return (to == "server" ? s_channel!.ToServer(bytes) : to == "peer" ? s_channel!.ToPeer(peer, bytes) : s_channel!.ToAll(bytes)).ToString();
     }
+
+    private static int s_bulk, s_keptSent;
+    private static Channel? s_bulkChannel;
+
+    internal static string SendBulk(long peer, int count)
+    {
+        Peers.TryConnection(peer, out PeerConnection connection);
+        var results = new List<string>();
+        for (int i = 0; i < count; i++)
+            results.Add(s_bulkChannel!.ToPeer(connection, new byte[3000], 5).ToString());
+        return string.Join(", ", results);
+    }
+
+    internal static int BulkReceived() => s_bulk;
+
+    internal static string Counters() => $"kept sent {Peers.Counters.KeptSent} (channel OnSent {s_keptSent}), kept drops {Peers.Counters.KeptDrops}";
 
     internal static string Received() => string.Join(", ", s_received);
 

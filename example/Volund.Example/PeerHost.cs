@@ -193,6 +193,8 @@ internal static class PeerSide
     internal static void Start(string root, bool server, bool player)
     {
         Application.isBatchMode = server && !player;
+        if (Application.isBatchMode)
+            Application.platform = RuntimePlatform.LinuxServer; // a dedicated server build
         Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
         Directory.CreateDirectory(Paths.BepInExRootPath);
         s_plugin = new GameObject("Volund").AddComponent<VolundPlugin>();

@@ -11,6 +11,8 @@ using UnityEngine;
 using Volund.Game;
 
 Application.isBatchMode = args.Contains("--server");
+if (Application.isBatchMode)
+    Application.platform = RuntimePlatform.LinuxServer; // a dedicated server build
 Paths.BepInExRootPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
 Directory.CreateDirectory(Paths.BepInExRootPath);
 
