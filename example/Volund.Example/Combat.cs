@@ -93,6 +93,9 @@ internal static class Combat
         PeerHost.Tick(3);
         client.Run("Combat.Kill", 42L);
         client.Run("Combat.Kill", 99L);
+        PeerHost.Tick(10);
+        Console.WriteLine($"job 21 credit notices on the client (player 42): {string.Join(", ", client.Run<string[]>("Combat.Answers"))}; none for the kill credited to player 99");
+        client.Run("Combat.Clear");
         client.Run("Combat.Request", boar[0], boar[1]);
         PeerHost.Tick(10);
         Console.WriteLine($"job 22 requested hits: {string.Join(", ", client.Run<string[]>("Combat.Answers"))} -> the host's boar {host.Run<float>("Combat.BoarHealth")}");
@@ -102,14 +105,14 @@ internal static class Combat
     private static Character s_boar;
     private static readonly List<string> s_answers = new();
 
-    /// <summary>In a peer: its player's id on its character, kill listeners, a credit gate and a boar it owns.</summary>
+    /// <summary>In a peer: its player's id on its character, kill listeners, a credit gate and a boar it owns. Reports
+    /// come only to the server; credit notices are kept with the answers.</summary>
     private static long[] Ready(long player)
     {
         Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().Set("playerID", player);
-        string role = ZNet.instance.IsServer() ? "the server" : "a client";
-        Kills.Reported += kill => Console.WriteLine($"job 21 kill report on {role}: credit to player "
+        Kills.Reported += kill => Console.WriteLine($"job 21 kill report on the server: kill {kill.KillId:N}, credit to player "
             + string.Join(", ", kill.Contributions.Select(c => $"{c.PlayerId} ({c.Damage})")));
-        Kills.Credited += kill => Console.WriteLine($"job 21 credit notice on {role} (player {player}): kill {kill.KillId:N}; none for a kill credited to player 99 only");
+        Kills.Credited += kill => s_answers.Add($"{kill.KillId:N}");
         Health.AcceptCredit(Mod, request => request.Credit.Marker == "banned" ? "banned marker" : null);
         s_boar = Boar();
         ZDOID id = s_boar.GetComponent<ZNetView>().GetZDO().m_uid;
@@ -129,6 +132,8 @@ internal static class Combat
     }
 
     private static string[] Answers() => s_answers.ToArray();
+
+    private static void Clear() => s_answers.Clear();
 
     private static float BoarHealth() => s_boar.GetHealth();
 }
