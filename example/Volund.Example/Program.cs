@@ -11,6 +11,8 @@ using UnityEngine;
 using Volund.Game;
 
 Application.isBatchMode = args.Contains("--server");
+if (Application.isBatchMode)
+    Application.platform = RuntimePlatform.LinuxServer; // a dedicated server build
 Paths.BepInExRootPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
 Directory.CreateDirectory(Paths.BepInExRootPath);
 
@@ -44,9 +46,12 @@ for (int frame = 1; frame <= 5; frame++)
     Send("Update");
 }
 // Then callers use the jobs, each from its own side (the stand-in world keeps ticking inside).
+Combat.Run();
 ItemJobs.Run(Send);
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
+Volund.Example.Networking.Run();
+Combat.Peers();
 
 // The engine's message call: a private method of the component, found by name.
 void Send(string message) =>
