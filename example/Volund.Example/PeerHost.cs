@@ -56,13 +56,14 @@ public sealed class Peer
             ?? throw new MissingMethodException(type.FullName, method.Substring(dot + 1));
         using (context.EnterContextualReflection())
         {
-            PeerHost.Enter(this);
+            PeerHost.ClearNameCaches();
             try { return target.Invoke(null, args); }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
             }
+            finally { PeerHost.ClearNameCaches(); }
         }
     }
 
@@ -84,8 +85,6 @@ public static class PeerHost
         harmony.Patch(AccessTools.Method(typeof(Harmony).Assembly.GetType("HarmonyLib.HarmonySharedState"), "GetPatchedMethods"),
             postfix: new HarmonyMethod(typeof(PeerHost), nameof(OwnMethods)));
     }
-
-    private static Peer? s_current;
 
     public static IReadOnlyList<Peer> Peers => s_peers;
 
@@ -131,16 +130,16 @@ public static class PeerHost
     }
 
     /// <summary>
-    /// The peers share one Harmony, whose patch builder caches types found by assembly name: on a
-    /// switch of peer the caches are emptied, so names resolve to the entered peer's copies.
+    /// The peers share one Harmony, whose patch builder caches types found by assembly name: the
+    /// caches are emptied on entering and leaving a peer, so names resolve to the running side's copies.
     /// </summary>
-    internal static void Enter(Peer peer)
+    internal static void ClearNameCaches()
     {
-        if (ReferenceEquals(s_current, peer))
-            return;
-        s_current = peer;
         foreach (string cache in new[] { "AssemblyCache", "AssembliesCache", "ResolveReflectionCache" })
-            ((System.Collections.IDictionary)AccessTools.Field(typeof(Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper"), cache).GetValue(null)!).Clear();
+        {
+            var entries = (System.Collections.IDictionary)AccessTools.Field(typeof(Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper"), cache).GetValue(null)!;
+            lock (entries) entries.Clear();
+        }
     }
 
     private static void OwnAssemblies(ref Assembly[] __result) => __result = __result.Where(Own).ToArray();
@@ -148,12 +147,12 @@ public static class PeerHost
     private static void OwnMethods(ref IEnumerable<MethodBase> __result) =>
         __result = __result.Where(m => m.DeclaringType == null || Own(m.DeclaringType.Assembly)).ToList();
 
-    /// <summary>Inside a peer: its own copies, and what it has no copy of.</summary>
+    /// <summary>Inside a peer: its own copies, and what it has no copy of; outside: no peer's copies.</summary>
     private static bool Own(Assembly a)
     {
-        if (AssemblyLoadContext.CurrentContextualReflectionContext is not PeerContext own)
-            return true;
         var context = AssemblyLoadContext.GetLoadContext(a);
+        if (AssemblyLoadContext.CurrentContextualReflectionContext is not PeerContext own)
+            return context is not PeerContext;
         return context == own || (context is not PeerContext && !own.Owns(a.GetName().Name));
     }
 }
