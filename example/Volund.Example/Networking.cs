@@ -75,7 +75,7 @@ internal static class Networking
     internal static string Local() => $"{Peers.Local} (server {Peers.IsServer})";
 
     internal static string Identify(long peer) => Peers.TryIdentify(peer, out PeerIdentity who)
-        ? $"{who.Backend} user {who.PlatformUser}, character {who.ReportedCharacter.User}:{who.ReportedCharacter.Id}"
+        ? $"{who.Backend} user {who.PlatformUser}, player id {who.ReportedPlayerId}, character {who.ReportedCharacter.User}:{who.ReportedCharacter.Id}"
         : "unknown";
 
     internal static long[] PlayerKey()

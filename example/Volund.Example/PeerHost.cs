@@ -207,6 +207,9 @@ internal static class PeerSide
         ZDO zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
         body.GetComponent<ZNetView>().SetZDO(zdo);
         ZNet.instance.LocalPlayerCharacterID = zdo.m_uid;
+        // The player's profile id, kept on the player and its object.
+        body.GetComponent<Player>().SetPlayerID(ZNet.GetUID() + 1);
+        zdo.Set("playerID", ZNet.GetUID() + 1);
     }
 
     internal static void Connect(string hostName, Queue<byte[]> inbox, Queue<byte[]> outbox, bool toServer) =>

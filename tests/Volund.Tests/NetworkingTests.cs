@@ -47,7 +47,7 @@ public class NetworkingTests
     private static long[] PlayerKey() => Peers.KeyOf(Player.m_localPlayer.GetComponent<ZNetView>()) is var k ? new[] { k.User, k.Id } : null;
 
     private static string Identify(long peer) => Peers.TryIdentify(peer, out var who)
-        ? $"{who.Backend} {who.PlatformUser} {who.ReportedCharacter.User}:{who.ReportedCharacter.Id}" : "unknown";
+        ? $"{who.Backend} {who.PlatformUser} {who.ReportedPlayerId} {who.ReportedCharacter.User}:{who.ReportedCharacter.Id}" : "unknown";
 
     private static void Admins(string hostName) => ZNet.SetAdmins(hostName);
     private static bool IsAdmin(long peer) => Peers.IsAdmin(peer);
@@ -91,7 +91,7 @@ public class NetworkingTests
         Assert.Equal(new[] { "joined " + c1.Uid, "joined " + c2.Uid }, server.Run<string[]>("NetworkingTests.Joined"));
         Assert.Equal(new[] { server.Uid }, c1.Run<long[]>("NetworkingTests.Ready"));
         long[] player = c1.Run<long[]>("NetworkingTests.PlayerKey");
-        Assert.Equal($"Steam {c1.HostName} {player[0]}:{player[1]}", server.Run("NetworkingTests.Identify", c1.Uid));
+        Assert.Equal($"Steam {c1.HostName} {c1.Uid + 1} {player[0]}:{player[1]}", server.Run("NetworkingTests.Identify", c1.Uid));
     });
 
     [Fact]
