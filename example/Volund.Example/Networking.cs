@@ -3,7 +3,6 @@
 // owner requests), shown between a dedicated server and two clients of the multi-peer harness.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using Volund.Contracts;
 

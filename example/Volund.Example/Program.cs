@@ -2,6 +2,8 @@
 // creates the plug-in's GameObject with VolundPlugin (the engine runs Awake as the component is
 // added), ticks FixedUpdate and Update for a few frames, then sends OnDestroy.
 // `--server` starts it as a dedicated server (batch mode); without it, it starts as a client.
+// Then the networking jobs run between a server and two clients of the multi-peer harness
+// (PeerHost.cs: each peer with its own plug-in).
 using System;
 using System.IO;
 using System.Linq;
