@@ -121,7 +121,7 @@ public static class PeerHost
                 peer.Run("Volund.Example.PeerSide.Frame");
     }
 
-    /// <summary>Ends every peer (OnDestroy), clients first. The peers share Harmony, so stop them together.</summary>
+    /// <summary>Ends every peer (OnDestroy), clients first, and forgets them.</summary>
     public static void StopAll()
     {
         foreach (Peer peer in Enumerable.Reverse(s_peers).ToList())
