@@ -52,17 +52,22 @@ internal static class Networking
         PeerHost.Tick(2);
         Console.WriteLine("Owner requests: client1 handled " + client1.Run("Networking.Handled"));
         Console.WriteLine("Owner requests: client2 answers " + client2.Run("Networking.Answers"));
+
+        PeerHost.Disconnect(client2);
+        PeerHost.Tick(2);
+        Console.WriteLine($"Peers: client2 disconnected: server saw left {server.Run("Networking.Left")}, ready now {server.Run("Networking.Ready")}");
         PeerHost.StopAll();
     }
 
     // Inside a peer.
-    private static readonly List<string> s_received = new(), s_joined = new(), s_handled = new(), s_answers = new();
+    private static readonly List<string> s_received = new(), s_joined = new(), s_left = new(), s_handled = new(), s_answers = new();
     private static Channel? s_channel;
     private static bool? s_admin;
 
     internal static void Open()
     {
         Peers.Joined += c => s_joined.Add(c.Peer.ToString());
+        Peers.Left += c => s_left.Add(c.Peer.ToString());
         s_channel = Channels.Open(new Source("volund.example", "chat"), 256,
             m => s_received.Add($"\"{Encoding.UTF8.GetString(m.Payload)}\" from {(m.FromServer ? "server" : m.Sender.ToString())}"));
         s_bulkChannel = Channels.Open(new Source("volund.example", "bulk"), 4000, m => s_bulk++,
@@ -71,6 +76,7 @@ internal static class Networking
 
     internal static string Ready() => string.Join(" ", Peers.Ready);
     internal static string Joined() => string.Join(" ", s_joined);
+    internal static string Left() => string.Join(" ", s_left);
     internal static string Local() => $"{Peers.Local} (server {Peers.IsServer})";
 
     internal static string Identify(long peer) => Peers.TryIdentify(peer, out PeerIdentity who)

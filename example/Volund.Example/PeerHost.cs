@@ -121,6 +121,9 @@ public static class PeerHost
                 peer.Run("Volund.Example.PeerSide.Frame");
     }
 
+    /// <summary>Closes a client's connection to the server (both ends drop it on their next tick); the peer keeps running.</summary>
+    public static void Disconnect(Peer client) => client.Run("Volund.Example.PeerSide.Disconnect");
+
     /// <summary>Ends every peer (OnDestroy), clients first, and forgets them.</summary>
     public static void StopAll()
     {
@@ -214,6 +217,8 @@ internal static class PeerSide
 
     internal static void Connect(string hostName, Queue<byte[]> inbox, Queue<byte[]> outbox, bool toServer) =>
         ZNet.instance.Connect(new ZSteamSocket(hostName, inbox, outbox), toServer);
+
+    internal static void Disconnect() => ZNet.instance.GetServerPeer().m_socket.Close();
 
     internal static void Frame()
     {

@@ -36,6 +36,7 @@ public class NetworkingTests
     private static void Open()
     {
         Peers.Joined += c => s_joined.Add("joined " + c.Peer);
+        Peers.Left += c => s_joined.Add("left " + c.Peer);
         s_channel = Channels.Open(new Source("tests", "channel"), 64, m => s_seen.Add(Encoding.UTF8.GetString(m.Payload) + (m.FromServer ? " from server" : "")));
     }
 
@@ -85,13 +86,18 @@ public class NetworkingTests
     });
 
     [Fact]
-    public void ClientsJoinTheServerAndItIdentifiesEachBySocketAndCharacter() => WithPeers((server, c1, c2) =>
+    public void ClientsJoinAndLeaveTheServerAndItIdentifiesEachBySocketPlayerAndCharacter() => WithPeers((server, c1, c2) =>
     {
         Assert.Equal(new SortedSet<long> { c1.Uid, c2.Uid }, server.Run<long[]>("NetworkingTests.Ready"));
         Assert.Equal(new[] { "joined " + c1.Uid, "joined " + c2.Uid }, server.Run<string[]>("NetworkingTests.Joined"));
         Assert.Equal(new[] { server.Uid }, c1.Run<long[]>("NetworkingTests.Ready"));
         long[] player = c1.Run<long[]>("NetworkingTests.PlayerKey");
         Assert.Equal($"Steam {c1.HostName} {c1.Uid + 1} {player[0]}:{player[1]}", server.Run("NetworkingTests.Identify", c1.Uid));
+
+        PeerHost.Disconnect(c2);
+        PeerHost.Tick(2);
+        Assert.Equal("left " + c2.Uid, server.Run<string[]>("NetworkingTests.Joined")[^1]);
+        Assert.Equal(new[] { c1.Uid }, server.Run<long[]>("NetworkingTests.Ready"));
     });
 
     [Fact]
