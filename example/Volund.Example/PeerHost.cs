@@ -56,13 +56,14 @@ public sealed class Peer
             ?? throw new MissingMethodException(type.FullName, method.Substring(dot + 1));
         using (context.EnterContextualReflection())
         {
-            PeerHost.Enter(this);
+            PeerHost.ClearNameCaches();
             try { return target.Invoke(null, args); }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
             }
+            finally { PeerHost.ClearNameCaches(); }
         }
     }
 
@@ -84,8 +85,6 @@ public static class PeerHost
         harmony.Patch(AccessTools.Method(typeof(Harmony).Assembly.GetType("HarmonyLib.HarmonySharedState"), "GetPatchedMethods"),
             postfix: new HarmonyMethod(typeof(PeerHost), nameof(OwnMethods)));
     }
-
-    private static Peer? s_current;
 
     public static IReadOnlyList<Peer> Peers => s_peers;
 
@@ -122,7 +121,10 @@ public static class PeerHost
                 peer.Run("Volund.Example.PeerSide.Frame");
     }
 
-    /// <summary>Ends every peer (OnDestroy), clients first. The peers share Harmony, so stop them together.</summary>
+    /// <summary>Closes a client's connection to the server (both ends drop it on their next tick); the peer keeps running.</summary>
+    public static void Disconnect(Peer client) => client.Run("Volund.Example.PeerSide.Disconnect");
+
+    /// <summary>Ends every peer (OnDestroy), clients first, and forgets them.</summary>
     public static void StopAll()
     {
         foreach (Peer peer in Enumerable.Reverse(s_peers).ToList())
@@ -131,16 +133,16 @@ public static class PeerHost
     }
 
     /// <summary>
-    /// The peers share one Harmony, whose patch builder caches types found by assembly name: on a
-    /// switch of peer the caches are emptied, so names resolve to the entered peer's copies.
+    /// The peers share one Harmony, whose patch builder caches types found by assembly name: the
+    /// caches are emptied on entering and leaving a peer, so names resolve to the running side's copies.
     /// </summary>
-    internal static void Enter(Peer peer)
+    internal static void ClearNameCaches()
     {
-        if (ReferenceEquals(s_current, peer))
-            return;
-        s_current = peer;
         foreach (string cache in new[] { "AssemblyCache", "AssembliesCache", "ResolveReflectionCache" })
-            ((System.Collections.IDictionary)AccessTools.Field(typeof(Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper"), cache).GetValue(null)!).Clear();
+        {
+            var entries = (System.Collections.IDictionary)AccessTools.Field(typeof(Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper"), cache).GetValue(null)!;
+            lock (entries) entries.Clear();
+        }
     }
 
     private static void OwnAssemblies(ref Assembly[] __result) => __result = __result.Where(Own).ToArray();
@@ -148,12 +150,12 @@ public static class PeerHost
     private static void OwnMethods(ref IEnumerable<MethodBase> __result) =>
         __result = __result.Where(m => m.DeclaringType == null || Own(m.DeclaringType.Assembly)).ToList();
 
-    /// <summary>Inside a peer: its own copies, and what it has no copy of.</summary>
+    /// <summary>Inside a peer: its own copies, and what it has no copy of; outside: no peer's copies.</summary>
     private static bool Own(Assembly a)
     {
-        if (AssemblyLoadContext.CurrentContextualReflectionContext is not PeerContext own)
-            return true;
         var context = AssemblyLoadContext.GetLoadContext(a);
+        if (AssemblyLoadContext.CurrentContextualReflectionContext is not PeerContext own)
+            return context is not PeerContext;
         return context == own || (context is not PeerContext && !own.Owns(a.GetName().Name));
     }
 }
@@ -208,10 +210,15 @@ internal static class PeerSide
         ZDO zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
         body.GetComponent<ZNetView>().SetZDO(zdo);
         ZNet.instance.LocalPlayerCharacterID = zdo.m_uid;
+        // The player's profile id, kept on the player and its object.
+        body.GetComponent<Player>().SetPlayerID(ZNet.GetUID() + 1);
+        zdo.Set("playerID", ZNet.GetUID() + 1);
     }
 
     internal static void Connect(string hostName, Queue<byte[]> inbox, Queue<byte[]> outbox, bool toServer) =>
         ZNet.instance.Connect(new ZSteamSocket(hostName, inbox, outbox), toServer);
+
+    internal static void Disconnect() => ZNet.instance.GetServerPeer().m_socket.Close();
 
     internal static void Frame()
     {
