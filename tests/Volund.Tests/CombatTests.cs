@@ -19,20 +19,6 @@ public class CombatTests : IDisposable
     private static readonly Source Mod = new("tests.combat", "rules");
     private readonly VolundPlugin _plugin;
 
-    /// <summary>
-    /// The harness shows a peer only its own assemblies, but outside the peers it shows every
-    /// peer's copies too, so a plug-in started here after a multi-peer test would bind a peer's
-    /// stand-ins. Here: only this context's assemblies.
-    /// </summary>
-    static CombatTests() => new HarmonyLib.Harmony("tests.combat.own-assemblies").Patch(
-        typeof(AppDomain).GetMethod(nameof(AppDomain.GetAssemblies))!, postfix: new HarmonyLib.HarmonyMethod(typeof(CombatTests), nameof(OutsidePeers)));
-
-    private static void OutsidePeers(ref Assembly[] __result)
-    {
-        if (System.Runtime.Loader.AssemblyLoadContext.CurrentContextualReflectionContext is not PeerContext)
-            __result = __result.Where(a => System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(a) is not PeerContext).ToArray();
-    }
-
     /// <summary>The plug-in started as a client host, in a world with its network.</summary>
     public CombatTests()
     {
