@@ -50,6 +50,7 @@ for (int frame = 1; frame <= 5; frame++)
 // Then callers use the jobs, each from its own side (the stand-in world keeps ticking inside).
 Combat.Run();
 ItemJobs.Run(Send);
+StatusJobs.Run(Send);
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
 Volund.Example.Networking.Run();
