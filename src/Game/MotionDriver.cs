@@ -1251,8 +1251,10 @@ namespace Volund.Game
             // Valheim's own step (its ZDO write happens after FixedUpdate returns).
             s_bodyDrove = false;
             s_bodyDrifted = false;
-            // From here the game's persistent body modes are treated as its own again, so a later
-            // teardown will not restore gravity from this lease's earlier capture.
+            // From here the game's persistent body modes are its own again: the gravity an earlier
+            // drive switched is given back now, so a later teardown has nothing to restore.
+            if (s_gravityChanged && s_useGravity.Get(s_playerBody) == s_gravityWritten)
+                s_useGravity.Set(s_playerBody, s_gravityBefore);
             s_gravityChanged = false; // body modes are ours until the next arbitration
             // The command's velocity is handed to the game's ground force once, below.
             s_drift = c.Velocity;

@@ -220,9 +220,10 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            foreach (Transform child in transform.m_Children.ToArray()) child.gameObject.DestroyNow();
+            Transform t = transform;
+            foreach (Transform child in t.m_Children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in Enumerable.Reverse(m_Components.ToArray())) c.DestroyNow();
-            transform.SetParent(null, false);
+            t.SetParent(null, false);
             s_all.Remove(this);
             base.DestroyNow();
         }

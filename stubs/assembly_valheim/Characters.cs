@@ -392,7 +392,7 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_lastUsedItem;
     public GameObject m_lastUseTarget;
 
-    /// <summary>Starts a swing from a clone of the attack; the clone is what the swing reads.</summary>
+    /// <summary>Starts a swing of the right-hand weapon from a clone of the attack; the clone is what the swing reads.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -400,7 +400,7 @@ public partial class Humanoid : Character
         if (InAttack() || IsDead() || m_unarmedAttack == null)
             return false;
         Attack attack = m_unarmedAttack.Clone();
-        if (!attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, null, m_previousAttack, Time.time - m_lastAttackTime, 0f))
+        if (!attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, m_rightItem, m_previousAttack, Time.time - m_lastAttackTime, 0f))
             return false;
         m_currentAttack = attack;
         m_previousAttack = attack;
@@ -486,6 +486,13 @@ public partial class Player : Humanoid
     }
 
     private void OnDisable() => s_players.Remove(this);
+
+    /// <summary>The player's part of a frame: the crouch pose and the visual's ground tilt.</summary>
+    private void Update()
+    {
+        UpdateCrouch(Time.deltaTime);
+        UpdateGroundTilt(Time.deltaTime);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
