@@ -52,6 +52,14 @@ static class PlayerJobs
         lease.Dispose();
         Frames(p, Vector3.zero, 20);
 
+        // A footprint for a wall move: aimed from the eye at a cliff face it fits the face; aimed at open air it is refused.
+        GameObject wall = Place("Cliff", p.transform.position + new Vector3(2.5f, 1.5f, 0f), new Vector3(1f, 3f, 4f));
+        wall.AddComponent<Heightmap>();
+        FixedSurface.Footprint print = FixedSurface.Aim(p, p.GetEyePoint() + Vector3.right * 2f, 3f, 0.05f, 0.9f, out Volund.Contracts.SurfaceRefusal onWall);
+        FixedSurface.Footprint none = FixedSurface.Aim(p, p.GetEyePoint() + Vector3.back * 2f, 3f, 0.05f, 0.9f, out Volund.Contracts.SurfaceRefusal offWall);
+        Console.WriteLine($"Player: footprint aimed at a cliff -> {onWall}, face normal {print?.Up} at {print?.AimPoint}; aimed at open air -> {(none == null ? "refused" : "found")} {offWall}");
+        UnityEngine.Object.Destroy(wall);
+
         // 24. Wind: a steady wind along x drifts the idle player; registered during an outage it stays off.
         WindSource wind = Wind.Register(mod, (pl, at) => new Vector3(4f, 0f, 0f), new WindResponse(0.2f, 1f, 0.2f, 0.5f));
         Vector3 from = p.transform.position;
