@@ -64,7 +64,11 @@ static class PlayerJobs
         WindSource wind = Wind.Register(mod, (pl, at) => new Vector3(4f, 0f, 0f), new WindResponse(0.2f, 1f, 0.2f, 0.5f));
         Vector3 from = p.transform.position;
         Frames(p, Vector3.zero, 20);
-        Console.WriteLine($"Player: wind source active {wind.IsActive}, drift {wind.CurrentDrift}, moved the idle player {p.transform.position - from}");
+        Vector3 drift = wind.CurrentDrift, blown = p.transform.position - from;
+        WindScale calm = Wind.ScaleFor(rival, p, mod, 0.25f);
+        Frames(p, Vector3.zero, 20);
+        Console.WriteLine($"Player: wind source active {wind.IsActive}, drift {drift}, moved the idle player {blown}; scaled by 0.25 the drift eased to {wind.CurrentDrift}");
+        calm.Dispose();
         wind.Dispose();
         Console.WriteLine($"Player: wind registered while the service is down -> active {Down(p, "wind", () => Wind.Register(rival, (pl, at) => Vector3.one, default).IsActive)}");
         Frames(p, Vector3.zero, 20);

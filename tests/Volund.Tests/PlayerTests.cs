@@ -132,11 +132,15 @@ public class PlayerTests : IDisposable
     }
 
     [Fact]
-    public void WindDriftsTheIdlePlayerAndStaysOffWhileItsServiceIsDown()
+    public void WindDriftsTheIdlePlayerAsScaledAndStaysOffWhileItsServiceIsDown()
     {
         WindSource wind = Wind.Register(Mod, (pl, at) => new Vector3(4f, 0f, 0f), new WindResponse(0.2f, 1f, 0.2f, 0.5f));
         Frames(Vector3.zero, 20);
-        Assert.True(wind.CurrentDrift.x > 0.5f && _p.transform.position.x - Origin.x > 0.1f);
+        float drift = wind.CurrentDrift.x;
+        Assert.True(drift > 0.5f && _p.transform.position.x - Origin.x > 0.1f);
+        using (Wind.ScaleFor(Rival, _p, Mod, 0.25f))
+            Frames(Vector3.zero, 20);
+        Assert.InRange(wind.CurrentDrift.x, 0f, drift * 0.5f);
         wind.Dispose();
         Assert.False(Down("wind", () => Wind.Register(Rival, (pl, at) => Vector3.one, default).IsActive));
     }
