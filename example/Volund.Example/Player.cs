@@ -46,9 +46,14 @@ static class PlayerJobs
             moved[phase] = p.transform.position - start;
         }
         var second = PlayerMotion.Start(p, rival, (ref Volund.Contracts.Frame f) => Volund.Contracts.Command.Walk(Vec.Zero), e => { });
+        bool measured = lease.TryMeasure(out MotionFrame measure);
         Frames(p, Vector3.zero, 2);
+        MotionGate gate = PlayerMotion.AddGate(rival, p, pl => "the rival mod is busy with this player");
+        bool gated = PlayerMotion.TryStart(p, mod, (in MotionFrame f) => MotionCommand.Finish(), e => { }, out _);
+        string vetoed = PlayerMotion.LastRefusal;
+        gate.Dispose();
         Console.WriteLine($"Player: motion lease {(started ? "held" : "refused")} by {holder}: Drive moved the player {moved[0]}, Walk with drift {moved[1]}, Hold {moved[2]}; {touching} ground contact(s) in its frames; Finish ended it: {ended}");
-        Console.WriteLine($"Player: a lower-ranked second lease while it was held -> {second.State} {second.Reason}");
+        Console.WriteLine($"Player: while held, measured {measured} (on ground {measure.OnGround}, ground velocity {(PlayerMotion.TryGroundVelocity(p, out Vector3 ground) ? ground.ToString() : "unknown")}); a lower-ranked second lease -> {second.State} {second.Reason}; a start behind a gate -> {(gated ? "held" : "refused")} ({vetoed})");
         lease.Dispose();
         Frames(p, Vector3.zero, 20);
 
