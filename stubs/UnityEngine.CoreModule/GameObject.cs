@@ -220,10 +220,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            Transform t = transform;
-            foreach (Transform child in t.m_Children.ToArray()) child.gameObject.DestroyNow();
+            foreach (Transform child in transform.m_Children.ToArray()) child.gameObject.DestroyNow();
+            transform.SetParent(null, false);
             foreach (Component c in Enumerable.Reverse(m_Components.ToArray())) c.DestroyNow();
-            t.SetParent(null, false);
             s_all.Remove(this);
             base.DestroyNow();
         }
