@@ -224,6 +224,7 @@ public class PlayerTests : IDisposable
         _p.m_visual = new GameObject("Visual");
         _p.m_visual.transform.SetParent(_p.transform, false);
         var camera = new GameObject("Camera", typeof(GameCamera)).GetComponent<GameCamera>();
+        _scene.Add(camera.gameObject);
         using TraversalFrame frame = TraversalFrame.Open(_p, lease, input: false);
         frame.Place(new Vec(Origin.x, 0f, Origin.z), Vec.UnitX, -Vec.UnitY, ZNet.instance.GetTimeSeconds() + 5);
         Frames(Vector3.zero, 1);
