@@ -18,7 +18,7 @@ static class PlayerJobs
     {
         s_send = send;
         Player p = Player.m_localPlayer;
-        p.GetComponent<CapsuleCollider>().center = Vector3.up;
+        p.GetComponent<CapsuleCollider>().center = Vector3.up; // the player prefab: feet at the origin, 2 m tall, with its network object
         ZNetView view = p.GetComponent<ZNetView>();
         if (!view.IsValid()) view.SetZDO(ZDOMan.instance.CreateNewZDO(p.transform.position, "Player".GetStableHashCode()));
         Place("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
