@@ -48,6 +48,7 @@ for (int frame = 1; frame <= 5; frame++)
     Send("Update");
 }
 // Then callers use the jobs, each from its own side (the stand-in world keeps ticking inside).
+if (!Application.isBatchMode) PlayerJobs.Run(Send);
 Combat.Run();
 ItemJobs.Run(Send);
 StatusJobs.Run(Send);
