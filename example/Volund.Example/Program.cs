@@ -27,6 +27,7 @@ new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typ
 if (!Application.isBatchMode)
     new GameObject("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(Player))
         .GetComponent<Player>().SetLocalPlayer();
+Bodies.Run(Send);
 for (int frame = 1; frame <= 5; frame++)
 {
     Time.frameCount = frame;

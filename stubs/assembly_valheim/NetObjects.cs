@@ -792,7 +792,7 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-public class ZSyncTransform : MonoBehaviour
+public partial class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncBodyVelocity;
     private bool m_wasOwner;
