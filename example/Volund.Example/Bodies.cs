@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Volund;
+using Volund.Contracts;
 using Volund.Game;
 using Vec = System.Numerics.Vector3;
 
@@ -14,7 +15,7 @@ static class Bodies
     public static void Run(Action<string> send)
     {
         var mod = new Source("example.mod", "bodies");
-        var wolf = Spawn("Wolf", new Vector3(0f, 0f, 5f), typeof(CapsuleCollider), typeof(MonsterAI), typeof(Character)).GetComponent<Character>();
+        var wolf = Spawn("Wolf", new Vector3(0f, 0f, 5f), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(MonsterAI), typeof(Character)).GetComponent<Character>();
         var stone = Spawn("Stone", new Vector3(2f, 0.5f, 0f), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(ItemDrop)).GetComponent<ItemDrop>();
         Step(send, wolf, stone);
 
@@ -34,6 +35,51 @@ static class Bodies
         creature?.Dispose();
         item?.Dispose();
         Step(send, wolf, stone);
+        if (Application.isBatchMode) Console.WriteLine("Holds: a dedicated server loads no bodies; holds run where a client or host owns the body");
+        else Holds(send, wolf, stone);
+    }
+
+    /// <summary>Paid holds on the creature, asked by the host's own player: one paid and ended, one on a held body, one unpaid.</summary>
+    private static void Holds(Action<string> send, Character wolf, ItemDrop stone)
+    {
+        var scope = BodyHolds.Register(new Source("example.mod", "holds"), new Pull { PauseLocomotion = true });
+        ObjectKey target = Peers.KeyOf(wolf);
+        int charged = 0;
+        void Ask(string name, Func<bool> pay) => scope.Request(target, new byte[] { 1 }, 1.0, pay, o => Console.WriteLine($"Holds: {name} refunded"),
+            o => Console.WriteLine($"Holds: {name} hold {o.Kind}{(o.Reason is { Length: > 0 } r ? " (" + r + ")" : "")}"));
+        Frames(send, 2, wolf, stone); // the peer network takes its role
+        Ask("paid", () => ++charged > 0);
+        Frames(send, 15, wolf, stone);
+        var notes = new System.Collections.Generic.List<HoldObservation>();
+        Console.WriteLine($"Holds: paid {charged} time(s); notes on the body: {scope.Read(target, notes)}; creature velocity {wolf.GetVelocity()}");
+        Ask("second", () => ++charged > 0);
+        Frames(send, 60, wolf, stone);
+        Ask("unpaid", () => false);
+        Frames(send, 15, wolf, stone);
+        notes.Clear();
+        Console.WriteLine($"Holds: paid {charged} time(s) in all; notes on the body after the end: {scope.Read(target, notes)}");
+        scope.Dispose();
+    }
+
+    /// <summary>Frames of 20 ms with their physics steps; the world clock follows.</summary>
+    private static void Frames(Action<string> send, int count, params Component[] bodies)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            System.Threading.Thread.Sleep(20);
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 0.02);
+            Step(send, bodies);
+            send("Update");
+        }
+    }
+
+    /// <summary>A mod's hold rules: admits payload 1, pulls the held body along +z.</summary>
+    private sealed class Pull : BodyHoldRules
+    {
+        public override string ServerAdmit(HoldRequest request) => request.Payload[0] == 1 ? null : "Unknown payload";
+        public override HoldPrepare OwnerPrepare(HoldRequest request, object body) => HoldPrepare.Ready();
+        public override bool OwnerRestore(HoldSnapshot snapshot, object body) => true;
+        public override Vec Step(Volund.Bodies.BodyFrame frame, float dt, System.Collections.Generic.IReadOnlyList<HoldSnapshot> holds) => new(0f, 0f, 2f);
     }
 
     /// <summary>A networked object this machine owns, with a rigid body.</summary>

@@ -23,6 +23,7 @@ public class BodyTests : IDisposable
     {
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             Assembly.LoadFrom(file);
+        Application.isBatchMode = false; // a host: server and player in one
         Paths.BepInExRootPath = Directory.CreateTempSubdirectory("volund").FullName;
         Volund.Control.Callbacks.Guard.Reopen();
         ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
@@ -54,10 +55,75 @@ public class BodyTests : IDisposable
         Send("FixedUpdate");
     }
 
+    /// <summary>Frames of 20 ms (physics step, then the frame update; the world clock follows), until done or 3 s.</summary>
+    private void Frames(Component body, Func<bool> done, double worldSeconds = 0.02)
+    {
+        for (int i = 0; i < 150 && !done(); i++)
+        {
+            System.Threading.Thread.Sleep(20);
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + worldSeconds);
+            Step(body);
+            Send("Update");
+        }
+    }
+
+    private static Character Creature() => Spawn<Character>(typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(MonsterAI));
+
+    /// <summary>A mod's hold rules: admits payload 1, and the held body moves along +x.</summary>
+    private sealed class Pull : BodyHoldRules
+    {
+        public override string ServerAdmit(HoldRequest request) => request.Payload[0] == 1 ? null : "Unknown payload";
+        public override HoldPrepare OwnerPrepare(HoldRequest request, object body) => HoldPrepare.Ready();
+        public override bool OwnerRestore(HoldSnapshot snapshot, object body) => true;
+        public override Vec Step(Bodies.BodyFrame frame, float dt, System.Collections.Generic.IReadOnlyList<HoldSnapshot> holds) => new(2f, 0f, 0f);
+    }
+
+    [Fact]
+    public void AHoldIsAdmittedPaidOnceNotedOnTheBodyAndEndedAtItsDeadline()
+    {
+        var wolf = Creature();
+        Frames(wolf, () => Peers.Local != 0);
+        using var scope = BodyHolds.Register(Mod, new Pull());
+        var target = Peers.KeyOf(wolf);
+        int charged = 0;
+        var outcomes = new System.Collections.Generic.List<HoldOutcomeKind>();
+        scope.Request(target, new byte[] { 1 }, 1.0, () => ++charged > 0, _ => charged--, o => outcomes.Add(o.Kind));
+        Frames(wolf, () => outcomes.Count > 0);
+
+        Assert.Equal(new[] { HoldOutcomeKind.Committed }, outcomes);
+        Assert.Equal(new Vector3(2f, 0f, 0f), wolf.GetVelocity());
+        var notes = new System.Collections.Generic.List<HoldObservation>();
+        Assert.Equal(1, scope.Read(target, notes));
+
+        Frames(wolf, () => outcomes.Count > 1, worldSeconds: 0.5);
+        Assert.Equal(new[] { HoldOutcomeKind.Committed, HoldOutcomeKind.Ended }, outcomes);
+        Assert.Equal(1, charged);
+        Assert.Equal(0, scope.Read(target, notes));
+    }
+
+    [Fact]
+    public void AnUnpaidHoldAndAHoldOnAHeldBodyAbortUnpaid()
+    {
+        var wolf = Creature();
+        Frames(wolf, () => Peers.Local != 0);
+        using var scope = BodyHolds.Register(Mod, new Pull());
+        var target = Peers.KeyOf(wolf);
+        var reasons = new System.Collections.Generic.List<string>();
+        scope.Request(target, new byte[] { 1 }, 1.0, () => false, _ => reasons.Add("refund"), o => reasons.Add(o.Kind + ": " + o.Reason));
+        Frames(wolf, () => reasons.Count > 0);
+        bool held = false;
+        scope.Request(target, new byte[] { 1 }, 5.0, () => true, _ => { }, o => held = o.Kind == HoldOutcomeKind.Committed);
+        Frames(wolf, () => held);
+        scope.Request(target, new byte[] { 1 }, 1.0, () => true, _ => reasons.Add("refund"), o => reasons.Add(o.Kind + ": " + o.Reason));
+        Frames(wolf, () => reasons.Count > 1);
+
+        Assert.Equal(new[] { "Aborted: Payment declined or reservation expired", "Aborted: Invalid request, occupied body or capacity reached" }, reasons);
+    }
+
     [Fact]
     public void AClaimedCreatureMovesAsItsStepCommandsAndItsAiStops()
     {
-        var wolf = Spawn<Character>(typeof(CapsuleCollider), typeof(MonsterAI));
+        var wolf = Creature();
         var prey = Spawn<Character>(typeof(CapsuleCollider));
         prey.transform.position = new Vector3(10f, 0f, 0f);
         Step(wolf); // a creature lives a step before a mod claims it
@@ -93,7 +159,7 @@ public class BodyTests : IDisposable
     [Fact]
     public void BodyRecordsAreKeptOnTheBodysObjectDataUpTo4096Bytes()
     {
-        var wolf = Spawn<Character>(typeof(CapsuleCollider), typeof(MonsterAI));
+        var wolf = Creature();
         Step(wolf);
         Assert.True(BodyWorld.WriteRecord(wolf, "tag", new byte[] { 1, 2 }));
         Assert.False(BodyWorld.WriteRecord(wolf, "tag", new byte[4097]));
