@@ -2,6 +2,8 @@
 // creates the plug-in's GameObject with VolundPlugin (the engine runs Awake as the component is
 // added), ticks FixedUpdate and Update for a few frames, then sends OnDestroy.
 // `--server` starts it as a dedicated server (batch mode); without it, it starts as a client.
+// Then the networking jobs run between a server and two clients of the multi-peer harness
+// (PeerHost.cs: each peer with its own plug-in).
 using System;
 using System.IO;
 using System.Linq;
@@ -11,6 +13,8 @@ using UnityEngine;
 using Volund.Game;
 
 Application.isBatchMode = args.Contains("--server");
+if (Application.isBatchMode)
+    Application.platform = RuntimePlatform.LinuxServer; // a dedicated server build
 Paths.BepInExRootPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
 Directory.CreateDirectory(Paths.BepInExRootPath);
 
@@ -38,6 +42,7 @@ for (int frame = 1; frame <= 5; frame++)
 }
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
+Volund.Example.Networking.Run();
 
 // The engine's message call: a private method of the component, found by name.
 void Send(string message) =>
