@@ -79,29 +79,6 @@ public class BodyTests : IDisposable
     }
 
     [Fact]
-    public void AHoldIsAdmittedPaidOnceNotedOnTheBodyAndEndedAtItsDeadline()
-    {
-        var wolf = Creature();
-        Frames(wolf, () => Peers.Local != 0);
-        using var scope = BodyHolds.Register(Mod, new Pull());
-        var target = Peers.KeyOf(wolf);
-        int charged = 0;
-        var outcomes = new System.Collections.Generic.List<HoldOutcomeKind>();
-        scope.Request(target, new byte[] { 1 }, 1.0, () => ++charged > 0, _ => charged--, o => outcomes.Add(o.Kind));
-        Frames(wolf, () => outcomes.Count > 0);
-
-        Assert.Equal(new[] { HoldOutcomeKind.Committed }, outcomes);
-        Assert.Equal(new Vector3(2f, 0f, 0f), wolf.GetVelocity());
-        var notes = new System.Collections.Generic.List<HoldObservation>();
-        Assert.Equal(1, scope.Read(target, notes));
-
-        Frames(wolf, () => outcomes.Count > 1, worldSeconds: 0.5);
-        Assert.Equal(new[] { HoldOutcomeKind.Committed, HoldOutcomeKind.Ended }, outcomes);
-        Assert.Equal(1, charged);
-        Assert.Equal(0, scope.Read(target, notes));
-    }
-
-    [Fact]
     public void AnUnpaidHoldAndAHoldOnAHeldBodyAbortUnpaid()
     {
         var wolf = Creature();
@@ -118,6 +95,60 @@ public class BodyTests : IDisposable
         Frames(wolf, () => reasons.Count > 1);
 
         Assert.Equal(new[] { "Aborted: Payment declined or reservation expired", "Aborted: Invalid request, occupied body or capacity reached" }, reasons);
+    }
+
+    // Inside a peer of the multi-peer harness: a client's creature, its hold scope and what it heard.
+    private static Character s_wolf;
+    private static BodyHoldScope s_scope;
+    private static int s_charged;
+    private static readonly System.Collections.Generic.List<string> s_outcomes = new();
+
+    private static void Register() => s_scope = BodyHolds.Register(Mod, new Pull());
+    private static void Hatch() => s_wolf = Creature();
+    private static void Ask()
+    {
+        Drive();
+        s_scope.Request(Peers.KeyOf(s_wolf), new byte[] { 1 }, 1.0, () => ++s_charged > 0, _ => s_charged--, o => s_outcomes.Add(o.Kind == HoldOutcomeKind.Aborted ? "Aborted " + o.Reason : o.Kind.ToString()));
+    }
+    private static void Drive()
+    {
+        foreach (var part in s_wolf.GetComponents<MonoBehaviour>())
+            for (Type t = part.GetType(); t != typeof(MonoBehaviour); t = t.BaseType!)
+                if (t.GetMethod("FixedUpdate", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is { } m)
+                { m.Invoke(part, null); break; }
+    }
+    private static void Clock(double seconds) => ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+    private static string Heard() => $"{string.Join(",", s_outcomes)} paid {s_charged} notes {s_scope.Read(Peers.KeyOf(s_wolf), new())} velocity {s_wolf.GetVelocity()}";
+
+    [Fact]
+    public void AClientsHoldIsAdmittedByTheServerPaidOnceNotedAndEnded()
+    {
+        Volund.Example.PeerHost.Root = Directory.CreateTempSubdirectory("volund-peers").FullName;
+        var server = Volund.Example.PeerHost.Start(server: true);
+        var client = Volund.Example.PeerHost.Start(server: false);
+        try
+        {
+            Volund.Example.PeerHost.Tick(3);
+            server.Run("BodyTests.Register");
+            client.Run("BodyTests.Register");
+            client.Run("BodyTests.Hatch");
+            Volund.Example.PeerHost.Tick(3); // the server learns of the client's creature
+            client.Run("BodyTests.Ask");
+            string Frames(double seconds, string until)
+            {
+                for (int i = 0; i < 150 && !client.Run<string>("BodyTests.Heard").StartsWith(until); i++)
+                {
+                    System.Threading.Thread.Sleep(20);
+                    server.Run("BodyTests.Clock", seconds);
+                    client.Run("BodyTests.Drive");
+                    Volund.Example.PeerHost.Tick(1);
+                }
+                return client.Run<string>("BodyTests.Heard");
+            }
+            Assert.Equal("Committed paid 1 notes 1 velocity (2.00, 0.00, 0.00)", Frames(0.02, "Committed"));
+            Assert.StartsWith("Committed,Ended paid 1 notes 0 ", Frames(0.5, "Committed,Ended"));
+        }
+        finally { Volund.Example.PeerHost.StopAll(); }
     }
 
     [Fact]
