@@ -44,27 +44,29 @@ static class Bodies
     {
         var scope = BodyHolds.Register(new Source("example.mod", "holds"), new Pull { PauseLocomotion = true });
         ObjectKey target = Peers.KeyOf(wolf);
-        int charged = 0;
+        int charged = 0, heard = 0;
         void Ask(string name, Func<bool> pay) => scope.Request(target, new byte[] { 1 }, 1.0, pay, o => Console.WriteLine($"Holds: {name} refunded"),
-            o => Console.WriteLine($"Holds: {name} hold {o.Kind}{(o.Reason is { Length: > 0 } r ? " (" + r + ")" : "")}"));
-        Frames(send, 2, wolf, stone); // the peer network takes its role
+            o => heard += Say($"Holds: {name} hold {o.Kind}{(o.Reason is { Length: > 0 } r ? " (" + r + ")" : "")}"));
+        Frames(send, () => Peers.Local != 0, wolf, stone); // the peer network takes its role
         Ask("paid", () => ++charged > 0);
-        Frames(send, 15, wolf, stone);
+        Frames(send, () => heard == 1, wolf, stone);
         var notes = new System.Collections.Generic.List<HoldObservation>();
         Console.WriteLine($"Holds: paid {charged} time(s); notes on the body: {scope.Read(target, notes)}; creature velocity {wolf.GetVelocity()}");
         Ask("second", () => ++charged > 0);
-        Frames(send, 60, wolf, stone);
+        Frames(send, () => heard == 3, wolf, stone);
         Ask("unpaid", () => false);
-        Frames(send, 15, wolf, stone);
+        Frames(send, () => heard == 4, wolf, stone);
         notes.Clear();
         Console.WriteLine($"Holds: paid {charged} time(s) in all; notes on the body after the end: {scope.Read(target, notes)}");
         scope.Dispose();
     }
 
-    /// <summary>Frames of 20 ms with their physics steps; the world clock follows.</summary>
-    private static void Frames(Action<string> send, int count, params Component[] bodies)
+    private static int Say(string line) { Console.WriteLine(line); return 1; }
+
+    /// <summary>Frames of 20 ms with their physics steps, until done or 3 s; the world clock follows.</summary>
+    private static void Frames(Action<string> send, Func<bool> done, params Component[] bodies)
     {
-        for (int i = 0; i < count; i++)
+        for (int i = 0; i < 150 && !done(); i++)
         {
             System.Threading.Thread.Sleep(20);
             ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 0.02);
