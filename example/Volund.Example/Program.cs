@@ -49,10 +49,12 @@ for (int frame = 1; frame <= 5; frame++)
 }
 // Then callers use the jobs, each from its own side (the stand-in world keeps ticking inside).
 Combat.Run();
+Volund.Example.WorldJobs.Run(Send);
 ItemJobs.Run(Send);
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
 Volund.Example.Networking.Run();
+Volund.Example.WorldJobs.Peers();
 Combat.Peers();
 
 // The engine's message call: a private method of the component, found by name.
