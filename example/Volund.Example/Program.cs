@@ -51,11 +51,13 @@ for (int frame = 1; frame <= 5; frame++)
 if (!Application.isBatchMode) PlayerJobs.Run(Send);
 Combat.Run();
 Bodies.Run(Send);
+Volund.Example.WorldJobs.Run(Send);
 ItemJobs.Run(Send);
 StatusJobs.Run(Send);
 Send("OnDestroy");
 Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
 Volund.Example.Networking.Run();
+Volund.Example.WorldJobs.Peers();
 Combat.Peers();
 
 // The engine's message call: a private method of the component, found by name.
