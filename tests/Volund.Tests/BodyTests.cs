@@ -21,13 +21,8 @@ public class BodyTests : IDisposable
     /// <summary>The plug-in started as the loader does, and a world entered as a client.</summary>
     public BodyTests()
     {
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
-            Assembly.LoadFrom(file);
         Application.isBatchMode = false; // a host: server and player in one
-        Paths.BepInExRootPath = Directory.CreateTempSubdirectory("volund").FullName;
-        Volund.Control.Callbacks.Guard.Reopen();
-        ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
-        _plugin = new GameObject("Volund").AddComponent<VolundPlugin>();
+        _plugin = PluginHost.Start();
         ZNet.SetServer(server: true, dedicated: false, new World("Tests", "seed", 1));
         new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene));
     }

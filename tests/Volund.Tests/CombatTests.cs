@@ -22,12 +22,7 @@ public class CombatTests : IDisposable
     /// <summary>The plug-in started as a client host, in a world with its network.</summary>
     public CombatTests()
     {
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
-            Assembly.LoadFrom(file);
-        Paths.BepInExRootPath = Directory.CreateTempSubdirectory("volund").FullName;
-        Volund.Control.Callbacks.Guard.Reopen();
-        ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
-        _plugin = new GameObject("Volund").AddComponent<VolundPlugin>();
+        _plugin = PluginHost.Start();
         ZNet.SetServer(server: true, dedicated: false, new World("Combat", "seed", 1));
         new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typeof(ZoneSystem));
     }

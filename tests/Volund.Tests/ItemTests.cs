@@ -20,13 +20,8 @@ public class ItemTests
     /// <summary>The plug-in started as a client and the host in a world with a local player it owns.</summary>
     private static VolundPlugin Start(out Player player)
     {
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
-            Assembly.LoadFrom(file);
-        Paths.BepInExRootPath = Directory.CreateTempSubdirectory("volund").FullName;
         Application.isBatchMode = false;
-        Volund.Control.Callbacks.Guard.Reopen();
-        ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
-        var plugin = new GameObject("Volund").AddComponent<VolundPlugin>();
+        var plugin = PluginHost.Start();
         ZNet.SetServer(server: true, dedicated: false, new World("Items", "seed", 1));
         new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene));
         player = Owned<Player>("Player", ZNet.GetUID());

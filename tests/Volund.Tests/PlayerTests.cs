@@ -26,12 +26,7 @@ public class PlayerTests : IDisposable
     /// <summary>The plug-in started as the loader does (with the test-outage flag), a client world and its local player.</summary>
     public PlayerTests()
     {
-        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
-            Assembly.LoadFrom(file);
-        Paths.BepInExRootPath = Directory.CreateTempSubdirectory("volund").FullName;
-        Volund.Control.Callbacks.Guard.Reopen();
-        ServiceStates.Reset(ServiceCatalog.All.Select(s => s.Id));
-        _plugin = new GameObject("Volund").AddComponent<VolundPlugin>();
+        _plugin = PluginHost.Start();
         TestOutages.Start(new[] { TestOutages.Argument }, headless: false);
         ZNet.SetServer(server: true, dedicated: false, new World("Tests", "seed", 1));
         new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene));
