@@ -1,9 +1,8 @@
 // Host example: plays the mod loader's and the engine's part for the plug-in, and no more. It
 // creates the plug-in's GameObject with VolundPlugin (the engine runs Awake as the component is
-// added), ticks FixedUpdate and Update for a few frames, then sends OnDestroy.
+// added), enters a world, ticks FixedUpdate and Update for a few frames, prints where the report
+// was written, then sends OnDestroy.
 // `--server` starts it as a dedicated server (batch mode); without it, it starts as a client.
-// Then the networking jobs run between a server and two clients of the multi-peer harness
-// (PeerHost.cs: each peer with its own plug-in).
 using System;
 using System.IO;
 using System.Linq;
@@ -47,18 +46,8 @@ for (int frame = 1; frame <= 5; frame++)
     Time.time += Time.deltaTime;
     Send("Update");
 }
-// Then callers use the jobs, each from its own side (the stand-in world keeps ticking inside).
-if (!Application.isBatchMode) PlayerJobs.Run(Send);
-Combat.Run();
-Bodies.Run(Send);
-Volund.Example.WorldJobs.Run(Send);
-ItemJobs.Run(Send);
-StatusJobs.Run(Send);
+Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, VolundPlugin.ReportFileName));
 Send("OnDestroy");
-Console.WriteLine("Report: " + Path.Combine(Paths.BepInExRootPath, "volund-selfcheck.json"));
-Volund.Example.Networking.Run();
-Volund.Example.WorldJobs.Peers();
-Combat.Peers();
 
 // The engine's message call: a private method of the component, found by name.
 void Send(string message) =>

@@ -118,16 +118,16 @@ public class BodyTests : IDisposable
     [Fact]
     public void AClientsHoldIsAdmittedByTheServerPaidOnceNotedAndEnded()
     {
-        Volund.Example.PeerHost.Root = Directory.CreateTempSubdirectory("volund-peers").FullName;
-        var server = Volund.Example.PeerHost.Start(server: true);
-        var client = Volund.Example.PeerHost.Start(server: false);
+        PeerHost.Root = Directory.CreateTempSubdirectory("volund-peers").FullName;
+        var server = PeerHost.Start(server: true);
+        var client = PeerHost.Start(server: false);
         try
         {
-            Volund.Example.PeerHost.Tick(3);
+            PeerHost.Tick(3);
             server.Run("BodyTests.Register");
             client.Run("BodyTests.Register");
             client.Run("BodyTests.Hatch");
-            Volund.Example.PeerHost.Tick(3); // the server learns of the client's creature
+            PeerHost.Tick(3); // the server learns of the client's creature
             client.Run("BodyTests.Ask");
             string Frames(double seconds, string until)
             {
@@ -136,14 +136,14 @@ public class BodyTests : IDisposable
                     System.Threading.Thread.Sleep(20);
                     server.Run("BodyTests.Clock", seconds);
                     client.Run("BodyTests.Drive");
-                    Volund.Example.PeerHost.Tick(1);
+                    PeerHost.Tick(1);
                 }
                 return client.Run<string>("BodyTests.Heard");
             }
             Assert.Equal("Committed paid 1 notes 1 velocity (2.00, 0.00, 0.00)", Frames(0.02, "Committed"));
             Assert.StartsWith("Committed,Ended paid 1 notes 0 ", Frames(0.5, "Committed,Ended"));
         }
-        finally { Volund.Example.PeerHost.StopAll(); }
+        finally { PeerHost.StopAll(); }
     }
 
     [Fact]

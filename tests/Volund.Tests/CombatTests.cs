@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
-using Volund.Example;
 using Volund.Game;
 using Volund.Registry;
 using Xunit;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Volund.Contracts;
-using Volund.Example;
 using Xunit;
 
 namespace Volund.Tests;

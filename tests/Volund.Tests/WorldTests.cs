@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Volund.Contracts;
-using Volund.Example;
 using Xunit;
 
 namespace Volund.Tests;

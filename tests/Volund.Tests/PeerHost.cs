@@ -1,4 +1,4 @@
-// Multi-peer harness of the host example (also linked into the tests): a server and clients in one
+// Multi-peer harness of the tests: a server and clients in one
 // process, each peer in its own AssemblyLoadContext with its own copy of the plug-in, the stand-ins
 // and this assembly, so each has its own statics (plug-in, ZNet, Time, Paths). Peers are joined by
 // stand-in sockets whose bytes travel through BCL queues shared by the contexts; the code that runs
@@ -16,7 +16,7 @@ using HarmonyLib;
 using UnityEngine;
 using Volund.Game;
 
-namespace Volund.Example;
+namespace Volund.Tests;
 
 /// <summary>One peer: its load context and the names it is known by.</summary>
 public sealed class Peer
@@ -40,7 +40,7 @@ public sealed class Peer
     public string HostName { get; }
 
     /// <summary>The peer's network id (ZNet.GetUID inside the peer).</summary>
-    public long Uid => Run<long>("Volund.Example.PeerSide.Uid");
+    public long Uid => Run<long>("Volund.Tests.PeerSide.Uid");
 
     /// <summary>
     /// Runs a static method of this assembly's copy inside the peer ("Namespace.Class.Method" or
@@ -78,7 +78,7 @@ public static class PeerHost
     static PeerHost()
     {
         // Each peer's self-check looks at "the assemblies the process loaded": show it its own copies.
-        var harmony = new Harmony("volund.example.peer-host");
+        var harmony = new Harmony("volund.tests.peer-host");
         harmony.Patch(AccessTools.Method(typeof(AppDomain), nameof(AppDomain.GetAssemblies)),
             postfix: new HarmonyMethod(typeof(PeerHost), nameof(OwnAssemblies)));
         // ... and its Harmony (shared by the peers) its own patched methods, so unpatching stays in the peer.
@@ -103,12 +103,12 @@ public static class PeerHost
         string name = server ? "server" : "client" + (s_peers.Count(p => !p.IsServer) + 1);
         var peer = new Peer(name, server, "7656119800000" + (1000 + s_peers.Count));
         s_peers.Add(peer);
-        peer.Run("Volund.Example.PeerSide.Start", Path.Combine(Root, name), server, player ?? !server);
+        peer.Run("Volund.Tests.PeerSide.Start", Path.Combine(Root, name), server, player ?? !server);
         if (!server && Server is { } host)
         {
             Queue<byte[]> toServer = new(), toClient = new();
-            host.Run("Volund.Example.PeerSide.Connect", peer.HostName, toServer, toClient, false);
-            peer.Run("Volund.Example.PeerSide.Connect", host.HostName, toClient, toServer, true);
+            host.Run("Volund.Tests.PeerSide.Connect", peer.HostName, toServer, toClient, false);
+            peer.Run("Volund.Tests.PeerSide.Connect", host.HostName, toClient, toServer, true);
         }
         return peer;
     }
@@ -118,17 +118,17 @@ public static class PeerHost
     {
         for (int i = 0; i < frames; i++)
             foreach (Peer peer in s_peers)
-                peer.Run("Volund.Example.PeerSide.Frame");
+                peer.Run("Volund.Tests.PeerSide.Frame");
     }
 
     /// <summary>Closes a client's connection to the server (both ends drop it on their next tick); the peer keeps running.</summary>
-    public static void Disconnect(Peer client) => client.Run("Volund.Example.PeerSide.Disconnect");
+    public static void Disconnect(Peer client) => client.Run("Volund.Tests.PeerSide.Disconnect");
 
     /// <summary>Ends every peer (OnDestroy), clients first, and forgets them.</summary>
     public static void StopAll()
     {
         foreach (Peer peer in Enumerable.Reverse(s_peers).ToList())
-            peer.Run("Volund.Example.PeerSide.Stop");
+            peer.Run("Volund.Tests.PeerSide.Stop");
         s_peers.Clear();
     }
 
