@@ -279,12 +279,12 @@ namespace Volund.Game
                     return _ref;
                 }
 
-                FieldInfo @field = Bind.Resolved<FieldInfo>(_entry);
+                FieldInfo field = Bind.Resolved<FieldInfo>(_entry);
                 Bind.ExpectType(_entry, typeof(TValue), _entry.FieldType, "value");
-                Bind.ExpectOwner(_entry, typeof(TOwner), @field);
+                Bind.ExpectOwner(_entry, typeof(TOwner), field);
                 // FieldRefAccess yields a delegate that returns a reference to the field, so Set
                 // writes through that reference and Ref hands it to the caller.
-                return _ref = AccessTools.FieldRefAccess<TOwner, TValue>(@field);
+                return _ref = AccessTools.FieldRefAccess<TOwner, TValue>(field);
             }
         }
     }
@@ -360,9 +360,9 @@ namespace Volund.Game
                     return _field;
                 }
 
-                FieldInfo @field = Bind.Resolved<FieldInfo>(_entry);
+                FieldInfo field = Bind.Resolved<FieldInfo>(_entry);
                 Bind.ExpectType(_entry, typeof(TValue), _entry.FieldType, "value");
-                return _field = @field;
+                return _field = field;
             }
         }
     }

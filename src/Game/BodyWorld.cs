@@ -1,4 +1,6 @@
 using System;
+using Volund.Contracts.Sync;
+using Volund.Contracts.Primitives;
 using Volund.Registry.Dependencies;
 using UnityEngine;
 

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Volund.Bodies;
 using Volund.Contracts;
-using static Volund.Control.Callbacks;
+using Volund.Control.Callbacks;
 using Volund.Registry.Dependencies;
 
 namespace Volund.Game;

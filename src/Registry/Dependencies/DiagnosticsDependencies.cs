@@ -1,5 +1,5 @@
 /*
- * Declares the game and Unity members the self-check diagnostics get: the version string for
+ * Declares the game and Unity members the self-check diagnostics read: the version string for
  * reports, the local player's animator and its parameters, the prefab registry and the environment
  * list. Two probes wait for singletons, ZNetScene.instance and EnvMan.instance, that exist only
  * once a world is loading. Some entries serve other features too: the animator is optional for
