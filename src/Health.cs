@@ -885,7 +885,7 @@ public static class Health
             var code = original.Select(i => new CodeInstruction(i)).ToList();
             int add = Anchor(code, CreditDependencies.Add);
             // The inserted Dup copies the added effect returned by the call, and ExplicitEffect
-            // consumes that copy with this, the hit argument and ConditionAdded.
+            // consumes that copy with this, the hit argument and HitAdd.
             code.InsertRange(add + 1, new[]
             {
                 new CodeInstruction(OpCodes.Dup),

@@ -1437,7 +1437,7 @@ namespace Volund.Game
                 // A hold the driver cannot observe becomes a finish.
                 if (s_command.HoldsMomentum && !HeldMomentum.CanHold(HoldAvailable, s_frame.HoldDisplaced))
                     s_command = MotionCommand.Finish();
-                // Any kind other than Drive or Walk is reported as None.
+                // Any kind other than Drive or Walk is reported as Finish.
                 _last = s_command.Kind == MotionCommand.Kinds.Drive ? StepKind.Drive
                     : s_command.Kind == MotionCommand.Kinds.Walk ? StepKind.Walk
                     : StepKind.Finish;
