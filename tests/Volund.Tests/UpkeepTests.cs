@@ -22,11 +22,17 @@ public class UpkeepTests
     {
         var plugin = PluginHost.Start();
         PluginHost.Send(plugin, "Update");
-        ServiceGate.TryRun("growth", "a throwing hook", () => throw new InvalidOperationException("hook"));
+        var changed = new System.Collections.Generic.List<ServiceStatus>();
+        Action<ServiceStatus> seen = changed.Add;
+        Api.StatusChanged += seen;
+        Assert.False(ServiceGate.TryRun("growth", "a throwing hook", () => throw new InvalidOperationException("hook")));
         Assert.Equal("available", ReportedState("growth"));
+        Assert.Throws<ServiceUnavailableException>(() => Api.Require("growth"));
 
         PluginHost.Send(plugin, "Update");
+        Api.StatusChanged -= seen;
         PluginHost.Send(plugin, "OnDestroy");
+        Assert.Contains(changed, s => s.Service == "growth" && s.State == ServiceState.Disabled);
         Assert.Equal("disabled", ReportedState("growth"));
         Assert.Equal("available", ReportedState("admin-list-guard"));
     }
