@@ -27,35 +27,21 @@ public enum BodyObstacle
 /// <summary>Sweeps of the body along a direction.</summary>
 public interface IBodyPath
 {
-    /// <summary>How far the body can travel along direction, up to distance.</summary>
-    float ShapeSweep(Vector3 direction, float distance);
 }
 
 /// <summary>A prepared region between two points and what it holds.</summary>
 public interface IBodyCorridor
 {
-    /// <summary>Gathers the candidates between start and end, widened by margin and lowered by depth.</summary>
-    void Prepare(Vector3 start, Vector3 end, float margin, float depth);
-    /// <summary>Whether a ward covers p within margin.</summary>
-    bool Warded(Vector3 p, float margin);
-    /// <summary>Whether the world around p, within margin, is loaded and ready.</summary>
-    bool Loaded(Vector3 p, float margin);
-    bool ClearOfPlayersBoatsAndStructures(Vector3 p, Vector3 landing, float footprint, float clearance);
 }
 
 /// <summary>Support and landing below a falling body.</summary>
 public interface IBodyFallPath
 {
-    bool PlayerBelow(Vector3 p, float radius);
-    bool DrySupport(Vector3 p, float depth, out float height);
-    bool TryLandingFloor(Vector3 start, Vector3 end, float radius, float depth, out float floor);
-    float LiquidLevel(Vector3 p);
 }
 
 /// <summary>Clearance of a move, with an optional departure from a player.</summary>
 public interface IBodyContactClearance
 {
-    BodyObstacle Clearance(Vector3 p, Vector3 landing, float footprint, float clearance, BodyDeparture departure);
 }
 
 /// <summary>

@@ -125,8 +125,6 @@ public enum StartState
 {
     /// <summary>The lease is held and driving.</summary>
     Lease,
-    /// <summary>The subject is busy.</summary>
-    Busy,
     /// <summary>Admitted; the lease is attached but not yet active.</summary>
     Wait,
     /// <summary>Refused; see the Refusal.</summary>
@@ -139,17 +137,12 @@ public enum Refusal
     None,
     Vetoed,
     Blocked,
-    SessionBlocked,
     Closed,
-    Active,
     AlreadyOwned,
-    OutrankedByActive,
     OutrankedNow,
     PaymentRefused,
     Busy,
-    WrongSubject,
     WorldUnavailable,
-    NoControl,
     Invalid,
     LocalEpochClosed,
     ServiceUnavailable,

@@ -3,7 +3,6 @@
  * driver reads, and the tilted presentation it places. TraversalFrame implements both interfaces.
  */
 using System;
-using System.Numerics;
 
 namespace Volund.Contracts;
 
@@ -24,26 +23,10 @@ public enum TraversalActions
 public interface ITraversalInput
 {
     bool IsActive { get; }
-    /// <summary>Actions refused while the traversal runs.</summary>
-    TraversalActions Blocked { get; set; }
-    /// <summary>The movement input this update.</summary>
-    Vector2 Move { get; }
-    /// <summary>Whether jump was pressed since the last take.</summary>
-    bool TakeJump();
-    /// <summary>Whether any blocked action was refused since the last take.</summary>
-    bool TakeRefusal();
-    /// <summary>The fastest push speed since the last take.</summary>
-    float TakePushSpeed();
 }
 
 /// <summary>A player's visual pose oriented to a surface.</summary>
 public interface IOrientedPresentation
 {
     bool IsActive { get; }
-    /// <summary>Whether the camera can use the oriented pivot.</summary>
-    bool CameraClear { get; }
-    /// <summary>Shows the player standing at feet on a surface with this normal, facing tangent, until expiry.</summary>
-    void Place(Vector3 feet, Vector3 normal, Vector3 tangent, double expiry);
-    /// <summary>Returns the visual to its own pose.</summary>
-    void Clear();
 }
