@@ -127,6 +127,25 @@ public class PlayerTests : IDisposable
     }
 
     [Fact]
+    public void AFootprintAimedAtACliffFitsItsFaceAndIsRefusedInOpenAirOrWhileItsServiceIsDown()
+    {
+        Box(Origin + new Vector3(2.5f, 1.5f, 0f), new Vector3(1f, 3f, 4f));
+        _scene[^1].AddComponent<Heightmap>();
+        FixedSurface.Footprint Aim(Vector3 direction, out SurfaceRefusal refusal) =>
+            FixedSurface.Aim(_p, _p.GetEyePoint() + direction * 2f, 3f, 0.05f, 0.9f, out refusal);
+
+        FixedSurface.Footprint print = Aim(Vector3.right, out SurfaceRefusal onWall);
+        Assert.Equal(SurfaceRefusal.None, onWall);
+        Assert.Equal(-1f, print.Up.x, 3);
+        Assert.Equal(2f, print.AimPoint.x - Origin.x, 2);
+        Assert.Null(Aim(Vector3.back, out SurfaceRefusal offWall));
+        Assert.Equal(SurfaceRefusal.NoGround, offWall);
+        SurfaceRefusal down = SurfaceRefusal.None;
+        Assert.Null(Down("surface-footprints", () => Aim(Vector3.right, out down)));
+        Assert.Equal(SurfaceRefusal.Unavailable, down);
+    }
+
+    [Fact]
     public void WindDriftsTheIdlePlayerAsScaledAndStaysOffWhileItsServiceIsDown()
     {
         WindSource wind = Wind.Register(Mod, (pl, at) => new Vector3(4f, 0f, 0f), new WindResponse(0.2f, 1f, 0.2f, 0.5f));
