@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Volund.Contracts;
 using Volund.Registry;
 using Volund.Registry.Dependencies;

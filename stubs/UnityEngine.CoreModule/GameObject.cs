@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -46,11 +45,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
         public static void Destroy(Object obj, float t)
-        {
-            if (obj) obj.DestroyNow();
-        }
-
-        public static void DestroyImmediate(Object obj)
         {
             if (obj) obj.DestroyNow();
         }
@@ -100,21 +94,13 @@ namespace UnityEngine
             foreach (Type c in components) AddComponent(c);
         }
 
-        public GameObject gameObject => this;
-
         public Transform transform => (Transform)m_Components[0];
 
         public int layer { get; set; }
 
-        public string tag { get; set; } = "Untagged";
-
         public bool activeSelf => m_Active;
 
         public bool activeInHierarchy => m_Active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-        public Scene scene => SceneManager.GetActiveScene();
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -196,8 +182,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var result = new List<T>();
@@ -236,8 +220,6 @@ namespace UnityEngine
 
         public Transform transform => m_GameObject.transform;
 
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-
         internal override string GetName() => m_GameObject is null ? base.GetName() : m_GameObject.name;
 
         internal override void SetName(string value)
@@ -246,19 +228,13 @@ namespace UnityEngine
             else m_GameObject.name = value;
         }
 
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
-
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-
-        public Component? GetComponent(Type type) => m_GameObject.GetComponent(type);
 
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
-
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
 
@@ -268,15 +244,9 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
 
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-
         public Component? GetComponentInParent(Type type) => m_GameObject.GetComponentInParent(type);
 
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
-
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
 
         internal override void DestroyNow()
         {
@@ -315,44 +285,9 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>A mesh: vertices and triangles, with bounds computed from the vertices.</summary>
+    /// <summary>A mesh: its bounds.</summary>
     public sealed class Mesh : Object
     {
-        private Vector3[] m_Vertices = Array.Empty<Vector3>();
-
-        public Vector3[] vertices
-        {
-            get => (Vector3[])m_Vertices.Clone();
-            set { m_Vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); }
-        }
-
-        public int[] triangles { get; set; } = Array.Empty<int>();
-
         public Bounds bounds { get; set; }
-
-        public void RecalculateBounds()
-        {
-            if (m_Vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(m_Vertices[0], Vector3.zero);
-            foreach (Vector3 v in m_Vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-    }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>The stand-in's single, always loaded scene.</summary>
-    public struct Scene
-    {
-        public string name => "main";
-        public bool isLoaded => true;
-        public int buildIndex => 0;
-        public bool IsValid() => true;
-    }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => default;
     }
 }

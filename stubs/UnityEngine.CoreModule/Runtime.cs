@@ -12,23 +12,16 @@ namespace UnityEngine
         public static float deltaTime { get; set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time { get; set; }
-        public static double timeAsDouble { get => time; set => time = (float)value; }
         public static float fixedTime { get => (float)fixedTimeAsDouble; set => fixedTimeAsDouble = value; }
         public static double fixedTimeAsDouble { get; set; }
         public static float unscaledTime { get; set; }
-        public static float timeScale { get; set; } = 1f;
         public static bool inFixedTimeStep { get; set; }
         public static int frameCount { get; set; }
     }
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
         LinuxServer = 43,
         WindowsServer = 44,
         OSXServer = 45,
@@ -39,22 +32,16 @@ namespace UnityEngine
         public static bool isBatchMode { get; set; }
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static string unityVersion { get; set; } = "stand-in";
-        public static bool isPlaying { get; set; } = true;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 
     /// <summary>Layer bits; layer names come from the stand-in's fixed layer table.</summary>
     public struct LayerMask
     {
-        private int m_Mask;
-
         /// <summary>
         /// Engine layers 0-5 keep their usual names; 8 and up are the host game's layers as the
         /// plug-in names them.
@@ -73,11 +60,6 @@ namespace UnityEngine
             for (int i = 0; i < game.Length; i++) names[8 + i] = game[i];
             return names;
         }
-
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
 
