@@ -7,12 +7,6 @@ namespace Splatform
         public string m_platform;
         public string m_userID;
 
-        public PlatformUserID(string platform, string userID)
-        {
-            m_platform = platform;
-            m_userID = userID;
-        }
-
         public override string ToString() => (m_platform ?? "") + "_" + (m_userID ?? "");
     }
 }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4 }
 
     public class AnimatorControllerParameter
     {
@@ -16,8 +16,6 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        public AnimatorStateInfo(int tagHash) => this.tagHash = tagHash;
-
         public int tagHash { get; }
     }
 

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
+    public enum QueryTriggerInteraction { Ignore, Collide }
+    public enum ForceMode { Force, Acceleration, Impulse }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic }
+    public enum PhysicsMaterialCombine { Average, Minimum }
 
     public class Collider : Component
     {

@@ -15,12 +15,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            if (ignore) s_ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-            else s_ignoredLayers.Remove((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-        }
-
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) =>
             s_ignoredLayers.Contains((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
 
@@ -127,7 +121,6 @@ namespace UnityEngine
         public Collider collider { get; }
         public Rigidbody rigidbody => collider.attachedRigidbody;
         public Vector3 relativeVelocity { get; }
-        public int contactCount => m_Contacts.Length;
 
         public int GetContacts(ContactPoint[] contacts)
         {

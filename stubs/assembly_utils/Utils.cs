@@ -20,10 +20,6 @@ public struct Vector2i : IEquatable<Vector2i>
 
     public override int GetHashCode() => x * 397 ^ y;
 
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
