@@ -552,19 +552,6 @@ public partial class Player : Humanoid
         if (attachPoint) transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
     }
 
-    public void AttachStop()
-    {
-        if (!m_attached)
-            return;
-        if (m_attachPoint) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
-        m_attached = false;
-        m_inBed = false;
-        m_attachedToShip = false;
-        m_attachPoint = null;
-        m_attachCamera = null;
-        m_attachColliderRoot = null;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSleeping(bool sleep) => m_sleeping = sleep;
 
@@ -695,13 +682,6 @@ public class BaseAI : MonoBehaviour
         m_character.m_moveDir = Vector3.zero;
         return true;
     }
-
-    public void SetPath(List<Vector3> path)
-    {
-        m_path.Clear();
-        m_path.AddRange(path);
-        m_lastFindPathTime = Time.time;
-    }
 }
 
 public class MonsterAI : BaseAI
@@ -736,7 +716,7 @@ public interface Interactable
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None, Swords, Axes, Unarmed }
+    public enum SkillType { None }
 }
 
 public class Ragdoll : MonoBehaviour
@@ -749,9 +729,6 @@ public class Attack
 
     public AttackType m_attackType = AttackType.Horizontal;
     public float m_attackRange = 1.5f;
-    public float m_attackAngle = 90f;
-    public float m_attackHeight = 1f;
-    public string m_attackAnimation = "";
 
     public Humanoid m_character;
     public Rigidbody m_body;
@@ -780,36 +757,13 @@ public class Attack
         m_time = 0f;
         return true;
     }
-
-    /// <summary>The characters inside the swing's reach and arc.</summary>
-    public List<Character> FindTargets(IEnumerable<Character> candidates)
-    {
-        var found = new List<Character>();
-        if (!m_character) return found;
-        Transform t = m_character.transform;
-        foreach (Character c in candidates)
-        {
-            if (!c || c == m_character) continue;
-            Vector3 to = c.GetCenterPoint() - m_character.GetCenterPoint();
-            Vector3 flat = new Vector3(to.x, 0f, to.z);
-            if (flat.magnitude > m_attackRange) continue;
-            if (Vector3.Angle(t.forward, flat) > m_attackAngle * 0.5f) continue;
-            found.Add(c);
-        }
-        return found;
-    }
 }
 
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera m_instance;
 
-    public float m_distance = 4f;
-    public float m_minDistance = 1f;
     public float m_raycastWidth = 0.35f;
-    public Vector3 m_offset = new Vector3(0.25f, 0f, 0f);
-
-    public static GameCamera instance => m_instance;
 
     private void Awake() => m_instance = this;
 

@@ -9,7 +9,7 @@ public class HitData
 {
     public enum DamageModifier { Normal, Resistant, Weak, Immune }
 
-    public enum HitType { Undefined, Fall, Drowning, Burning, Poisoned }
+    public enum HitType { Undefined, Fall, Burning, Poisoned }
 
     public struct DamageTypes
     {

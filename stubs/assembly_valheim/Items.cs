@@ -45,25 +45,6 @@ public class ItemDrop : MonoBehaviour
         }
     }
 
-    public static void SaveToZDO(ItemData itemData, ZDO zdo)
-    {
-        zdo.Set("durability", itemData.m_durability);
-        zdo.Set("stack", itemData.m_stack);
-        zdo.Set("quality", itemData.m_quality);
-        zdo.Set("variant", itemData.m_variant);
-        zdo.Set("crafterID", itemData.m_crafterID);
-        zdo.Set("crafterName", itemData.m_crafterName ?? "");
-        zdo.Set("worldLevel", itemData.m_worldLevel);
-        zdo.Set("dataCount", itemData.m_customData.Count);
-        int i = 0;
-        foreach (KeyValuePair<string, string> pair in itemData.m_customData)
-        {
-            zdo.Set("data_" + i, pair.Key);
-            zdo.Set("data__" + i, pair.Value);
-            i++;
-        }
-    }
-
     /// <summary>Reads an item from object data; the keys carry the given prefix (a stand slot).</summary>
     public static void LoadFromZDO(ItemData itemData, ZDO zdo, int index)
     {
@@ -124,12 +105,11 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Ammo, TwoHandedWeapon, Torch, Shoulder, Utility, Tool, Trinket }
+            public enum ItemType { Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Ammo, TwoHandedWeapon, Torch, Shoulder, Utility, Tool, Trinket }
 
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public float m_armor;
             public float m_armorPerLevel;
@@ -162,13 +142,6 @@ public class Inventory
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
-    public float GetTotalWeight()
-    {
-        float w = 0f;
-        foreach (ItemDrop.ItemData item in m_inventory) w += item.GetWeight();
-        return w;
-    }
-
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
         foreach (ItemDrop.ItemData item in m_inventory)
@@ -189,8 +162,6 @@ public class Inventory
         }
         return new Vector2i(-1, -1);
     }
-
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
     {
@@ -544,7 +515,7 @@ public partial class Player : Humanoid
 {
     public class MinorActionData
     {
-        public enum ActionType { Equip, Unequip, Reload }
+        public enum ActionType { Equip, Unequip }
 
         public ActionType m_type;
         public ItemDrop.ItemData m_item;

@@ -9,9 +9,7 @@ using UnityEngine;
 
 public enum OnlineBackendType
 {
-    None,
     Steamworks,
-    PlayFab,
 }
 
 public interface ISocket
@@ -42,12 +40,6 @@ public abstract class ZMemorySocket : ISocket
         m_hostName = hostName;
         m_inbox = inbox ?? new Queue<byte[]>();
         m_outbox = outbox;
-    }
-
-    public static void Connect(ZMemorySocket a, ZMemorySocket b)
-    {
-        a.m_outbox = b.m_inbox;
-        b.m_outbox = a.m_inbox;
     }
 
     public bool IsConnected() => m_outbox != null && !m_closed && !m_remoteClosed;
@@ -103,12 +95,8 @@ public class ZRpc
 
     public ZRpc(ISocket socket) => m_socket = socket;
 
-    public ISocket GetSocket() => m_socket;
-
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, ZRpcArgs.Read<T>(pkg));
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -336,13 +324,9 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => s_isServer;
 
-    public bool IsDedicated() => s_isDedicated;
-
     public ZDOID LocalPlayerCharacterID { get; set; }
 
     public bool HaveStopped => m_haveStopped;
-
-    public void Shutdown() => m_haveStopped = true;
 
     /// <summary>
     /// Opens a connection over a socket (the other end is the server when toServer). Both ends
@@ -463,7 +447,6 @@ public class UserInfo
 {
     private static readonly UserInfo s_localUser = new UserInfo();
 
-    public string Name = "";
     public Splatform.PlatformUserID UserId;
 
     public static UserInfo GetLocalUser() => s_localUser;

@@ -42,10 +42,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public override int GetHashCode() => (m_userKey * 397) ^ (int)m_id;
 
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -113,9 +109,6 @@ public static class ZDOExtraData
 {
     public enum ConnectionType : byte
     {
-        None,
-        Portal,
-        Spawned,
     }
 
     internal static readonly Dictionary<ZDOID, FastIterableKeyValues<int, float>> s_floats = new Dictionary<ZDOID, FastIterableKeyValues<int, float>>();
@@ -145,8 +138,6 @@ public static class ZDOExtraData
 
     /// <summary>Marks a value key as session data, not kept in saves.</summary>
     public static void AddSessionHash(int hash) => s_sessionHashes.Add(hash);
-
-    internal static bool IsSessionHash(int hash) => s_sessionHashes.Contains(hash);
 
     internal static bool Set<T>(Dictionary<ZDOID, FastIterableKeyValues<int, T>> map, ZDOID id, int hash, T value)
     {
@@ -214,9 +205,6 @@ public class ZDO
     public enum ObjectType : byte
     {
         Default,
-        Prioritized,
-        Solid,
-        Terrain,
     }
 
     public ZDOID m_uid;
@@ -252,8 +240,6 @@ public class ZDO
 
     public long GetOwner() => m_owner;
 
-    public bool HasOwner() => m_owner != 0;
-
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
     public void SetOwner(long uid)
@@ -286,8 +272,6 @@ public class ZDO
     /// <summary>Takes the object out of its sector list until it moves again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InvalidateSector() => ZDOMan.instance?.InvalidateSector(this);
-
-    public Quaternion GetRotation() => m_rotation;
 
     public void SetRotation(Quaternion rot)
     {
@@ -324,7 +308,6 @@ public class ZDO
 
     public void Set(int hash, float value) => Changed(ZDOExtraData.Set(ZDOExtraData.s_floats, m_uid, hash, value));
     public void Set(int hash, Vector3 value) => Changed(ZDOExtraData.Set(ZDOExtraData.s_vec3, m_uid, hash, value));
-    public void Set(int hash, Quaternion value) => Changed(ZDOExtraData.Set(ZDOExtraData.s_quats, m_uid, hash, value));
     public void Set(int hash, int value, bool okForNotOwner = false) => Changed(ZDOExtraData.Set(ZDOExtraData.s_ints, m_uid, hash, value));
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(int hash, long value) => Changed(ZDOExtraData.Set(ZDOExtraData.s_longs, m_uid, hash, value));
@@ -333,16 +316,12 @@ public class ZDO
 
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => ZDOExtraData.Get(ZDOExtraData.s_floats, m_uid, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.Get(ZDOExtraData.s_vec3, m_uid, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => ZDOExtraData.Get(ZDOExtraData.s_quats, m_uid, hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => ZDOExtraData.Get(ZDOExtraData.s_ints, m_uid, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public long GetLong(int hash, long defaultValue = 0L) => ZDOExtraData.Get(ZDOExtraData.s_longs, m_uid, hash, defaultValue);
@@ -351,7 +330,6 @@ public class ZDO
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
@@ -364,18 +342,6 @@ public class ZDO
         Changed(removed);
         return removed;
     }
-
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target)
-    {
-        if (type == ZDOExtraData.ConnectionType.None || target.IsNone())
-            ZDOExtraData.s_connections.Remove(m_uid);
-        else
-            ZDOExtraData.s_connections[m_uid] = new ZDOConnection(type, target);
-        IncreaseDataRevision();
-    }
-
-    public ZDOConnection GetConnection() =>
-        ZDOExtraData.s_connections.TryGetValue(m_uid, out var c) ? c : null;
 
     /// <summary>Writes every value and the connection, as fetched by ZDOExtraData.GetData.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -558,15 +524,6 @@ public class ZDOMan
     public Dictionary<ZoneSystem.SectorIndex, List<ZDO>> GetPortals() => m_portalObjects;
 
     public void SetDirtyPortals() => m_portalsDirty = true;
-
-    /// <summary>The owner destroys an object: it goes now and every peer is told.</summary>
-    public void DestroyZDO(ZDO zdo)
-    {
-        if (!zdo.IsOwner())
-            return;
-        m_destroySendList.Add(zdo.m_uid);
-        HandleDestroyedZDO(zdo.m_uid);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleDestroyedZDO(ZDOID uid)
@@ -809,8 +766,4 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(int hash, float value) => m_floats[hash] = value;
 
     public void SetBool(int hash, bool value) => m_bools[hash] = value;
-
-    public float GetFloat(int hash) => m_floats.TryGetValue(hash, out var v) ? v : 0f;
-
-    public bool GetBool(int hash) => m_bools.TryGetValue(hash, out var v) && v;
 }

@@ -98,16 +98,8 @@ public class ZPackage
         return (int)m_stream.Length;
     }
 
-    public int GetPos() => (int)m_stream.Position;
-
     public void SetPos(int pos) => m_stream.Position = pos;
 
-    public void Clear()
-    {
-        m_writer.Flush();
-        m_stream.SetLength(0);
-        m_stream.Position = 0;
-    }
 }
 
 /// <summary>Writes RPC arguments into a package and reads them back by type.</summary>

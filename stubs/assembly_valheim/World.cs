@@ -138,7 +138,6 @@ public class ZoneSystem : MonoBehaviour
     [Serializable]
     public class ZoneVegetation
     {
-        public string m_name = "";
         public GameObject m_prefab;
     }
 
@@ -179,10 +178,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(string name) => ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SetGlobalKey", name);
 
-    public void RemoveGlobalKey(string name) => ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RemoveGlobalKey", name);
-
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -213,8 +208,6 @@ public class Heightmap : MonoBehaviour
 
     /// <summary>Height of sample (x, y) relative to the patch's transform.</summary>
     public float GetHeight(int x, int y) => Heights[y * (m_width + 1) + x];
-
-    public void SetHeight(int x, int y, float height) => Heights[y * (m_width + 1) + x] = height;
 
     private bool ToLocal(Vector3 point, out float fx, out float fy)
     {
@@ -378,8 +371,6 @@ public class PrivateArea : MonoBehaviour
 
     private void OnDestroy() => m_allAreas.Remove(this);
 
-    public void SetEnabled(bool enabled) => m_enabled = enabled;
-
     public bool IsEnabled() => m_enabled;
 
     public bool IsInside(Vector3 point, float radius)
@@ -395,8 +386,6 @@ public class PrivateArea : MonoBehaviour
 public class CinematicsManager : MonoBehaviour
 {
     private static bool s_playing;
-
-    public static void SetPlaying(bool playing) => s_playing = playing;
 
     public static bool IsPlaying() => s_playing;
 }

@@ -50,12 +50,9 @@ public class Growup : MonoBehaviour
     private static readonly int s_grown = "grownUp".GetStableHashCode();
 
     public float m_growTime = 60f;
-    public GameObject m_grownPrefab;
     private ZNetView m_nview;
 
     private ZDO Data => (m_nview ??= GetComponent<ZNetView>()) is { } view && view.IsValid() ? view.GetZDO() : null;
-
-    public bool IsGrown() => Data?.GetBool(s_grown) ?? false;
 
     private double TimeSinceSpawned()
     {
@@ -149,8 +146,6 @@ public class TombStone : MonoBehaviour
         view.GetZDO().Set(s_ownerName, ownerName);
         view.GetZDO().Set(s_owner, ownerUID);
     }
-
-    public string GetOwnerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_ownerName) : "";
 }
 
 public class WeakSpot : MonoBehaviour
