@@ -1,5 +1,5 @@
 // Plain stand-in for the engine (UnityEngine.CoreModule), which cannot be had here: the vector type
-// with real math, written from how the plug-in and the host stand-in call them.
+// with real math, written from how the plug-in and the host stand-in call it.
 using System;
 using System.Globalization;
 

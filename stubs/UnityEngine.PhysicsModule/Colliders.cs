@@ -1,6 +1,7 @@
 // Plain stand-in for the engine's physics (UnityEngine.PhysicsModule), which cannot be had here:
 // colliders, rigid bodies and their settings. Colliders are kept in the stand-in scene for the
-// queries of Queries.cs; a rigid body only keeps its values (no solver runs).
+// queries of Queries.cs; a rigid body keeps its values, and Physics.Simulate (Simulation.cs) steps
+// the free ones when the tests call it.
 using System.Collections.Generic;
 
 namespace UnityEngine

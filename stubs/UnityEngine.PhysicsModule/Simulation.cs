@@ -1,5 +1,5 @@
 // Plain stand-in for the engine's physics step (UnityEngine.PhysicsModule), which cannot be had
-// here: the host example and the tests call it where the engine steps its physics after the
+// here: the tests call it where the engine steps its physics after the
 // scripts' FixedUpdate. Each free rigid body falls, moves by its velocity and is pushed out of the
 // colliders it overlaps (the shapes of Shapes.cs), losing its speed into them; for each collider
 // it overlaps or rests within the contact offset of, both sides get

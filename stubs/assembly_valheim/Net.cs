@@ -25,7 +25,7 @@ public interface ISocket
 /// <summary>
 /// Stand-in transport shared by the socket types: what one end sends is queued for the end it is
 /// connected to. The queues are plain BCL objects, so two ends may live in different load contexts
-/// (one per peer in the host example's harness); a null in the queue marks the sender's close.
+/// (one per peer in the tests' multi-peer harness); a null in the queue marks the sender's close.
 /// </summary>
 public abstract class ZMemorySocket : ISocket
 {
