@@ -1,14 +1,15 @@
 // Plain stand-in for the engine's physics (UnityEngine.PhysicsModule), which cannot be had here:
 // colliders, rigid bodies and their settings. Colliders are kept in the stand-in scene for the
-// queries of Queries.cs; a rigid body only keeps its values (no solver runs).
+// queries of Queries.cs; a rigid body keeps its values, and Physics.Simulate (Simulation.cs) steps
+// the free ones when the tests call it.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
+    public enum QueryTriggerInteraction { Ignore, Collide }
+    public enum ForceMode { Force, Acceleration, Impulse }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic }
+    public enum PhysicsMaterialCombine { Average, Minimum }
 
     public class Collider : Component
     {
