@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Volund.Contracts;
 using Volund.Registry;
 using Volund.Registry.Dependencies;

@@ -291,3 +291,14 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
     }
 }
+
+namespace UnityEngine.SceneManagement
+{
+    /// <summary>
+    /// The engine's scene manager, of which nothing is called: it stands here only so that the
+    /// namespace exists for the plug-in's using of it.
+    /// </summary>
+    public static class SceneManager
+    {
+    }
+}
