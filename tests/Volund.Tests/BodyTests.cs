@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using Volund.Game;
@@ -29,8 +28,7 @@ public class BodyTests : IDisposable
 
     public void Dispose() => Send("OnDestroy");
 
-    private void Send(string message) =>
-        typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_plugin, null);
+    private void Send(string message) => PluginHost.Send(_plugin, message);
 
     private static T Spawn<T>(params Type[] parts) where T : Component
     {
@@ -43,10 +41,7 @@ public class BodyTests : IDisposable
     /// <summary>One physics step: the body's own FixedUpdate messages, then the plug-in's.</summary>
     private void Step(Component body)
     {
-        foreach (var part in body.GetComponents<MonoBehaviour>())
-            for (Type t = part.GetType(); t != typeof(MonoBehaviour); t = t.BaseType!)
-                if (t.GetMethod("FixedUpdate", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is { } m)
-                { m.Invoke(part, null); break; }
+        PluginHost.Message(body, "FixedUpdate");
         Send("FixedUpdate");
     }
 
@@ -105,13 +100,7 @@ public class BodyTests : IDisposable
         Drive();
         s_scope.Request(Peers.KeyOf(s_wolf), new byte[] { 1 }, 1.0, () => ++s_charged > 0, _ => s_charged--, o => s_outcomes.Add(o.Kind == HoldOutcomeKind.Aborted ? "Aborted " + o.Reason : o.Kind.ToString()));
     }
-    private static void Drive()
-    {
-        foreach (var part in s_wolf.GetComponents<MonoBehaviour>())
-            for (Type t = part.GetType(); t != typeof(MonoBehaviour); t = t.BaseType!)
-                if (t.GetMethod("FixedUpdate", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is { } m)
-                { m.Invoke(part, null); break; }
-    }
+    private static void Drive() => PluginHost.Message(s_wolf, "FixedUpdate");
     private static void Clock(double seconds) => ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
     private static string Heard() => $"{string.Join(",", s_outcomes)} paid {s_charged} notes {s_scope.Read(Peers.KeyOf(s_wolf), new())} velocity {s_wolf.GetVelocity()}";
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using Volund.Game;
@@ -31,8 +30,7 @@ public class CombatTests : IDisposable
         Send("OnDestroy");
     }
 
-    private void Send(string message) =>
-        typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_plugin, null);
+    private void Send(string message) => PluginHost.Send(_plugin, message);
 
     /// <summary>A networked character owned here, at full health.</summary>
     private static Character Spawn()

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using Volund.Game;
@@ -14,9 +13,6 @@ namespace Volund.Tests;
 [Collection("plug-in")]
 public class ItemTests
 {
-    private static void Send(VolundPlugin plugin, string message) =>
-        typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(plugin, null);
-
     /// <summary>The plug-in started as a client and the host in a world with a local player it owns.</summary>
     private static VolundPlugin Start(out Player player)
     {
@@ -71,7 +67,7 @@ public class ItemTests
             Assert.Equal(ItemResult.ForeignOwner, Items.Session.Commit(Guid.NewGuid(), foreign, "red"));
             Assert.Empty(theirs.m_customData);
         }
-        finally { Send(plugin, "OnDestroy"); }
+        finally { PluginHost.Send(plugin, "OnDestroy"); }
     }
 
     [Fact]
@@ -105,7 +101,7 @@ public class ItemTests
             Assert.True(sword.m_equipped);
             Assert.False(Items.TakeEquipCompletion(player, sword, action));
         }
-        finally { Send(plugin, "OnDestroy"); }
+        finally { PluginHost.Send(plugin, "OnDestroy"); }
     }
 
     [Fact]
@@ -124,6 +120,6 @@ public class ItemTests
             Assert.False(Growth.TrySetCredit(view, 20f));
             Assert.False(Growth.TrySetCredit(Owned<Plant>("Sapling", 4242).GetComponent<ZNetView>(), 50f));
         }
-        finally { Send(plugin, "OnDestroy"); }
+        finally { PluginHost.Send(plugin, "OnDestroy"); }
     }
 }

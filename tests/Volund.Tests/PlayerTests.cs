@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using UnityEngine;
 using Volund.Contracts;
@@ -43,8 +42,7 @@ public class PlayerTests : IDisposable
         foreach (GameObject go in _scene) UnityEngine.Object.Destroy(go);
     }
 
-    private void Send(string message) =>
-        typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_plugin, null);
+    private void Send(string message) => PluginHost.Send(_plugin, message);
 
     private T Body<T>(Vector3 at) where T : Component
     {
@@ -70,21 +68,13 @@ public class PlayerTests : IDisposable
         {
             _p.SetControls(move, attack, false, false, false, false, false, jump, crouch, false, false, false);
             Time.fixedTimeAsDouble += Time.fixedDeltaTime;
-            Message("FixedUpdate");
+            PluginHost.Message(_p, "FixedUpdate");
             Send("FixedUpdate");
             Physics.Simulate(Time.fixedDeltaTime);
             Time.time += Time.deltaTime;
-            Message("Update");
+            PluginHost.Message(_p, "Update");
             Send("Update");
         }
-    }
-
-    private void Message(string name)
-    {
-        foreach (MonoBehaviour part in _p.GetComponents<MonoBehaviour>())
-            for (Type t = part.GetType(); t != typeof(MonoBehaviour); t = t.BaseType!)
-                if (t.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is { } m)
-                { m.Invoke(part, null); break; }
     }
 
     /// <summary>A call made while a test outage holds the service down, from the frame after it began.</summary>

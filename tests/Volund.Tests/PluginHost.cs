@@ -33,5 +33,14 @@ internal static class PluginHost
     internal static void Send(VolundPlugin plugin, string message) =>
         typeof(VolundPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(plugin, null);
 
+    /// <summary>The engine's message to each component of a body: the most derived declaration of it, if any.</summary>
+    internal static void Message(Component body, string message)
+    {
+        foreach (MonoBehaviour part in body.GetComponents<MonoBehaviour>())
+            for (Type t = part.GetType(); t != typeof(MonoBehaviour); t = t.BaseType!)
+                if (t.GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is { } m)
+                { m.Invoke(part, null); break; }
+    }
+
     internal static string Report() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, VolundPlugin.ReportFileName));
 }
