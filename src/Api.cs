@@ -304,27 +304,32 @@ namespace Volund
         // A fault in a feature's own code disables that service only, not the others.
         internal static void Fault(string service, string what, Exception e)
         {
-            var current = Get(service);
-            // A name the registry doesn't hold is left alone, so a fault can never add a new
-            // service.
-            if (current.State == ServiceState.Unknown) { return; }
+            // The read, append and publish happen under one lock, so two concurrent faults both
+            // keep their entries.
+            lock (s_lock)
+            {
+                var current = Get(service);
+                // A name the registry doesn't hold is left alone, so a fault can never add a new
+                // service.
+                if (current.State == ServiceState.Unknown) { return; }
 
-            // Earlier failures are kept and the fault is appended to them. For example, a service
-            // with two failures ends with three.
-            var failures = new List<DependencyFailure>(current.Failures);
-            failures.Add(new DependencyFailure(
-                "fault", required: true, expected: "no exception",
-                found: e == null ? null : e.GetType().Name,
-                detail: what + " threw " + (e == null ? null : e.GetType().Name) +
-                    ": " + (e == null ? null : e.Message),
-                outcome: "faulted", declaredAt: null));
+                // Earlier failures are kept and the fault is appended to them. For example, a service
+                // with two failures ends with three.
+                var failures = new List<DependencyFailure>(current.Failures);
+                failures.Add(new DependencyFailure(
+                    "fault", required: true, expected: "no exception",
+                    found: e == null ? null : e.GetType().Name,
+                    detail: what + " threw " + (e == null ? null : e.GetType().Name) +
+                        ": " + (e == null ? null : e.Message),
+                    outcome: "faulted", declaredAt: null));
 
-            // The fault is queued rather than raised, so no subscriber runs inside the failing
-            // feature's call stack.
-            Publish(new[] { new ServiceStatus(service, ServiceState.Disabled, failures,
-                service + ": disabled after a fault in " + what + " (" +
-                (e == null ? null : e.GetType().Name) + ": " +
-                (e == null ? null : e.Message) + ").") }, queue: true);
+                // The fault is queued rather than raised, so no subscriber runs inside the failing
+                // feature's call stack.
+                Publish(new[] { new ServiceStatus(service, ServiceState.Disabled, failures,
+                    service + ": disabled after a fault in " + what + " (" +
+                    (e == null ? null : e.GetType().Name) + ": " +
+                    (e == null ? null : e.Message) + ").") }, queue: true);
+            }
         }
 
         static bool Raise(ServiceStatus status)
