@@ -121,7 +121,7 @@ namespace Volund.Control
                     try { operation(); }
                     catch (Exception e)
                     {
-                        _warn("Volund: a deferred operation threw " + e.GetType().Name + ": " + e.Message);
+                        _warn("Volund: a deferred operation threw " + Describe(e));
                     }
                 }
             }

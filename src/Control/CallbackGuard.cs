@@ -159,8 +159,7 @@ internal sealed class CallbackGuard
                 try { operation(); }
                 catch (System.Exception e)
                 {
-                    _warn("Volund: a deferred operation threw " + e.GetType().Name +
-                          ": " + e.Message);
+                    _warn("Volund: a deferred operation threw " + Describe(e));
                 }
             }
         }
