@@ -373,7 +373,7 @@ namespace Volund.Game
         internal static bool Gone(object subject)
         {
             UnityEngine.Object o = subject as UnityEngine.Object; // Unity null is a destroyed player
-            return o != null && o == null;
+            return !ReferenceEquals(o, null) && o == null;
         }
 
         private static MotionEnd? AuthorityFor(object subject)

@@ -105,6 +105,18 @@ public class PlayerTests : IDisposable
     }
 
     [Fact]
+    public void AGateIsDroppedOnTheUpdateAfterItsPlayerIsDestroyed()
+    {
+        Player other = Body<Player>(Origin + Vector3.right * 5f);
+        MotionGate gate = PlayerMotion.AddGate(Rival, other, p => null);
+        Frames(Vector3.zero, 1);
+        Assert.False(gate.Gate.Removed);
+        UnityEngine.Object.Destroy(other.gameObject);
+        Frames(Vector3.zero, 1);
+        Assert.True(gate.Gate.Removed);
+    }
+
+    [Fact]
     public void AWalkAfterAPointModeDriveGivesTheBodyItsGravityBack()
     {
         int steps = 0;
