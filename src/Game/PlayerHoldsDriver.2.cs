@@ -413,7 +413,7 @@ namespace Volund.Game
             out bool __state)
         {
             __state = false;
-            bool stationaryJump = s_poseUsable && jump && MotionDriver.HoldingStill(__instance);
+            bool stationaryJump = PoseUsable && jump && MotionDriver.HoldingStill(__instance);
             // Fast exit with no traversal input, no stationary jump, and either pose off or no
             // crouch or jump claims.
             if (!TraversalFrame.HasInput && !stationaryJump)

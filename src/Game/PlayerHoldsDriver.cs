@@ -829,7 +829,7 @@ namespace Volund.Game
 
 			// A jump pressed while holding still needs this method even on a
 			// frame nothing else asks for it.
-			bool needed = s_poseUsable & jump && MotionDriver.HoldingStill(__instance);
+			bool needed = PoseUsable && jump && MotionDriver.HoldingStill(__instance);
 
 			// Otherwise only a traversal frame, a crouch claim or a jump
 			// claim needs anything here.
