@@ -166,5 +166,5 @@ public readonly struct LatchAnswer
     /// expiry, recomputed against now; otherwise the observation's own remaining time.
     /// </summary>
     internal double RemainingAt(double now) =>
-        Expires > 0 ? Math.Max(0, Expires - now) : RemainingSeconds;
+        Expires > 0 ? Math.Min(Math.Max(0, Expires - now), 60d) : RemainingSeconds;
 }
