@@ -286,7 +286,7 @@ namespace Volund.Control
 
         // Same source: a second start is a duplicate, never cumulative,
         // whatever it offers to pay. A higher source outranks the holder;
-        // equal priorities never preempt each other. The floor is the
+        // equal priorities fall to Source's ordinal order. The floor is the
         // highest source without UI: an arriving interface motion is
         // outranked by an in-flight remote one.
         private static Admission RankAgainst(LeaseCore current, Source source)
