@@ -138,7 +138,7 @@ public readonly struct LatchAnswer
         // Clamping examples: 75 becomes 60 and 12.5 stays 12.5, while a negative, zero, infinite
         // or NaN value becomes 0, because NaN > 0 is false.
         RemainingSeconds = remaining > 0d && !double.IsInfinity(remaining)
-            ? Math.Min(remaining, 60d) : 0d;
+            ? Math.Min(remaining, RecordScope.MaxClaimSeconds) : 0d;
     }
 
     /// <summary>The latch's current state.</summary>
@@ -166,5 +166,5 @@ public readonly struct LatchAnswer
     /// expiry, recomputed against now; otherwise the observation's own remaining time.
     /// </summary>
     internal double RemainingAt(double now) =>
-        Expires > 0 ? Math.Min(Math.Max(0, Expires - now), 60d) : RemainingSeconds;
+        Expires > 0 ? Math.Min(Math.Max(0, Expires - now), RecordScope.MaxClaimSeconds) : RemainingSeconds;
 }
