@@ -13,11 +13,11 @@ namespace Volund.Control
         private const float PushSpeed = 0.1f;
         private const float MaxTravel = 0.01f;
 
-        private bool lh;
+        private bool active;
         private Vector3 origin;
         private Vector3 incoming;
 
-        internal bool Active { readonly get { return lh; } private set { lh = value; } }
+        internal bool Active { readonly get { return active; } private set { active = value; } }
 
         internal static bool CanObserveLanding(bool hook, bool contactFlag, bool contactNormal)
         {

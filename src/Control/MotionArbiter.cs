@@ -241,11 +241,10 @@ namespace Volund.Control
             Admission admission = resolved ? Admission.Admitted : WhyStopped(subject, source);
             // From here the candidate becomes Active even when the re-decision failed, so it can
             // end through End with a reason.
-            LeaseCore candidateIsCurrent = candidate;
-            lease = candidateIsCurrent;
-            candidateIsCurrent.IsActive = true;
+            lease = candidate;
+            candidate.IsActive = true;
             LeaseCore displaced = Active;
-            Active = candidateIsCurrent;
+            Active = candidate;
             if (!resolved)
             {
                 // Same ruling as Admit's entry: keep the gate's own reason.
@@ -254,30 +253,30 @@ namespace Volund.Control
                 // is Invalid and the candidate ends as WorldLeft. A Closed result ends it Faulted,
                 // and any other refusal ends it Blocked with the gate's reason.
                 if (admission == Admission.Invalid)
-                    End(candidateIsCurrent, Authority == null ? MotionEnd.Blocked : Authority(subject).GetValueOrDefault(MotionEnd.Blocked));
+                    End(candidate, Authority == null ? MotionEnd.Blocked : Authority(subject).GetValueOrDefault(MotionEnd.Blocked));
                 else if (admission == Admission.Closed)
-                    End(candidateIsCurrent, MotionEnd.Faulted, "Volund is unloading");
-                else End(candidateIsCurrent, MotionEnd.Blocked, gateReason);
+                    End(candidate, MotionEnd.Faulted, "Volund is unloading");
+                else End(candidate, MotionEnd.Blocked, gateReason);
             }
             else if (install != null)
             {
                 // A throwing install is reported, not rethrown, and the candidate ends as Faulted.
-                try { install(candidateIsCurrent); }
+                try { install(candidate); }
                 catch (Exception exception)
                 {
                     _warn("Volund motion: installing the lease of " + source + " threw " + exception.GetType().Name + ": " + exception.Message + "; it ends (Faulted).");
-                    End(candidateIsCurrent, MotionEnd.Faulted);
+                    End(candidate, MotionEnd.Faulted);
                 }
             }
             // The displaced lease finishes only after the candidate's fate is settled, so its
             // teardown sees a live successor or null. Finish is called directly because End would
             // clear Active, which now holds the candidate.
-            if (displaced != null && displaced.IsActive && !ReferenceEquals(displaced, candidateIsCurrent))
+            if (displaced != null && displaced.IsActive && !ReferenceEquals(displaced, candidate))
             {
-                Finish(displaced, MotionEnd.Preempted, candidateIsCurrent.IsActive ? candidateIsCurrent : null);
+                Finish(displaced, MotionEnd.Preempted, candidate.IsActive ? candidate : null);
                 // The surviving candidate is checked against Authority again after the displaced
                 // lease's teardown and notification have run.
-                if (candidateIsCurrent.IsActive) Verify(candidateIsCurrent);
+                if (candidate.IsActive) Verify(candidate);
             }
             // Admitted is returned once payment moved, whether or not the candidate survived;
             // lease.IsActive tells which.

@@ -621,7 +621,7 @@ namespace Volund.Net
                 return SendResult.Unavailable;
             if (bytes == null || bytes.Length > channel.Maximum) return SendResult.TooLarge;
             SendResult result = SendResult.Sent;
-            bool receivedOnly = false, queuedOnly = false;
+            bool anySent = false, anyQueued = false;
             // Results combine as follows. All Sent gives Sent; Sent with Queued gives Queued; any
             // failure alongside a Sent or Queued gives Partial; if every peer failed, the first
             // failure is returned. For example, Sent, Queued and RateLimited give Partial.
@@ -631,13 +631,13 @@ namespace Volund.Net
                 // The caller's dictionary must not already hold these peers, because Add throws on
                 // duplicate keys.
                 if (results != null) results.Add(peer, sent);
-                if (sent == SendResult.Sent) receivedOnly = true;
-                else if (sent == SendResult.Queued) queuedOnly = true;
+                if (sent == SendResult.Sent) anySent = true;
+                else if (sent == SendResult.Queued) anyQueued = true;
                 else if (result == SendResult.Sent) result = sent;
             }
             if (result != SendResult.Sent)
-                return receivedOnly || queuedOnly ? SendResult.Partial : result;
-            return queuedOnly ? SendResult.Queued : SendResult.Sent;
+                return anySent || anyQueued ? SendResult.Partial : result;
+            return anyQueued ? SendResult.Queued : SendResult.Sent;
         }
 
         internal int OutboundSpace(long dest)
