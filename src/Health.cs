@@ -1574,7 +1574,7 @@ public static class Health
             throw new InvalidOperationException("health.apply: missing post-threshold damage text gate.");
         CodeInstruction start = new CodeInstruction(OpCodes.Ldloc_1)
             .MoveLabelsFrom(code[noise]);
-        var negated = generator.DeclareLocal(typeof(float));
+        var finalAmount = generator.DeclareLocal(typeof(float));
         var accepted = generator.DefineLabel();
         AddLabel(code[noise], accepted);
         // When Final changes the amount, locals 1 and 0 both get the new value, and the method
@@ -1586,11 +1586,11 @@ public static class Health
             new CodeInstruction(OpCodes.Ldarg_0),
             new CodeInstruction(OpCodes.Ldarg_1),
             CodeInstruction.Call(typeof(Health), nameof(Final)),
-            new CodeInstruction(OpCodes.Stloc, negated),
-            new CodeInstruction(OpCodes.Ldloc, negated),
+            new CodeInstruction(OpCodes.Stloc, finalAmount),
+            new CodeInstruction(OpCodes.Ldloc, finalAmount),
             new CodeInstruction(OpCodes.Ldloc_1),
             new CodeInstruction(OpCodes.Beq, accepted),
-            new CodeInstruction(OpCodes.Ldloc, negated),
+            new CodeInstruction(OpCodes.Ldloc, finalAmount),
             new CodeInstruction(OpCodes.Dup),
             new CodeInstruction(OpCodes.Stloc_1),
             new CodeInstruction(OpCodes.Stloc_0),

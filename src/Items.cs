@@ -410,14 +410,14 @@ namespace Volund
                 VolundPlugin.Warn(
                     "Volund: fixed item stats unavailable. Item records remain active.");
             }
-            ex(ItemDependencies.Equip, "OnEquip", true);
-            ex(ItemDependencies.Equip, "AfterEquipment", false);
-            ex(ItemDependencies.Unequip, "AfterEquipment", false);
-            ex(ItemDependencies.Changed, "AfterInventory", false);
-            ex(ItemDependencies.Place, "OnPlace", true);
-            ex(ItemDependencies.Place, "AfterPlace", false);
-            ex(ItemDependencies.Move, "BeforeMove", true);
-            ex(ItemDependencies.Move, "AfterMove", false);
+            InstallHook(ItemDependencies.Equip, "OnEquip", true);
+            InstallHook(ItemDependencies.Equip, "AfterEquipment", false);
+            InstallHook(ItemDependencies.Unequip, "AfterEquipment", false);
+            InstallHook(ItemDependencies.Changed, "AfterInventory", false);
+            InstallHook(ItemDependencies.Place, "OnPlace", true);
+            InstallHook(ItemDependencies.Place, "AfterPlace", false);
+            InstallHook(ItemDependencies.Move, "BeforeMove", true);
+            InstallHook(ItemDependencies.Move, "AfterMove", false);
             var world = Hooks.Transpiler(
                 ServiceCatalog.Items,
                 ItemDependencies.AutoStack,
@@ -425,8 +425,8 @@ namespace Volund
                     nameof(WorldStack),
                     BindingFlags.Static | BindingFlags.NonPublic));
             if (world == null) throw new InvalidOperationException("World merge hook failed");
-            ex(ItemDependencies.CanAdd, "CanAdd", false);
-            ex(ItemDependencies.GroundSplit, "GroundSplit", true);
+            InstallHook(ItemDependencies.CanAdd, "CanAdd", false);
+            InstallHook(ItemDependencies.GroundSplit, "GroundSplit", true);
             var upgrade = Hooks.Transpiler(
                 ServiceCatalog.Items,
                 ItemDependencies.Craft,
@@ -434,13 +434,13 @@ namespace Volund
                     nameof(CraftEdges),
                     BindingFlags.Static | BindingFlags.NonPublic));
             if (upgrade == null) throw new InvalidOperationException("Upgrade hook failed");
-            ex(ItemDependencies.Slot, "FactoryCell", true);
-            ex(ItemDependencies.Craft, "BeginCraft", true);
-            ex(ItemDependencies.Craft, "EndCraft", false, true);
-            ex(ItemDependencies.Add, "BeginAdd", true);
-            ex(ItemDependencies.Add, "EndAdd", false, true);
-            ex(ItemDependencies.AddAt, "BeginAddAt", true);
-            ex(ItemDependencies.AddAt, "EndAdd", false, true);
+            InstallHook(ItemDependencies.Slot, "FactoryCell", true);
+            InstallHook(ItemDependencies.Craft, "BeginCraft", true);
+            InstallHook(ItemDependencies.Craft, "EndCraft", false, true);
+            InstallHook(ItemDependencies.Add, "BeginAdd", true);
+            InstallHook(ItemDependencies.Add, "EndAdd", false, true);
+            InstallHook(ItemDependencies.AddAt, "BeginAddAt", true);
+            InstallHook(ItemDependencies.AddAt, "EndAdd", false, true);
             foreach (var dependency in new[]{ItemDependencies.Add, ItemDependencies.AddAt}) {
                 if (Hooks.Transpiler(
                     ServiceCatalog.Items,
@@ -570,9 +570,9 @@ namespace Volund
             __state = null;
             if (!Session.Ready || item == null) return true;
             ItemData target = ItemBindings.At.Call(__instance, x, y);
-            int source = ItemBindings.Stack.Get(item);
-            if ((target == null && amount >= source)) return true;
-            __state = new Placement { Target = target, Count = source };
+            int stack = ItemBindings.Stack.Get(item);
+            if ((target == null && amount >= stack)) return true;
+            __state = new Placement { Target = target, Count = stack };
             return Session.Allow(
                 ItemBindings.Custom.Get(item),
                 target == null ? null : ItemBindings.Custom.Get(target),
@@ -1303,7 +1303,7 @@ namespace Volund
         /// Finalizers run at priority 0, prefixes and postfixes at 400. A missing hook throws and
         /// names its target.
         /// </summary>
-        internal static void ex(
+        internal static void InstallHook(
             MethodDependency target,
             string name,
             bool prefix,

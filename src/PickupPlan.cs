@@ -9,7 +9,7 @@ namespace Volund
         /// <summary>
         /// Filled in candidate order; Next hands out units in that order.
         /// </summary>
-        private readonly Queue<(T Chamber, int Amount)> _allocations = new Queue<(T, int)>();
+        private readonly Queue<(T Target, int Amount)> _allocations = new Queue<(T, int)>();
         private T _current;
         private int _left;
         internal bool Fits { get; private set; }
@@ -39,7 +39,7 @@ namespace Volund
             if (0 == _left)
             {
                 if (0 == _allocations.Count) { return null; }
-                var next = _allocations.Dequeue(); _current = next.Chamber; _left = next.Amount;
+                var next = _allocations.Dequeue(); _current = next.Target; _left = next.Amount;
             }
             --_left; return _current;
         }

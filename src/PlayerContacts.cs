@@ -32,10 +32,10 @@ public static class PlayerContacts
         // A true result from Ignored is reported as contacts not delivered, and it adds that
         // layer's bit to OverlapMask. Example: character/character_net true and
         // character/character false give OverlapMask = 1 << networked only.
-        var delivered = Ignored.Call(characters, networked);
-        bool crouching = Ignored.Call(characters, characters);
-        OverlapMask = (delivered ? 1 << networked : 0) | (crouching ? 1 << characters : 0);
-        string report = "contacts with remotely simulated bodies: " + (delivered ? "not delivered" : "delivered");
+        var networkedIgnored = Ignored.Call(characters, networked);
+        bool charactersIgnored = Ignored.Call(characters, characters);
+        OverlapMask = (networkedIgnored ? 1 << networked : 0) | (charactersIgnored ? 1 << characters : 0);
+        string report = "contacts with remotely simulated bodies: " + (networkedIgnored ? "not delivered" : "delivered");
         VolundPlugin.LogInfo("player-contacts: " + report);
         VolundPlugin.Check.ApplyProbe(new[] { new EntryResult(MotionDependencies.ContactMatrix, EntryOutcome.Ok, report) }, false);
     }

@@ -973,13 +973,13 @@ namespace Volund
 
         private RecordWrite Apply(RecordSubject subject, string platform, PeerConnection? connection, Guid grantId, Func<RecordView, byte[]> change)
         {
-            RecordBook.Ledger book = Ledger;
-            if (book == null || change == null || changing)
+            RecordBook.Ledger ledger = Ledger;
+            if (ledger == null || change == null || changing)
                 return RecordWrite.Refused;
-            if (!book.Rows.TryGetValue(subject.PlayerId, out RecordBook.Row row))
+            if (!ledger.Rows.TryGetValue(subject.PlayerId, out RecordBook.Row row))
             {
                 // A new row counts against MaxLatches and is stored only if the write succeeds.
-                if (book.Rows.Count >= MaxLatches)
+                if (ledger.Rows.Count >= MaxLatches)
                     return RecordWrite.Refused;
                 row = new RecordBook.Row();
             }
@@ -1002,7 +1002,7 @@ namespace Volund
                 // binding changed while it ran.
                 if (!ConsumerFunc<RecordView, object, byte[]>.Narrowed<RecordView>(change).Call(endpoint.Guard, View(subject, row),
                         null, null, 0, out byte[] bytes, out string warning)
-                    || warning != null || bytes == null || bytes.Length > maxBytes || !ReferenceEquals(Ledger, book)
+                    || warning != null || bytes == null || bytes.Length > maxBytes || !ReferenceEquals(Ledger, ledger)
                     || !StillBound(subject, row.Platform, platform, connection))
                 {
                     if (warning != null)
@@ -1020,7 +1020,7 @@ namespace Volund
                 if (row.Grants.Count == 1024)
                     row.Grants.Dequeue();
                 row.Grants.Enqueue(grantId);
-                book.Rows[subject.PlayerId] = row;
+                ledger.Rows[subject.PlayerId] = row;
                 // Tick pushes the new row to the peers allowed to read it.
                 dirty.Add(subject.PlayerId);
                 return RecordWrite.Applied;
@@ -1094,17 +1094,17 @@ namespace Volund
         /// </summary>
         private LatchAnswer Latch(Op op, string key, long player, long peer, string platform, long token, double ttl)
         {
-            RecordBook.Ledger book = Ledger;
-            if (book == null || player == 0 || !ValidKey(key))
+            RecordBook.Ledger ledger = Ledger;
+            if (ledger == null || player == 0 || !ValidKey(key))
                 return new LatchAnswer(LatchState.Refused, 0, 0, 0);
             // Clients may latch only keys that are listed or that match a listed prefix.
             if (peer != 0 && !ClientMayLatch(key))
                 return new LatchAnswer(LatchState.Refused, 0, 0, 0);
             // A permanent latch wins over every op, including Release.
-            if (book.Latches.TryGetValue(key, out var latch))
+            if (ledger.Latches.TryGetValue(key, out var latch))
                 return new LatchAnswer(LatchState.AlreadyLatched, latch.Item1, 0, 0);
             // The latch cap applies to everything except Release, which adds no latch.
-            if (op != Op.Release && book.Latches.Count >= MaxLatches)
+            if (op != Op.Release && ledger.Latches.Count >= MaxLatches)
                 return new LatchAnswer(LatchState.Refused, 0, 0, 0);
             // Expired claims and reservations are dropped here as well as by the sweep in Tick.
             if (claims.TryGetValue(key, out Claim claim) && endpoint.Now >= claim.Until)
@@ -1164,7 +1164,7 @@ namespace Volund
             // Commit or Take turns the key into a permanent latch and clears any remaining claim
             // or reservation.
             claims.Remove(key);
-            book.Latches.Add(key, (player, null));
+            ledger.Latches.Add(key, (player, null));
             serverWaiting.Remove(key);
             return new LatchAnswer(LatchState.Latched, player, 0, 0);
         }

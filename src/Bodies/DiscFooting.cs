@@ -240,9 +240,9 @@ internal static partial class DiscFooting
         if (stepFace >= 0)
         {
             Vector3 side = rays[stepFace].Offset;
-            float third = 1f / rays.Length + 2f / (rays.Length - 1);
+            float selfWeight = 1f / rays.Length + 2f / (rays.Length - 1);
             float height = (sum / rays.Length +
-                Vector3.Dot(aim, side) * measure) / (1f - third);
+                Vector3.Dot(aim, side) * measure) / (1f - selfWeight);
             sum += height;
             aim += side * height;
         }

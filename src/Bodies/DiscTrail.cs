@@ -114,14 +114,14 @@ internal sealed class DiscTrail
     {
         previous = default;
         float distance = s.Skin;
-        float lateral = Math.Min(s.Radius, Vector3.Distance(current.Center, target));
+        float alongLimit = Math.Min(s.Radius, Vector3.Distance(current.Center, target));
         for (int age = 1; age <= count; age++)
         {
             DiscRest candidate = rests[Index(age)];
             if (candidate.DistanceTo(candidate.Center, extents, s) > s.Skin) continue;
             Vector3 d = target - candidate.Center;
             float along = Vector3.Dot(d, candidate.Axis);
-            if (Math.Abs(along) > lateral) continue;
+            if (Math.Abs(along) > alongLimit) continue;
             float lateralDistance = (d - along * candidate.Axis).Length();
             Vector3 side = current.Center - candidate.Center;
             if (Vector3.Dot(current.Normal - candidate.Normal, current.Foot - candidate.Foot) < 0.0f) continue;
