@@ -646,8 +646,8 @@ namespace Volund.Checking
                     {
                         // With no body provider, the message names that need; otherwise it names
                         // the blocking services, joined with and.
-                        var somebody = noBodyProvider ? "it needs a usable body provider (bodies or loose-bodies)" : "it builds on " + Join(blockingLinks) + ", which is not usable";
-                        return new ServiceStatus(own.Service, ServiceState.Disabled, failures, own.Service + ": disabled; " + somebody + ": " + string.Join(" ", blockingLinks.Select(u => u.Status.Summary)));
+                        var reason = noBodyProvider ? "it needs a usable body provider (bodies or loose-bodies)" : "it builds on " + Join(blockingLinks) + ", which is not usable";
+                        return new ServiceStatus(own.Service, ServiceState.Disabled, failures, own.Service + ": disabled; " + reason + ": " + string.Join(" ", blockingLinks.Select(u => u.Status.Summary)));
                     }
                     if (pending)
                     {

@@ -80,9 +80,9 @@ public static class CreatureBodies
     public static bool TryMeasure(Character character, out BodyFrame frame)
     {
         frame = default;
-        Creature authored = Resolve(character);
-        if (authored == null) return false;
-        frame = authored.Measure();
+        Creature creature = Resolve(character);
+        if (creature == null) return false;
+        frame = creature.Measure();
         return true;
     }
 

@@ -623,13 +623,13 @@ public sealed class FixedSurface : IFixedContact, IFixedGroundContact
             Collider c = hit.collider;
             bool exact = c == _surface;
             bool fixedHit = FixedRejection(hit, out _, out _, out Component group) == null;
-            bool group_ = exact || fixedHit &&
+            bool sameSupport = exact || fixedHit &&
                 _supportGroup && group == _supportGroup;
             bool underfoot = fixedHit && standingOn != null && standingOn == c;
             // A hit at distance zero uses the floor dot alone; otherwise the smaller of the floor
             // dot and the step's dot with the hit normal is passed on.
             float normal = hit.distance > 0 ? Mathf.Min(floorDot, Vector3.Dot(dir, hit.normal)) : floorDot;
-            var hitResult = sweep.Check(distance, hit.distance, exact, group_,
+            var hitResult = sweep.Check(distance, hit.distance, exact, sameSupport,
                 underfoot, normal);
             if (trace) { LogHit(hit, _body); Log($"clearance={hitResult}"); }
         }
@@ -1008,15 +1008,15 @@ public sealed class FixedSurface : IFixedContact, IFixedGroundContact
             // passed in place of the patch alignment.
             SurfaceRefusal probed = DiscFooting.Measure(contacts, pose.Axis, travel,
                 pose.Reference, rest.Foot, rest.Proven ? _patch._alignment : -1f,
-                WalkableNormalY, s, readings, out DiscMeasure dispatched);
-            RaysHit = dispatched.Hits;
+                WalkableNormalY, s, readings, out DiscMeasure fit);
+            RaysHit = fit.Hits;
             raysCast = contacts.Length;
             FitRefusal = probed;
             // A zero normal from Measure means no plane was found.
-            HasMeasuredPlane = dispatched.Normal != default;
-            LargestResidual = dispatched.Residual;
-            WorstRayDegrees = dispatched.Degrees;
-            Vector3 estimated = V(dispatched.Normal), foot = V(dispatched.Foot);
+            HasMeasuredPlane = fit.Normal != default;
+            LargestResidual = fit.Residual;
+            WorstRayDegrees = fit.Degrees;
+            Vector3 estimated = V(fit.Normal), foot = V(fit.Foot);
             if (estimated != default)
             {
                 FaceDegrees = Vector3.Angle(V(pose.Reference), estimated);
@@ -1037,8 +1037,8 @@ public sealed class FixedSurface : IFixedContact, IFixedGroundContact
             // that passes the other checks.
             if (!turn && FaceDegrees > SweepLimitDegrees)
                 return RefuseSample(SurfaceRefusal.ExcessiveSweep, SurfaceResult.Blocked);
-            if (!turn && !DiscPose.FeetContinuous(ToN(checkedFoot), ToN(checkedNormal), dispatched.Foot,
-                dispatched.Normal, s)) return RefuseSample(SurfaceRefusal.DiscreteDisplay);
+            if (!turn && !DiscPose.FeetContinuous(ToN(checkedFoot), ToN(checkedNormal), fit.Foot,
+                fit.Normal, s)) return RefuseSample(SurfaceRefusal.DiscreteDisplay);
             // Offset from the capsule center to each hemisphere center: h - r, such as 0.9 - 0.4 =
             // 0.5.
             Vector3 half = Vector3.up * (height - radius);
@@ -1073,7 +1073,7 @@ public sealed class FixedSurface : IFixedContact, IFixedGroundContact
                 if (!retained)
                 {
                     var reached = new DiscRest(pose.Target, ToN(bounds.extents),
-                        pose.Axis, dispatched.Foot, dispatched.Normal, s);
+                        pose.Axis, fit.Foot, fit.Normal, s);
                     fitExtents = ToN(bounds.extents);
                     trail.Save(rest, reached, fitExtents, s);
                     rest = reached;
@@ -1088,7 +1088,7 @@ public sealed class FixedSurface : IFixedContact, IFixedGroundContact
             {
                 // While moving, the first walkable contact ahead is kept for FindWalkOnAhead.
                 int ahead = DiscFooting.WalkableContactAhead(contacts, readings, travel,
-                    pose.Reference, dispatched.Normal, _patch._alignment, WalkableNormalY, s.Skin);
+                    pose.Reference, fit.Normal, _patch._alignment, WalkableNormalY, s.Skin);
                 if (ahead >= 0) leadingGround = discHits[ahead];
             }
             sampled = middleHit;

@@ -341,12 +341,12 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
     /// <summary>Removes the target's note when it still belongs to the given hold.</summary>
     public void Remove(ObjectKey target, Guid hold, bool publish, bool confirmAbsence = false)
     {
-        if (!objects.TryKey(target, out var identity) || BodyWorld.Get(identity) is not { } note)
+        if (!objects.TryKey(target, out var identity) || BodyWorld.Get(identity) is not { } zdo)
         {
             return;
         }
 
-        var value = Note.Call(note, @field, null);
+        var value = Note.Call(zdo, @field, null);
         // When a note exists, removal continues only if its id matches hold. When no note exists,
         // it continues only if confirmAbsence is set.
         if (value == null ? !confirmAbsence : HoldNote.Id(value) != hold)
@@ -355,13 +355,13 @@ internal sealed class HoldNetwork : IHoldWorld, IOwnerWorld
         }
 
         // An absent note counts as erased, so a confirmed absence can still be published.
-        var erased = value == null || Erase.Call(note, @field);
+        var erased = value == null || Erase.Call(zdo, @field);
         var local = PeerNetwork.Instance.Protocol.Local;
         // The data is marked dirty only when publish is requested, a nonzero local peer id exists,
         // and this peer currently owns the target.
         if (erased && publish && local != 0 && Owner(target) == local)
         {
-            Dirty.Call(note);
+            Dirty.Call(zdo);
         }
     }
 

@@ -439,9 +439,9 @@ public static class LooseBodies
                 // The support collider blocks only motion into it, against its contact normal.
                 if (boxHit.collider == _support && Vector3.Dot(_supportNormal, d) >= -0.001f) continue;
                 // This keeps the smallest travel less the 0.015 skin, never below zero.
-                float distance_ = Mathf.Min(traveled, Mathf.Max(0f, boxHit.distance - 0.015f));
-                if (distance_ < traveled) stopped = boxHit;
-                traveled = distance_;
+                float clipped = Mathf.Min(traveled, Mathf.Max(0f, boxHit.distance - 0.015f));
+                if (clipped < traveled) stopped = boxHit;
+                traveled = clipped;
             }
             if (traveled < distance)
             {
@@ -460,10 +460,10 @@ public static class LooseBodies
                 var capsule = BodyWorld.Capsule.Call(player);
                 if (capsule == null || !capsule.enabled) continue;
                 var b = capsule.bounds;
-                var y = new Vector3(pos.x, Mathf.Clamp(pos.y, b.min.y, b.max.y), pos.z);
+                var clamped = new Vector3(pos.x, Mathf.Clamp(pos.y, b.min.y, b.max.y), pos.z);
                 // The point must be at or above the capsule bottom. Clamping y into the capsule's
                 // height range makes this a horizontal distance test against radius.
-                if (b.min.y <= pos.y && (b.ClosestPoint(y) - y).sqrMagnitude <= radius * radius) return true;
+                if (b.min.y <= pos.y && (b.ClosestPoint(clamped) - clamped).sqrMagnitude <= radius * radius) return true;
             }
             return false;
         }

@@ -45,7 +45,7 @@ internal sealed class MotionContactProbe : MonoBehaviour
             // Falls back to a radius of 0.5 when no capsule was bound.
             var radius = _capsule != null ? _capsule.radius : 0.5f;
             // The height of the capsule's center in world space. A floor contact lies below it.
-            var crown = _capsule != null ? _capsule.transform.position.y + _capsule.center.y : center.y;
+            var centerY = _capsule != null ? _capsule.transform.position.y + _capsule.center.y : center.y;
             for (var i = 0; i < n && i < s_buffer.Length; i++)
             {
                 var normal = s_buffer[i].normal;
@@ -55,7 +55,7 @@ internal sealed class MotionContactProbe : MonoBehaviour
                 normal.Normalize();
                 // Unity may report either orientation depending on the pair, so turn the normal toward the body's center.
                 if (Vector3.Dot(normal, center - s_buffer[i].point) < 0f) normal = -normal;
-                // Floor example: foot y 10, radius 0.5, crown 11. A point at y 10.3 with normal y
+                // Floor example: foot y 10, radius 0.5, centerY 11. A point at y 10.3 with normal y
                 // 0.9 is a floor. A point at y 10.6 fails the radius test. A wall normal with y
                 // 0.05 fails the first test.
                 MotionDriver.AddContact(new MotionContact(normal,
@@ -65,7 +65,7 @@ internal sealed class MotionContactProbe : MonoBehaviour
                     // A floor needs a normal that is not horizontal and a point that is below both the foot plus the
                     // radius and the capsule's center.
                     Mathf.Abs(normal.y) > 0.1f && s_buffer[i].point.y - foot.y < radius
-                        && s_buffer[i].point.y < crown));
+                        && s_buffer[i].point.y < centerY));
             }
         }
         catch (System.Exception e) { MotionDriver.Fault("recording contacts", e); }

@@ -1362,10 +1362,10 @@ namespace Volund.Game
             // itself saw.
             if (!s_frame.InSwimDepth)
             {
-                ref float a = ref s_swimTimer.Ref(p);
+                ref float swimTimer = ref s_swimTimer.Ref(p);
                 // Out of swim depth, the swim timer is floored at 0.5 s and never lowered. A timer
                 // already above that keeps its value.
-                if (a < SwimExitSeconds) a = SwimExitSeconds;
+                if (swimTimer < SwimExitSeconds) swimTimer = SwimExitSeconds;
             }
 
             Animate(p, anim, dt, c.Pose, position);

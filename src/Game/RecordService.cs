@@ -338,11 +338,11 @@ internal sealed class RecordService : IRecordEndpoint, IRecordVehicles
         Predicate<ZDO> match = doomed.Contains;
         for (var i = 0; i < sectors.Length; i++)
             if (sectors[i] != null && sectors[i].RemoveAll(match) != 0) DirtyChunk.Call(manager, sectorIndex((uint)i));
-        var jumps = Portals.Call(manager);
-        foreach (var entry in jumps.ToArray())
+        var portals = Portals.Call(manager);
+        foreach (var entry in portals.ToArray())
             if (entry.Value.RemoveAll(match) != 0)
             {
-                if (entry.Value.Count == 0) jumps.Remove(entry.Key);
+                if (entry.Value.Count == 0) portals.Remove(entry.Key);
                 DirtyPortals.Call(manager);
             }
         foreach (var z in doomed) Remove.Call(manager, Id.Get(z));

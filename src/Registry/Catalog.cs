@@ -323,11 +323,11 @@ internal sealed class Catalog
         // gives two problems.
         foreach (var service in services)
         {
-            var pending = new Stack<(Service at, int count)>();
+            var pending = new Stack<(Service at, int depth)>();
             pending.Push((service, 0));
             while (pending.Count > 0)
             {
-                var (at, count) = pending.Pop();
+                var (at, depth) = pending.Pop();
                 foreach (var link in links.Where(l => l.Dependent == at))
                 {
                     if (ReferenceEquals(link.Dependency, service))
@@ -341,12 +341,12 @@ internal sealed class Catalog
 
                     // The depth bound ends a walk that would otherwise go
                     // round a cycle that does not pass through the start.
-                    if (count < services.Count)
+                    if (depth < services.Count)
                     {
                         // A path through n services with no repeat is at most n - 1 links long, so
                         // stopping at depth n never cuts off a walk that could still reach the
                         // start.
-                        pending.Push((link.Dependency, count + 1));
+                        pending.Push((link.Dependency, depth + 1));
                     }
                 }
             }
