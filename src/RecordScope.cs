@@ -1183,7 +1183,7 @@ namespace Volund
         private void EndClaimEarly(string key)
         {
             if (claims.Remove(key) && serverWaiting.TryGetValue(key, out double until))
-                serverWaiting[key] = Math.Min(until, endpoint.Now + 60);
+                serverWaiting[key] = Math.Min(until, endpoint.Now + MaxClaimSeconds);
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ internal sealed class PeerNetwork : IPeerTransport, IPeerIdentities
 
     private PeerNetwork()
     {
-        Protocol = new PeerProtocol(this, Callbacks.Guard, 2);
+        Protocol = new PeerProtocol(this, Callbacks.Guard, PeerProtocol.Version);
         // The table reads readiness, peer number and connection through the bindings below. Link
         // is its callback for attaching a connection to a number.
         connected = new PeerTable<ZNetPeer, ZRpc>(p => ready.Call(p), p => id.Get(p), p => rpc.Get(p), Link);

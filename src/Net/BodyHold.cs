@@ -103,7 +103,7 @@ namespace Volund.Net
                 "Close the previous body hold service first.");
             World = world; Peers = peers; Guard = guard;
             Authority = new HoldAuthority(peers);
-            renewals = peers.Open(new Source("volund", "holds.renew.1"), 250, ReceiveRenewals);
+            renewals = peers.Open(new Source("volund", "holds.renew.1"), HoldRenewals.MaxBytes, ReceiveRenewals);
             if (previous == null) return;
             Revision = previous.Revision;
             NextRequest = previous.NextRequest;
@@ -125,7 +125,7 @@ namespace Volund.Net
         private void ReceiveRenewals(ChannelMessage message)
         {
             if (closed || !World.Available || !Peers.IsCurrent(message.Connection)) return;
-            if (Peers.IsServer && message.Payload.Length == 42)
+            if (Peers.IsServer && message.Payload.Length == HoldFrame.ProbeBytes)
             {
                 HoldFrame probe = HoldFrame.Decode(message.Payload);
                 if (probe != null && probe.Op == HoldOp.Probe && probe.Session == Peers.Server && probe.WorldUid == World.WorldUid)
@@ -421,16 +421,16 @@ namespace Volund.Net
         /// </summary>
         internal static byte[] Encode(KillReport report)
         {
-            byte[] refusal = CreditLedger.EncodeFrozen(report);
-            if (refusal.Length > 1095 || !OwnerWire.Fits(report.Lethal.Kind, 32) ||
+            byte[] ledgerBytes = CreditLedger.EncodeFrozen(report);
+            if (ledgerBytes.Length > CreditLedger.MaxBytes || !OwnerWire.Fits(report.Lethal.Kind, 32) ||
                 !OwnerWire.Fits(report.Lethal.AttackerId, 32)) return null;
             using (var stream = new MemoryStream()) using (var w = new BinaryWriter(stream, Utf8))
             {
                 w.Write((byte)1);
                 bool marked = report.LethalMarkerComplete && OwnerWire.Fits(report.Lethal.Marker, 256);
                 w.Write(marked);
-                w.Write((ushort)refusal.Length);
-                w.Write(refusal);
+                w.Write((ushort)ledgerBytes.Length);
+                w.Write(ledgerBytes);
                 // BinaryWriter prefixes strings with a 7-bit length, one byte for under 128 bytes,
                 // so Decode reads that prefix with ReadByte.
                 w.Write(report.Lethal.Kind);
@@ -456,12 +456,12 @@ namespace Volund.Net
             if (payload == null || payload.Length > Maximum) return null;
             try { using (var r = new BinaryReader(new MemoryStream(payload, false), Utf8)) {
                 if (r.ReadByte() != 1) return null;
-                byte marked = r.ReadByte(); int refusalBytes = r.ReadUInt16();
+                byte marked = r.ReadByte(); int ledgerLength = r.ReadUInt16();
                 // The flag must be 0 or 1. The ledger must fit after the 4 header bytes already
                 // read, so ReadBytes cannot return a short array.
-                if (marked > 1 || refusalBytes > 1095 || refusalBytes > payload.Length - 4) return null;
-                byte[] refusal = r.ReadBytes(refusalBytes);
-                CreditLedger ledger = CreditLedger.Decode(refusal);
+                if (marked > 1 || ledgerLength > CreditLedger.MaxBytes || ledgerLength > payload.Length - 4) return null;
+                byte[] ledgerBytes = r.ReadBytes(ledgerLength);
+                CreditLedger ledger = CreditLedger.Decode(ledgerBytes);
                 if (ledger.DeathId == Guid.Empty || !ledger.Victim.IsValid) return null;
                 string kind = Text(r, r.ReadByte(), 32);
                 string attacker = Text(r, r.ReadByte(), 32);

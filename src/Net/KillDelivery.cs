@@ -101,8 +101,8 @@ internal sealed class KillDelivery : IDisposable
         this.world = world;
         this.guard = guard;
         session = peers.Session;
-        Submission = peers.Open(new Source("volund", "kill-report.v1", 0), 1425, m => Receive(false, m), null);
-        notice = peers.Open(new Source("volund", "kill-credit.v1", 0), 1425, m => Receive(true, m), null);
+        Submission = peers.Open(new Source("volund", "kill-report.v1", 0), KillWire.Maximum, m => Receive(false, m), null);
+        notice = peers.Open(new Source("volund", "kill-credit.v1", 0), KillWire.Maximum, m => Receive(true, m), null);
     }
 
     /// <summary>

@@ -393,7 +393,7 @@ namespace Volund.Net
             if (!source.IsValid) throw new ArgumentException("A channel needs a valid source.", "source");
             if (maximum < 0 || maximum > MaxPayload) throw new ArgumentOutOfRangeException("maximum");
             double keepSeconds = options?.KeepSeconds ?? 0;
-            if (Double.IsNaN(keepSeconds) || keepSeconds < 0 || keepSeconds > 30)
+            if (Double.IsNaN(keepSeconds) || keepSeconds < 0 || keepSeconds > ChannelOptions.MaxKeepSeconds)
                 throw new ArgumentOutOfRangeException("options", "KeepSeconds must be between 0 and 30.");
             // The length prefix keeps different guid and name pairs apart. Guid "ab" with name "c"
             // gives "2/abc", while guid "a" with name "bc" gives "1/abc".
@@ -748,7 +748,7 @@ namespace Volund.Net
                     {
                         Channel = channel, Connection = Handle(server, link.Generation),
                         Payload = (byte[])bytes.Clone(), Size = size, KeptAt = retainedAt,
-                        Deadline = retainedAt + Math.Min(retention, 30), LibraryReply = libraryReply, ReplaceKey = replaceKey,
+                        Deadline = retainedAt + Math.Min(retention, ChannelOptions.MaxKeepSeconds), LibraryReply = libraryReply, ReplaceKey = replaceKey,
                         Tag = tag
                     });
                     keptTotal++;
@@ -1217,8 +1217,8 @@ namespace Volund.Net
                 // The first call only sets the timestamp. For example, an allowance of -264
                 // refilled after 0.5 seconds becomes -264 + 1024 = 760.
                 if (!Double.IsNaN(SyncAllowanceAt) && now > SyncAllowanceAt)
-                    SyncAllowance = Math.Min(4096, SyncAllowance +
-                        (now - SyncAllowanceAt) * 2048);
+                    SyncAllowance = Math.Min(SyncFlushBurst, SyncAllowance +
+                        (now - SyncAllowanceAt) * SyncFlushBytesPerSecond);
                 SyncAllowanceAt = now;
             }
 
@@ -1236,8 +1236,8 @@ namespace Volund.Net
                 int removedBytes = replacing?.Size ?? 0;
                 int removedFrames = replacing != null ? 1 : 0;
                 if ((Kept?.Count ?? 0) - ReplyFrames - removedFrames >=
-                        64 || KeptBytes - removedBytes + size >
-                        65536) return false;
+                        ChannelOptions.MaxKeptFramesPerConnection || KeptBytes - removedBytes + size >
+                        ChannelOptions.MaxKeptBytesPerConnection) return false;
                 if (channel == null || Kept == null) return true;
                 int count = 0;
                 int bytes = 0;
@@ -1250,8 +1250,8 @@ namespace Volund.Net
                         bytes += Kept[i].Size;
                     }
                 }
-                return count < 32 &&
-                    bytes + size <= 32768;
+                return count < ChannelOptions.MaxKeptFramesPerChannel &&
+                    bytes + size <= ChannelOptions.MaxKeptBytesPerChannel;
             }
 
             internal KeptFrame FindKept(Channel channel, string replaceKey)
@@ -1337,7 +1337,7 @@ namespace Volund.Net
             /// <summary>
             /// Starts full at 4096 bytes.
             /// </summary>
-            internal double SyncAllowance = 4096;
+            internal double SyncAllowance = SyncFlushBurst;
             internal double SyncAllowanceAt = Double.NaN;
             internal readonly Queue<(double at, int size)> Recent =
                 new Queue<(double, int)>();

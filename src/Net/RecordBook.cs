@@ -124,7 +124,7 @@ namespace Volund.Net
                 Ledger book = For(scope);
                 // Each scope accepts at most 4096 rows and 4096 latches; once a count is reached,
                 // later groups in the ordered walk are set aside.
-                bool full = latch == "" ? book.Rows.Count >= 4096 : book.Latches.Count >= 4096;
+                bool full = latch == "" ? book.Rows.Count >= RecordScope.MaxLatches : book.Latches.Count >= RecordScope.MaxLatches;
                 if (full) { aside.Add((chosen.Handle, scope, chosen.Player, latch, chosen.Data, "over the scope limit")); continue; }
                 if (latch == "") { book.Rows.Add(player, chosen.Row); }
                 else { book.Latches.Add(latch, (chosen.Player, chosen.Handle)); }
