@@ -1386,8 +1386,7 @@ public static class Health
     {
         if (hit != null && ReferenceEquals(routedCredit.Target, __instance))
         {
-            CreditTag? credit = routedCredit.Credit;
-            Delivery(__instance, hit).Credit = credit;
+            Delivery(__instance, hit).Credit = routedCredit.Credit;
             routedCredit = default;
         }
         if (!ReferenceEquals(routedStatusVictim, __instance) || hit == null) return;

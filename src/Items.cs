@@ -927,7 +927,6 @@ namespace Volund
             ref bool __result)
         {
             if (!__result || item is null) return;
-            Vector2i _;
             __result = Plan(
                 __instance,
                 item,

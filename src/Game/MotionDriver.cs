@@ -564,7 +564,7 @@ namespace Volund.Game
             s_localPlayer.Get();
             // The array only exists to read each method binding's Call here during Prepare.
             // KeepAlive keeps those reads from being treated as unused.
-            GC.KeepAlive((object)new object[] { s_isOnGround.Call, s_inSwimDepth.Call, s_isSwimming.Call, s_centerPoint.Call, s_isDead.Call, s_isTeleporting.Call, s_isDebugFlying.Call, s_isAttached.Call, s_isRiding.Call, s_isSitting.Call, s_isEncumbered.Call, s_inBed.Call, s_inCutscene.Call, s_inIntro.Call, s_isSleeping.Call, s_doodad.Call, s_alwaysRotateCamera.Call, s_updateRotation.Call, s_updateEyeRotation.Call, s_viewValid.Call, s_viewOwner.Call, s_getHash.Call, s_setFloat.Call, s_setBool.Call });
+            GC.KeepAlive(new object[] { s_isOnGround.Call, s_inSwimDepth.Call, s_isSwimming.Call, s_centerPoint.Call, s_isDead.Call, s_isTeleporting.Call, s_isDebugFlying.Call, s_isAttached.Call, s_isRiding.Call, s_isSitting.Call, s_isEncumbered.Call, s_inBed.Call, s_inCutscene.Call, s_inIntro.Call, s_isSleeping.Call, s_doodad.Call, s_alwaysRotateCamera.Call, s_updateRotation.Call, s_updateEyeRotation.Call, s_viewValid.Call, s_viewOwner.Call, s_getHash.Call, s_setFloat.Call, s_setBool.Call });
             Player player = s_admitPlayer;
             s_linearVelocity.Resolve(); s_angularVelocity.Resolve(); s_useGravity.Resolve(); s_ccd.Resolve(); s_isKinematic.Resolve();
             s_material.Resolve(); s_staticFriction.Resolve(); s_dynamicFriction.Resolve(); s_frictionCombine.Resolve();

@@ -64,8 +64,7 @@ internal sealed class OwnerNetwork : IOwnerWorld
     internal static OwnerRouter Running()
     {
         Api.Require("owner-requests");
-        var running = Live;
-        return running ?? throw new ServiceUnavailableException(new ServiceStatus("owner-requests",
+        return Live ?? throw new ServiceUnavailableException(new ServiceStatus("owner-requests",
             ServiceState.Pending, null,
             "owner-requests: restarting after an outage; handlers registered before it are gone. " +
             "Register again after the next Volund update."));

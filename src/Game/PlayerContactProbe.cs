@@ -61,7 +61,7 @@ internal sealed class PlayerContactProbe : MonoBehaviour
             // and characters that _entries.Enter does not accept.
             if (!body || !body.TryGetComponent(out Character c) || c == Player || !_entries.Enter(c)) continue;
             // The magnitude of the velocity difference between the player and the other character.
-            var speed = (PlayerContacts.Velocity.Call((Character)Player) - PlayerContacts.Velocity.Call(c)).magnitude;
+            var speed = (PlayerContacts.Velocity.Call(Player) - PlayerContacts.Velocity.Call(c)).magnitude;
             PlayerContacts.Overlap(Player, c, speed);
         }
     }

@@ -336,9 +336,7 @@ namespace Volund.Net
             if (Guard.InCallback) return;
             for (int i = endings.Count; i > 0; i--)
             {
-                var item = endings.Dequeue();
-                BodyHoldScope scope = item.scope;
-                HoldEnding ending = item.ending;
+                var (scope, ending) = endings.Dequeue();
                 scope.NotifyEnding(ending);
             }
         }
