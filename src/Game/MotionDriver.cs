@@ -600,7 +600,7 @@ namespace Volund.Game
         }
 
         // "WaterWalking's own held marker" of the SDK (PROTOCOL.md): set while the
-        // canonical marker lease holds. The P-DROWN callers use this instead of
+        // canonical marker lease holds. Callers use this instead of
         // GetLastPose() -- a Sneak command sharing the player must not be mistaken for
         // buoyancy -- and the two-marker supersede collapses to this one truthful check.
         internal static bool HasPoseSupport => s_lastWasDrive && s_lastPose == MotionPose.SupportedSlide;
@@ -1078,7 +1078,7 @@ namespace Volund.Game
                 // it vetoes the write only when the body is no longer on the ground, while
                 // Withhold also drops an airborne step2's write and the skip's last-calc arm
                 // -- the game's value survives into step3 unscaled and unabsorbed (the
-                // 1.2703 observation, FOUND-SUPPORT-EXTENSIONS.md section 6). A Swimming
+                // 1.2703 observation). A Swimming
                 // procedure's resting command routes through SWIMMING regardless: water is
                 // not ground -- resting a swimmer routed through the on-ground rule drove
                 // into the seabed under any own-down yield.
@@ -1108,7 +1108,7 @@ namespace Volund.Game
         }
 
         // ----------------------------------------------------------------
-        // Terminal events (the ticket's own words all end a claim)
+        // Terminal events (each ends a claim)
         // ----------------------------------------------------------------
 
         // Valheim's own death, teleport, attach, sleep and destroy each end the lease that
@@ -1242,7 +1242,7 @@ namespace Volund.Game
             HandFallBack(p, velocity);
             // Back to "already lost, stop" now that the game drives the fall again.
             if (branch == MotionBranch.Swimming) ClearSlipping(p);
-            // SINK-R1: a walking-branch frame during the client's local water fall must
+            // A walking-branch frame during the client's local water fall must
             // write its animation intent even without horizontal input, releasing any
             // swimming support presentation.
             else s_slippingSet = false;
@@ -1303,7 +1303,7 @@ namespace Volund.Game
             if (c.HoldsMomentum) s_hold.Begin(Numerics(body.position), Numerics(beforeVelocity));
             s_velocityWritten = true;
 
-            // DC6.17 (SDK v0.2.0): the terminal rest resolves its surface-material leg
+            // The terminal rest resolves its surface-material leg
             // here -- after the resting owner's still-held command was the last closing
             // writer, before the engine's own step runs.
             if (bodyMaterial != null)
@@ -1326,8 +1326,8 @@ namespace Volund.Game
             // impact cancel (Player.cs:2245-2260; 1.5 m/s -> 3 m/s widening)
             // zeroes the engine step -- and a following container-seeking
             // TrackOwnDown step NEGATES the carried vertical, so the track
-            // latches until an absorption window opens (MEASURED 2026-07-31,
-            // FOUND-HEIGHT-TRACKING.md section 4). The apex rebase wants
+            // latches until an absorption window opens (MEASURED 2026-07-31).
+            // The apex rebase wants
             // KINEMATIC apexes (the ladder-exit/debug-fly lineage, line 2259:
             // a first rebase suppresses the impact) -- vertical-pin
             // continuation frames are excluded, which is what kept the prompt
